@@ -679,10 +679,9 @@ internal static class NailedCargoControlsPatch
 }
 
 /// <summary>A market warehouse does not accept cargo that is out of trade.</summary>
-[HarmonyPatch(typeof(IslandMarketWarehouseArea), "IsGoodValid")]
 internal static class OpenedCargoMarketPatch
 {
-    private static void Postfix(Good good, ref bool __result)
+    internal static void Postfix(Good good, ref bool __result)
     {
         // Can only turn acceptance off, never on.
         if (__result && good && CargoCondition.OutOfTrade(good.GetComponent<ShipItem>())) __result = false;

@@ -247,7 +247,7 @@ namespace CalneNia
 
     internal static class DeftHands
     {
-        internal const string Guid = "com.example.defthands";
+        internal const string Guid = "com.melterio.defthands";
 
         private static bool looked, installed;
         private static MethodInfo setCurrent;

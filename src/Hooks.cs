@@ -93,7 +93,7 @@ internal static class Hooks
         private static void Prefix(PickupableItem item) => CoverPickupPatch.Prefix(item);
 
         // Runs after DefthandsKeys' own patch.
-        [HarmonyAfter("com.tolbrand.defthands")]
+        [HarmonyAfter("com.melterio.defthands")]
         private static void Postfix(PickupableItem item) => PoleDeftPickupPatch.Postfix(item);
 
         /// <summary>
@@ -108,7 +108,7 @@ internal static class Hooks
     internal static class GoPointerLateUpdate
     {
         // Runs after DefthandsKeys' own patch.
-        [HarmonyPostfix, HarmonyAfter("com.tolbrand.defthands")]
+        [HarmonyPostfix, HarmonyAfter("com.melterio.defthands")]
         private static void PostfixKeys(GoPointer __instance) => PoleKeysPatch.Postfix(__instance);
 
         [HarmonyPostfix]

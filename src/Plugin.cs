@@ -45,7 +45,7 @@ namespace CalneNia
             catch (System.Exception ex)
             {
                 // harmony is still null if Bind or Load threw, hence the null-conditional call.
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(harmony.Id);
                 Logger.LogError("Tent and Plank could not initialize. No partial patch set retained. " + ex);
                 // Once the component is disabled, Unity skips its Update and its Start coroutine.
                 enabled = false;
@@ -61,6 +61,6 @@ namespace CalneNia
             foreach (BoatDamageWater water in FindObjectsOfType<BoatDamageWater>()) BoatWater.Register(water);
             WetOutline.Hook();
         }
-        private void OnDestroy() { harmony?.UnpatchSelf(); WetOutline.Unhook(); }
+        private void OnDestroy() { harmony?.UnpatchAll(harmony.Id); WetOutline.Unhook(); }
     }
 }

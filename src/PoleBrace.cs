@@ -155,7 +155,7 @@ namespace CalneNia
         /// Private game fields are read and written by name through Harmony field refs, each bound
         /// once here.
         /// </summary>
-        private static readonly AccessTools.FieldRef<ItemRigidbody, BoxCollider> boxCol =
+        internal static readonly AccessTools.FieldRef<ItemRigidbody, BoxCollider> boxCol =
             AccessTools.FieldRefAccess<ItemRigidbody, BoxCollider>("boxCol");
         internal static readonly AccessTools.FieldRef<ItemRigidbody, bool> onBoat =
             AccessTools.FieldRefAccess<ItemRigidbody, bool>("onBoat");

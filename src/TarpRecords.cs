@@ -164,4 +164,21 @@ namespace CalneNia {
             waiting = null; // done; a later load (a new game) reads the save afresh, not this list
         }
     }
+
+    [Serializable]
+    public sealed class TarpState
+    {
+        public float[] corners;
+        public float[] turns;
+        /// <summary>
+        /// Optional, so records saved without wear or colour still load.
+        /// </summary>
+        [System.Runtime.Serialization.OptionalField]
+        public float wear;
+        [System.Runtime.Serialization.OptionalField]
+        public string colour;
+        [System.Runtime.Serialization.OptionalField]
+        public bool nailed;
+        public int ship = -1;
+    }
 }

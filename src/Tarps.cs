@@ -201,18 +201,4 @@ namespace CalneNia
         }
     }
 
-    [Serializable]
-    public sealed class TarpState
-    {
-        public float[] corners;
-        public float[] turns;
-        /// <summary>
-        /// Optional, so records saved without wear or colour still load.
-        /// </summary>
-        [System.Runtime.Serialization.OptionalField]
-        public float wear;
-        [System.Runtime.Serialization.OptionalField]
-        public string colour;
-        public int ship = -1;
-    }
 }
