@@ -325,7 +325,7 @@ internal sealed class CargoCondition : MonoBehaviour
         }
         var damaging = Rules.DamagingImmersion(depth, bounds.size.y);
         if (recheckAt < 0f && state.exposure == 0) recheckAt = Time.time;
-        if (recheckAt >= 0f && Time.time >= recheckAt) { recheckAt = -1f; Scan(state); }
+        if (recheckAt >= 0f && Time.time > recheckAt) { recheckAt = -1f; Scan(state); }
         var known = state.exposure > 0;
         var exposed = known ? (state.exposure - 1) / 100.0 : 0;
         var rain = CargoWeather.Rain;

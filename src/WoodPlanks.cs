@@ -268,6 +268,8 @@ namespace CalneNia
                 var template = Template(lumber, parent.transform, "641 wood plank", mesh,
                     WoodMaterial, PlankIndex, "wood plank", PlankValue,
                     Rules.PlankMass(default, WoodWeights.PlankLb));
+                // Planks are no trade good, so the lumber's Good goes, as on the pallet.
+                UnityEngine.Object.DestroyImmediate(template.GetComponent<Good>());
                 var item = template.GetComponent<ShipItem>();
                 item.wallAttachment = true;
                 item.health = Rules.PlankCode(default);
@@ -310,6 +312,7 @@ namespace CalneNia
                         StockMesh, WoodMaterial, BundleIndex, "wood plank bundle",
                         PlankValue * Rules.PlankBundleCount,
                         Rules.PlankBundleWeight(WoodWeights.PlankLb), true);
+                    UnityEngine.Object.DestroyImmediate(bundle.GetComponent<Good>());
                     var bundleItem = bundle.GetComponent<ShipItem>();
                     // A bundle never attaches to walls.
                     bundleItem.wallAttachment = false;

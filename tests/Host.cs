@@ -45,6 +45,18 @@ namespace CalneNia.Tests
             Chainloader.Reset();
             EngineLoop.Reset();
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+            // The game's own statics, as a fresh start of the game has them.
+            GameState.playing = GameState.inCursorMenu = GameState.sleeping = GameState.recovering = false;
+            GameState.currentlyLoading = GameState.loadingBoatLocalItems = GameState.justStarted = GameState.justWokeUp = false;
+            GameState.currentBoat = null;
+            GameState.modData = new Dictionary<string, string>();
+            GameState.day = 0;
+            GameState.rainIntensity = 0f;
+            GameInput.wheel = 0f;
+            SaveablePrefab.existingInstanceIds.Clear();
+            PlayerGold.currency = new int[0];
+            Port.ports = new Port[0];
+            global::Settings.controlsTextEnabled = true;
             Log.Clear();
         }
 
@@ -63,7 +75,8 @@ namespace CalneNia.Tests
             return prefabs;
         }
 
-        private static GameObject Prefab(string name, bool good)
+        /// <summary>A game prefab: an inactive item with mesh, collider, save part and, if asked, a good.</summary>
+        internal static GameObject Prefab(string name, bool good)
         {
             GameObject prefab = new GameObject(name);
             prefab.SetActive(false);

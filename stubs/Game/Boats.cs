@@ -98,8 +98,15 @@ public partial class GPButtonTrapdoor : GoPointerButton
         inMotion = true;
     }
 
-    /// <summary>The hatch has swung by the next frame.</summary>
-    private void Update() => inMotion = false;
+    /// <summary>The hatch has swung by the next frame: open, its door (collider) is out of the
+    /// hole; shut, it closes the hole.</summary>
+    private void Update()
+    {
+        if (!inMotion) return;
+        inMotion = false;
+        Collider door = GetComponent<Collider>();
+        if (door) door.enabled = !open;
+    }
 }
 
 /// <summary>The boat's push button: clicked from ashore it pushes the boat away along the

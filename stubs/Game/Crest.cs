@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Crest
 {
-    public interface ICollProvider
+    public partial interface ICollProvider
     {
         /// <summary>Water displacement, normal and velocity at each query point; the result is a
         /// status for RetrieveSucceeded.</summary>

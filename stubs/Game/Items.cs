@@ -344,9 +344,9 @@ public partial class Good : MonoBehaviour
     {
         Mission mission = assignedMission;
         if (mission == null) return;
-        assignedMission = null;
         PlayerGold.Add(mission.currency, mission.GetDeliveryPrice());
         mission.reputationEarned += mission.GetDeliveryRep();
+        assignedMission = null;
     }
 }
 

@@ -5,7 +5,8 @@
 //   A GoPointer on a GameObject whose transform is the eye/hand (forward = look direction), with
 //   a GoPointerTargeter and a LookUI found on the same object or its children.
 //   pointer.PickUpItem(item)  puts the item in the hand (item.held = pointer, then item.OnPickup).
-//   pointer.DropItem()        lets it go (held cleared, then item.OnDrop).
+//   pointer.DropItem()        lets it go (the hand empties, item.OnDrop runs while item.held still
+//                             names the hand, then item.held is cleared).
 //   Each LateUpdate casts a ray along the pointer's forward (DoRaycast) to find the pointed button,
 //   reads the keys bound in GameInput and poses the held item in front of the hand.
 //   Keys: GameInput.Bind(InputName, KeyCode), then UnityEngine.Input.Press/Release. Activate picks
@@ -73,8 +74,8 @@ public partial class GoPointer : MonoBehaviour
         if (!item) return;
         heldItem = null;
         currentThrowPower = 0f;
-        item.held = null;
         item.OnDrop();
+        item.held = null;
     }
 
     /// <summary>The hand lets go of its item without dropping it (it goes into a slot).</summary>

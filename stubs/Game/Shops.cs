@@ -218,6 +218,7 @@ public partial class ShopItemSpawner : MonoBehaviour
         if (!current) return;
         current.value = Mathf.RoundToInt(current.value * priceMult);
         ShopArea area = GetComponentInParent<ShopArea>();
+        if (!area) area = AreaAround(transform.position);
         if (area) area.Offer(current);
     }
 }

@@ -66,7 +66,7 @@ namespace UnityEngine
         public Mesh() { }
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
+        public bool isReadable => !m_Unreadable;
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
         public int vertexCount => m_Vertices.Length;
         public int subMeshCount => m_SubMeshes.Count;
