@@ -53,6 +53,7 @@ namespace CalneNia.Tests
             GameState.day = 0;
             GameState.rainIntensity = 0f;
             GameInput.wheel = 0f;
+            ((System.Collections.IDictionary)AccessTools.Field(typeof(GameInput), "keys").GetValue(null)).Clear();
             SaveablePrefab.existingInstanceIds.Clear();
             PlayerGold.currency = new int[0];
             Port.ports = new Port[0];
