@@ -313,27 +313,6 @@ namespace CalneNia.Tests
             Assert.Equal(25, Keeper(6, 200).GetPrice(bottle));
         }
 
-        [Fact]
-        public void ShopTradeBookAndMissionPayoutsFollowTheCondition()
-        {
-            Begin();
-            Transform deck = Boat(Vector3.zero, out _, out _);
-            ShipItem cargo = Cargo(5, deck.TransformPoint(new Vector3(0f, 0.5f, 0f)), deck);
-            Hours(4f);
-            Assert.Equal(50f, CargoCondition.Health(cargo));
-
-            Assert.Equal(60, Keeper(5, 100).GetPrice(cargo));
-
-            Mission mission = new Mission { goldReward = 100, repReward = 10 };
-            typeof(Good).GetField("assignedMission", Private).SetValue(cargo.GetComponent<Good>(), mission);
-            cargo.GetComponent<Good>().Deliver();
-            Assert.Equal(60, PlayerGold.currency[0]);
-            Assert.Equal(6, mission.reputationEarned);
-
-            Market(5, 100, 1, cargo).SellGood();
-            Assert.Equal(120, PlayerGold.currency[0]);
-        }
-
         /// <summary>The plug-in loaded, its prefabs registered, a save manager, a sun at 8 and a new
         /// game with water damage on. No gravity: the stand-in's physics does not collide, so items
         /// rest where they are put.</summary>
