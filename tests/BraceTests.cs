@@ -17,13 +17,13 @@ namespace CalneNia.Tests
             Rigidbody boat = Boat(Vector3.zero, true);
             DockPushCol dock = Button<DockPushCol>("dock", new Vector3(0f, 1f, 2f), new Vector3(6f, 2f, 0.5f));
             AccessTools.Field(typeof(DockPushCol), "pushForceMult").SetValue(dock, -0.5f);
-            ShipItem pole = Pick(hand);
+            ShipItem pole = Host.Hold(hand);
             BoatEmbarkCollider embark = boat.GetComponentInChildren<BoatEmbarkCollider>();
             AccessTools.Method(typeof(ShipItem), "EnterBoat").Invoke(pole, new object[] { embark.GetComponent<Collider>() });
 
             // H lowers the pole over a second onto the dock ahead, which is outlined. The pole's
             // body is laid on the boat's walk copy as the pole is over the boat.
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             Assert.Same(pole, PoleBrace.Braced);
             Assert.True(PoleBrace.Lay < 0.2f);
             EngineLoop.Frames(28);
@@ -59,7 +59,7 @@ namespace CalneNia.Tests
             Input.Release(KeyCode.F);
 
             // H again raises the pole and lets it go.
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Null(PoleBrace.Braced);
             Assert.Null(PoleBrace.Lit);
@@ -82,8 +82,8 @@ namespace CalneNia.Tests
             AccessTools.Field(typeof(GPButtonBoatPushCol), "verticalOffset").SetValue(part, -2f);
             AccessTools.Field(typeof(GPButtonBoatPushCol), "baseMass").SetValue(part, 1500f);
             part.GetComponent<BoxCollider>().size = new Vector3(2f, 3.4f, 3f);
-            ShipItem pole = Pick(hand);
-            Tap(KeyCode.H);
+            ShipItem pole = Host.Hold(hand);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Same(other, PoleBrace.ContactBoat);
             Assert.Same(part, PoleBrace.Lit);
@@ -111,8 +111,8 @@ namespace CalneNia.Tests
             Rigidbody boat = Boat(Vector3.zero, true);
             DockPushCol dock = Button<DockPushCol>("dock", new Vector3(0f, 1f, 2f), new Vector3(6f, 2f, 0.5f));
             AccessTools.Field(typeof(DockPushCol), "pushForceMult").SetValue(dock, -0.55f);
-            pole = Pick(hand);
-            Tap(KeyCode.H);
+            pole = Host.Hold(hand);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Same(dock.GetComponent<Collider>(), PoleBrace.ContactCol);
             Assert.Null(PoleBrace.LastForceOn);
@@ -130,10 +130,10 @@ namespace CalneNia.Tests
             GoPointer hand = Hand();
             Rigidbody boat = Boat(Vector3.zero, true);
             Ground(0f);
-            ShipItem pole = Pick(hand);
-            Tap(KeyCode.P);
+            ShipItem pole = Host.Hold(hand);
+            Host.Tap(KeyCode.P);
             Assert.Same(pole, PoleBrace.Punting);
-            Assert.Equal(PoleBrace.PuntOn, Notice());
+            Assert.Equal(PoleBrace.PuntOn, Host.Notice());
             Assert.False(pole.wallAttachment);
 
             // The forward key strokes: the tip is on the bottom, so the boat is pushed ahead. The
@@ -166,7 +166,7 @@ namespace CalneNia.Tests
             Input.Release(KeyCode.X);
 
             // P again leaves punt mode.
-            Tap(KeyCode.P);
+            Host.Tap(KeyCode.P);
             Assert.Null(PoleBrace.Punting);
             Assert.True(pole.wallAttachment);
             Assert.Empty(EngineLoop.Errors);
@@ -178,20 +178,20 @@ namespace CalneNia.Tests
             GoPointer hand = Hand();
             Boat(Vector3.zero, true);
             Ground(0f);
-            ShipItem pole = Pick(hand);
-            Tap(KeyCode.H);
+            ShipItem pole = Host.Hold(hand);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Equal(1f, PoleBrace.Lay);
 
-            Tap(KeyCode.P);
+            Host.Tap(KeyCode.P);
             Assert.True(PoleBrace.Raising);
             Assert.Null(PoleBrace.Punting);
             EngineLoop.Frames(70);
             Assert.Null(PoleBrace.Braced);
             Assert.Same(pole, PoleBrace.Punting);
-            Assert.Equal(PoleBrace.PuntOn, Notice());
+            Assert.Equal(PoleBrace.PuntOn, Host.Notice());
 
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             Assert.Null(PoleBrace.Punting);
             Assert.Same(pole, PoleBrace.Braced);
             Assert.False(PoleBrace.Raising);
@@ -203,21 +203,21 @@ namespace CalneNia.Tests
         {
             // Ashore, P only tells the player.
             GoPointer hand = Hand();
-            ShipItem pole = Pick(hand);
-            Tap(KeyCode.P);
+            ShipItem pole = Host.Hold(hand);
+            Host.Tap(KeyCode.P);
             Assert.Null(PoleBrace.Punting);
-            Assert.Equal(PoleBrace.PuntAboard, Notice());
+            Assert.Equal(PoleBrace.PuntAboard, Host.Notice());
 
             // Aboard in deep water, a stroke finds no bottom and pushes nothing.
             hand = Hand();
             Rigidbody boat = Boat(Vector3.zero, true);
             Ground(-3f);
-            pole = Pick(hand);
-            Tap(KeyCode.P);
+            pole = Host.Hold(hand);
+            Host.Tap(KeyCode.P);
             Assert.Same(pole, PoleBrace.Punting);
             Input.Press(KeyCode.Q);
             EngineLoop.Frames(3);
-            Assert.Equal(PoleBrace.TooDeep, Notice());
+            Assert.Equal(PoleBrace.TooDeep, Host.Notice());
             Assert.Equal(-1f, PoleBrace.Bottom);
             Assert.Equal(Vector3.zero, PoleBrace.LastForce);
             Assert.Equal(Vector3.zero, boat.velocity);
@@ -229,8 +229,8 @@ namespace CalneNia.Tests
         public void ABracedPoleIsLetGoOnlyOnTheInteractRelease()
         {
             GoPointer hand = Hand();
-            ShipItem pole = Pick(hand);
-            Tap(KeyCode.H);
+            ShipItem pole = Host.Hold(hand);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Same(pole, PoleBrace.Braced);
 
@@ -278,8 +278,8 @@ namespace CalneNia.Tests
         public void ABracedPolePutIntoTheInventoryComesOutBraced()
         {
             GoPointer hand = Hand();
-            ShipItem pole = Pick(hand);
-            Tap(KeyCode.H);
+            ShipItem pole = Host.Hold(hand);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Equal(1f, PoleBrace.Lay);
             GPButtonInventorySlot slot = new GameObject("slot").AddComponent<GPButtonInventorySlot>();
@@ -302,7 +302,7 @@ namespace CalneNia.Tests
             Assert.Equal(1f, PoleBrace.Lay);
 
             // An unbraced pole goes in and out unmarked and stays unbraced.
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             EngineLoop.Frames(70);
             Assert.Null(PoleBrace.Braced);
             slot.OnActivate(hand);
@@ -319,29 +319,23 @@ namespace CalneNia.Tests
             Host.Start();
             Host.Prefabs();
             GameState.playing = true;
-            GameInput.Bind(InputName.Activate, KeyCode.F);
-            GameInput.Bind(InputName.AltActivate, KeyCode.G);
-            GameInput.Bind(InputName.Interact, KeyCode.T);
-            GameInput.Bind(InputName.RotateLeft, KeyCode.Z);
-            GameInput.Bind(InputName.RotateRight, KeyCode.X);
+            Host.Keys();
             GameInput.Bind(InputName.ThrowBack, KeyCode.C);
             Physics.gravity = Vector3.zero;
             PlayerSwimming.swimming = false;
-            NotificationUi notices = new GameObject("notifications").AddComponent<NotificationUi>();
-            AccessTools.Field(typeof(NotificationUi), "text").SetValue(notices, Child(notices.gameObject, "text").AddComponent<TextMesh>());
-            AccessTools.Field(typeof(NotificationUi), "UI").SetValue(notices, Child(notices.gameObject, "box"));
+            Host.Notices();
 
             GameObject eye = new GameObject("hand");
             eye.transform.position = new Vector3(0f, 1.6f, 0f);
             eye.AddComponent<Camera>().tag = "MainCamera";
             eye.tag = "MainCamera";
-            GameObject ui = Child(eye, "look ui");
+            GameObject ui = Host.Child(eye, "look ui");
             LookUI look = ui.AddComponent<LookUI>();
             foreach (string name in new[] { "controlsText", "hintText", "descriptionText", "textLicon", "textRIcon" })
-                AccessTools.Field(typeof(LookUI), name).SetValue(look, Child(ui, name).AddComponent<TextMesh>());
-            GameObject aim = Child(eye, "targeter");
+                AccessTools.Field(typeof(LookUI), name).SetValue(look, Host.Child(ui, name).AddComponent<TextMesh>());
+            GameObject aim = Host.Child(eye, "targeter");
             GoPointerTargeter targeter = aim.AddComponent<GoPointerTargeter>();
-            GameObject ghost = Child(aim, "ghost");
+            GameObject ghost = Host.Child(aim, "ghost");
             AccessTools.Field(typeof(GoPointerTargeter), "targeter").SetValue(targeter, ghost);
             AccessTools.Field(typeof(GoPointerTargeter), "filter").SetValue(targeter, ghost.AddComponent<MeshFilter>());
             AccessTools.Field(typeof(GoPointerTargeter), "renderer").SetValue(targeter, ghost.AddComponent<MeshRenderer>());
@@ -363,14 +357,14 @@ namespace CalneNia.Tests
             body.mass = 1000f;
             root.AddComponent<PurchasableBoat>();
             root.AddComponent<BoatDamage>();
-            GameObject deck = Child(root, "deck");
-            GameObject embark = Child(deck, "embark");
+            GameObject deck = Host.Child(root, "deck");
+            GameObject embark = Host.Child(deck, "embark");
             embark.transform.localPosition = new Vector3(0f, 0.5f, 0f);
             embark.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 3f);
             GameObject walk = new GameObject("walk") { tag = "EmbarkColPlayer" };
             walk.transform.position = at + new Vector3(0f, -100f, 0f);
             embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk.transform;
-            GameObject push = Child(root, "push");
+            GameObject push = Host.Child(root, "push");
             push.transform.localPosition = new Vector3(0f, 0.65f, 0f);
             push.AddComponent<BoxCollider>().size = new Vector3(2f, 1.3f, 3f);
             push.AddComponent<GPButtonBoatPushCol>();
@@ -394,48 +388,13 @@ namespace CalneNia.Tests
             ground.AddComponent<BoxCollider>().size = new Vector3(40f, 1f, 40f);
         }
 
-        /// <summary>A bought pole lying across the view 1 m ahead, picked up with the Activate key.</summary>
-        private static ShipItem Pick(GoPointer hand)
-        {
-            ShipItem pole = Object.Instantiate(WoodPoles.Template,
-                hand.transform.position + Vector3.forward + Vector3.right, Quaternion.Euler(0f, 90f, 0f)).GetComponent<ShipItem>();
-            pole.sold = true;
-            EngineLoop.Frame();
-            Input.Press(KeyCode.F);
-            EngineLoop.Frame();
-            Input.Release(KeyCode.F);
-            EngineLoop.Frame();
-            Assert.Same(pole, hand.GetHeldItem());
-            return pole;
-        }
-
-        /// <summary>A key pressed for one frame and let go on the next.</summary>
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
-        }
-
         private static bool Outlined(GoPointerButton button) =>
             (bool)AccessTools.Field(typeof(GoPointerButton), "overrideEnableOutline").GetValue(button);
-
-        /// <summary>The text of the last notice.</summary>
-        private static string Notice() =>
-            ((TextMesh)AccessTools.Field(typeof(NotificationUi), "text").GetValue(NotificationUi.instance)).text;
 
         private static void AssertNear(Vector3 expected, Vector3 actual)
         {
             Assert.True((expected - actual).magnitude <= 0.01f * Mathf.Max(1f, expected.magnitude),
                 "expected " + expected + " but got " + actual);
-        }
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            GameObject child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child;
         }
     }
 }

@@ -21,7 +21,7 @@ namespace CalneNia.Tests
             Begin();
             Random.InitState(7);
             ShipItem first = Cargo(5, new Vector3(0f, 0.5f, 0f));
-            int id = Id(first);
+            int id = Host.Id(first);
             Assert.Contains(first.GetComponent<CargoCondition>(), CargoCondition.Active);
             Assert.Equal(5, World.Cargo[id].good);
             Assert.Null(Cargo(45, new Vector3(4f, 0.5f, 0f)).GetComponent<CargoCondition>());
@@ -32,8 +32,8 @@ namespace CalneNia.Tests
             Assert.Contains(id, World.Removed);
             Random.InitState(7);
             ShipItem second = Cargo(5, new Vector3(0f, 0.5f, 0f));
-            Assert.NotEqual(id, Id(second));
-            Assert.True(World.Cargo.ContainsKey(Id(second)));
+            Assert.NotEqual(id, Host.Id(second));
+            Assert.True(World.Cargo.ContainsKey(Host.Id(second)));
 
             // Saved wet, the scene goes, and a loaded copy takes its record back.
             GameState.rainIntensity = 8f;
@@ -359,8 +359,6 @@ namespace CalneNia.Tests
             return item;
         }
 
-        private static int Id(ShipItem item) => item.GetComponent<SaveablePrefab>().instanceId;
-
         /// <summary>Set-up S5: a boat whose deck has a 4 x 4 m embark collider with a walk copy far
         /// off, a hull-crack decal, and flood water (0.3 m over the deck unless given): a 2 x 4 m plane of
         /// the given grid (1 = the 4-vertex plane), readable or not.</summary>
@@ -468,7 +466,7 @@ namespace CalneNia.Tests
         {
             GameObject island = new GameObject("island");
             island.AddComponent<IslandEconomy>();
-            island.AddComponent<IslandMarket>().goodPrices = Prices(good, price);
+            island.AddComponent<IslandMarket>().goodPrices = Host.Prices(good, price);
             GameObject keeper = new GameObject("keeper");
             keeper.transform.SetParent(island.transform, false);
             return keeper.AddComponent<Shopkeeper>();
@@ -485,20 +483,13 @@ namespace CalneNia.Tests
             var goods = (List<Good>)typeof(IslandMarketWarehouseArea).GetField("goodsInArea", Private).GetValue(warehouse);
             goods.AddRange(stock.Select(s => s.GetComponent<Good>()));
             IslandMarket market = island.AddComponent<IslandMarket>();
-            market.goodPrices = Prices(good, price);
+            market.goodPrices = Host.Prices(good, price);
             market.currentPlayerGoods = new int[good + 1];
             market.currentPlayerGoods[good] = units;
             EconomyUI book = new GameObject("book").AddComponent<EconomyUI>();
             typeof(EconomyUI).GetField("currentIsland", Private).SetValue(book, market);
             book.currentSelectedGood = good;
             return book;
-        }
-
-        private static int[] Prices(int good, int price)
-        {
-            int[] prices = new int[good + 1];
-            prices[good] = price;
-            return prices;
         }
 
         private static TextMesh Text(LookUI look, string field)

@@ -15,8 +15,8 @@ namespace CalneNia.Tests
         [Fact]
         public void APoleIsPickedUpWithWhatIsNailedOnItAndLetsGoWhatIsOnlyAttached()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             ShipItem lamp = OnTop(pole, 0.5f, nailed: true);
             ShipItem next = Behind(pole);
             ShipItem loose = OnTop(pole, 1.5f, nailed: false);
@@ -44,8 +44,8 @@ namespace CalneNia.Tests
         [Fact]
         public void APoleWithNothingLockedOnItIsCarriedAlone()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             ShipItem loose = OnTop(pole, 0.5f, nailed: false);
             Pick(hand, pole);
             Assert.Null(PoleCarry.Of(pole));
@@ -58,8 +58,8 @@ namespace CalneNia.Tests
         [Fact]
         public void TheCarriedGroupFollowsThePoleStepByStepAndFrameByFrameAndChangesBoatWithIt()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             ShipItem lamp = OnTop(pole, 0.5f, nailed: true);
             ShipItem next = Behind(pole);
             Pick(hand, pole);
@@ -69,10 +69,10 @@ namespace CalneNia.Tests
             hand.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
             Transform frame = pole.transform.Find(WoodPoles.HeldLookName);
             EngineLoop.Frame();
-            Assert.Equal(frame.TransformPoint(thing.at), lamp.transform.position, new Near(1e-4f));
+            Assert.Equal(frame.TransformPoint(thing.at), lamp.transform.position, new Host.Near(1e-4f));
             // The next fixed steps lay the lamp's body there too.
             EngineLoop.Frames(2);
-            Assert.Equal(frame.TransformPoint(thing.at), lamp.itemRigidbodyC.transform.position, new Near(1e-4f));
+            Assert.Equal(frame.TransformPoint(thing.at), lamp.itemRigidbodyC.transform.position, new Host.Near(1e-4f));
             // While held, the riders' bodies are triggers, and the pole's box and body take the
             // group's reach and mass.
             Assert.All(lamp.itemRigidbodyC.GetComponentsInChildren<Collider>(true), c => Assert.True(c.isTrigger));
@@ -81,25 +81,25 @@ namespace CalneNia.Tests
             Assert.Equal(PoleCarry.Of(pole).mass, pole.itemRigidbodyC.GetBody().mass, 3);
 
             // The pole boards a boat: its riders go with it at the next step.
-            Transform deck = Boat();
+            Transform deck = Host.Boat();
             AccessTools.Method(typeof(ShipItem), "EnterBoat").Invoke(pole, new object[] { deck.GetComponentInChildren<BoatEmbarkCollider>().GetComponent<Collider>() });
             EngineLoop.Frames(2);
             Assert.Same(deck, lamp.currentActualBoat);
             Assert.Same(deck, next.currentActualBoat);
-            Assert.Equal(frame.TransformPoint(thing.at), lamp.transform.position, new Near(1e-4f));
+            Assert.Equal(frame.TransformPoint(thing.at), lamp.transform.position, new Host.Near(1e-4f));
             Assert.Empty(EngineLoop.Errors);
         }
 
         [Fact]
         public void AimingALoadedPoleShowsTheGhostsOfItsRidersWhereTheyWouldLand()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             ShipItem lamp = OnTop(pole, 0.5f, nailed: true);
             Pick(hand, pole);
             PoleCarry.Thing thing = PoleCarry.Of(pole).things.Single();
             // A wall ahead of the held pole: the game aims it there and shows the targeter.
-            Wall(new Vector3(2.05f, 1.6f, 1f));
+            Host.Wall(new Vector3(2.05f, 1.6f, 1f));
             EngineLoop.Frames(2);
 
             GoPointerTargeter targeter = hand.GetTargeter();
@@ -108,7 +108,7 @@ namespace CalneNia.Tests
             Assert.Equal(Time.frameCount, PoleGhost.ShownFrame);
             var shown = Assert.Single(PoleGhost.Shown);
             Assert.Same(lamp, shown.Key);
-            Assert.Equal(at + turn * thing.at, shown.Value.position, new Near(1e-4f));
+            Assert.Equal(at + turn * thing.at, shown.Value.position, new Host.Near(1e-4f));
             Assert.Equal(1, PoleGhost.Parts);
             Assert.Empty(EngineLoop.Errors);
         }
@@ -116,13 +116,13 @@ namespace CalneNia.Tests
         [Fact]
         public void ADroppedGroupFloatsWithTheHandsUpSideAndTakesInWhatIsAttachedOntoIt()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             OnTop(pole, 0.5f, nailed: true);
             Pick(hand, pole);
             // Turned a quarter about its axis in the hand, and let go.
-            Wheel(75f);
-            Tap(KeyCode.T);
+            Host.Wheel(75f);
+            Host.Tap(KeyCode.T);
             PoleCarry.Load load = PoleCarry.Of(pole);
             Assert.NotNull(load);
             Assert.Equal(1f, Mathf.Abs(load.up.x));
@@ -138,7 +138,7 @@ namespace CalneNia.Tests
             Pick(hand, hung);
             Assert.Same(hung, hand.GetHeldItem());
             EngineLoop.Frames(2);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.True(hung.itemRigidbodyC.attached);
             Assert.Same(pole, PoleCarry.BaseOf(hung));
             Assert.Equal(2, load.things.Count);
@@ -149,15 +149,15 @@ namespace CalneNia.Tests
         [Fact]
         public void AGroupAttachedToAWallEndsThereWithItsThingsStillNailed()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             ShipItem lamp = OnTop(pole, 0.5f, nailed: true);
             ShipItem next = Behind(pole);
             Pick(hand, pole);
             PoleCarry.Thing thing = PoleCarry.Of(pole).things.Single(t => t.item == lamp);
-            Wall(new Vector3(2.05f, 1.6f, 1f));
+            Host.Wall(new Vector3(2.05f, 1.6f, 1f));
             EngineLoop.Frames(2);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             EngineLoop.Frames(2);
             Assert.True(pole.itemRigidbodyC.attached);
             // The riders were laid out at the pole's new place before the group ended.
@@ -165,7 +165,7 @@ namespace CalneNia.Tests
             Assert.False(PoleCarry.Riding(lamp));
             Assert.True(lamp.nailed);
             Assert.True(next.nailed);
-            Assert.Equal(pole.transform.TransformPoint(thing.at), lamp.transform.position, new Near(1e-4f));
+            Assert.Equal(pole.transform.TransformPoint(thing.at), lamp.transform.position, new Host.Near(1e-4f));
             // The pole's box is back to its own length.
             Assert.Equal(2f, pole.itemRigidbodyC.GetComponent<BoxCollider>().size.z, 3);
             Assert.Empty(EngineLoop.Errors);
@@ -174,11 +174,11 @@ namespace CalneNia.Tests
         [Fact]
         public void ALoadedPoleAttachedOntoALooseGroupBringsItsOwnThingsIntoIt()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             OnTop(pole, 0.5f, nailed: true);
             Pick(hand, pole);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Vector3 axis = Block(hand, pole, 1.5f, out Vector3 face);
 
             // A second pole held out from it, with a lamp nailed on its side.
@@ -193,7 +193,7 @@ namespace CalneNia.Tests
             Pick(hand, post);
             Assert.True(PoleCarry.Carries(post));
             EngineLoop.Frames(2);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.True(post.itemRigidbodyC.attached);
             Assert.Same(pole, PoleCarry.BaseOf(post));
             Assert.Same(pole, PoleCarry.BaseOf(lamp));
@@ -205,8 +205,8 @@ namespace CalneNia.Tests
         [Fact]
         public void APoleStowedOrDestroyedLetsItsLoadGo()
         {
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             ShipItem lamp = OnTop(pole, 0.5f, nailed: true);
             Pick(hand, pole);
             // A loaded pole that is destroyed in the hand lets go at once.
@@ -219,7 +219,7 @@ namespace CalneNia.Tests
             // Into an inventory slot: the next step lets the lamp go.
             Host.Log.Clear();
             EngineLoop.Frame();
-            pole = Lay(hand);
+            pole = Host.Lay(hand);
             lamp = OnTop(pole, 0.5f, nailed: true);
             Pick(hand, pole);
             Assert.True(PoleCarry.Carries(pole));
@@ -232,7 +232,7 @@ namespace CalneNia.Tests
             Assert.Contains("Info: A wood pole was removed or put away: 1 thing(s) on it let go.", Host.Log);
 
             // A pole taken out of a crate is picked up in the same frame: it carries nothing.
-            pole = Lay(hand);
+            pole = Host.Lay(hand);
             lamp = OnTop(pole, 0.5f, nailed: true);
             CrateInventory crate = new GameObject("crate").AddComponent<CrateInventory>();
             crate.InsertItem(pole);
@@ -246,7 +246,7 @@ namespace CalneNia.Tests
         [Fact]
         public void WoodFloatsWhereItsLiftFromTheWaterHeightBearsItsWeight()
         {
-            Hand();
+            Host.Hand(throwBack: false);
             Physics.gravity = new Vector3(0f, -9.81f, 0f);
             new GameObject("ocean").AddComponent<OceanRenderer>();
             ShipItem pole = Object.Instantiate(WoodPoles.Template, new Vector3(0f, -0.5f, 5f), Quaternion.identity).GetComponent<ShipItem>();
@@ -270,12 +270,12 @@ namespace CalneNia.Tests
         public void ADroppedGroupTippedInTheWaterRightsItselfOntoTheSideItWasDroppedWith()
         {
             // Two poles nailed end to end: the group's weight lies on its axis.
-            GoPointer hand = Hand();
-            ShipItem pole = Lay(hand);
+            GoPointer hand = Host.Hand(throwBack: false);
+            ShipItem pole = Host.Lay(hand);
             Behind(pole);
             Pick(hand, pole);
-            Wheel(75f);
-            Tap(KeyCode.T);
+            Host.Wheel(75f);
+            Host.Tap(KeyCode.T);
             Vector3 up = PoleCarry.Of(pole).up;
             Rigidbody body = pole.itemRigidbodyC.GetBody();
             SimpleFloatingObject floater = RodFloatPatch.floater(pole.itemRigidbodyC);
@@ -289,65 +289,6 @@ namespace CalneNia.Tests
             EngineLoop.Frames(600);
             Assert.True(Vector3.Dot(body.rotation * up, Vector3.up) > 0.99f);
             Assert.Empty(EngineLoop.Errors);
-        }
-
-        /// <summary>The plug-in loaded, the prefabs registered, and the player's hand (camera,
-        /// targeter ghost, look prompt) at eye height looking along +z, with the game's keys bound.</summary>
-        private static GoPointer Hand()
-        {
-            Host.Start();
-            foreach (string stamp in new[] { "leanFrame", "spinFrame" })
-                AccessTools.Field(typeof(WoodPoles), stamp).SetValue(null, -1);
-            Host.Prefabs();
-            GameState.playing = true;
-            GameInput.Bind(InputName.Activate, KeyCode.F);
-            GameInput.Bind(InputName.AltActivate, KeyCode.G);
-            GameInput.Bind(InputName.Interact, KeyCode.T);
-            GameInput.Bind(InputName.RotateLeft, KeyCode.Z);
-            GameInput.Bind(InputName.RotateRight, KeyCode.X);
-            // Nothing falls: loose items stay where they are put (the engine's bodies do not collide).
-            Physics.gravity = Vector3.zero;
-            new GameObject("save").AddComponent<SaveLoadManager>();
-            NotificationUi notices = new GameObject("notifications").AddComponent<NotificationUi>();
-            AccessTools.Field(typeof(NotificationUi), "text").SetValue(notices, Child(notices.gameObject, "text").AddComponent<TextMesh>());
-            AccessTools.Field(typeof(NotificationUi), "UI").SetValue(notices, Child(notices.gameObject, "box"));
-
-            GameObject eye = new GameObject("hand");
-            eye.transform.position = new Vector3(0f, 1.6f, 0f);
-            eye.AddComponent<Camera>().tag = "MainCamera";
-            GameObject ui = Child(eye, "look ui");
-            LookUI look = ui.AddComponent<LookUI>();
-            foreach (string name in new[] { "controlsText", "hintText", "descriptionText", "textLicon", "textRIcon" })
-                AccessTools.Field(typeof(LookUI), name).SetValue(look, Child(ui, name).AddComponent<TextMesh>());
-            GoPointerTargeter targeter = eye.AddComponent<GoPointerTargeter>();
-            GameObject ghost = new GameObject("ghost");
-            AccessTools.Field(typeof(GoPointerTargeter), "targeter").SetValue(targeter, ghost);
-            AccessTools.Field(typeof(GoPointerTargeter), "filter").SetValue(targeter, ghost.AddComponent<MeshFilter>());
-            AccessTools.Field(typeof(GoPointerTargeter), "renderer").SetValue(targeter, ghost.AddComponent<MeshRenderer>());
-            AccessTools.Field(typeof(GoPointerTargeter), "targeterMaterial").SetValue(targeter, new Material(Shader.Find("Standard")));
-            GoPointer hand = eye.AddComponent<GoPointer>();
-            hand.lookUI = look;
-            AccessTools.Field(typeof(LookUI), "pointer").SetValue(look, hand);
-            EngineLoop.Frame();
-            return hand;
-        }
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            GameObject child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child;
-        }
-
-        /// <summary>A bought 2 m pole lying across the view 1 m ahead (it runs from its origin along
-        /// its back, so 1 m each side of the view).</summary>
-        private static ShipItem Lay(GoPointer hand)
-        {
-            ShipItem pole = Object.Instantiate(WoodPoles.Template,
-                hand.transform.position + Vector3.forward + Vector3.right, Quaternion.Euler(0f, 90f, 0f)).GetComponent<ShipItem>();
-            pole.sold = true;
-            EngineLoop.Frame();
-            return pole;
         }
 
         /// <summary>A small block (no item) beside the loose pole, off to the side as the hand sees
@@ -417,56 +358,6 @@ namespace CalneNia.Tests
             EngineLoop.Frame();
             Input.Release(KeyCode.F);
             Assert.Same(item, hand.GetHeldItem());
-        }
-
-        /// <summary>A key pressed for one frame and let go on the next.</summary>
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
-        }
-
-        /// <summary>One frame of wheel input.</summary>
-        private static void Wheel(float input)
-        {
-            GameInput.wheel = input;
-            EngineLoop.Frame();
-            GameInput.wheel = 0f;
-        }
-
-        /// <summary>A wall (no item) 0.1 m thick, 3 m wide and high, centred on the point.</summary>
-        private static void Wall(Vector3 centre)
-        {
-            GameObject wall = new GameObject("wall");
-            wall.transform.position = centre;
-            wall.AddComponent<BoxCollider>().size = new Vector3(0.1f, 3f, 3f);
-        }
-
-        /// <summary>A boat (at the origin) whose deck is the frame its items live in; its walk copy
-        /// lies far below.</summary>
-        private static Transform Boat()
-        {
-            GameObject boat = new GameObject("boat");
-            boat.AddComponent<Rigidbody>().isKinematic = true;
-            boat.AddComponent<PurchasableBoat>();
-            GameObject deck = Child(boat, "deck");
-            GameObject embark = Child(deck, "embark");
-            embark.transform.localPosition = new Vector3(0f, -0.5f, 0f);
-            embark.AddComponent<BoxCollider>().size = new Vector3(8f, 0.1f, 8f);
-            GameObject walk = new GameObject("walk") { tag = "EmbarkColPlayer" };
-            walk.transform.position = new Vector3(0f, -50f, 0f);
-            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk.transform;
-            return deck.transform;
-        }
-
-        private sealed class Near : System.Collections.Generic.IEqualityComparer<Vector3>
-        {
-            private readonly float within;
-            internal Near(float within) => this.within = within;
-            public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude <= within;
-            public int GetHashCode(Vector3 v) => 0;
         }
     }
 }

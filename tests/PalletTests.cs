@@ -60,7 +60,7 @@ namespace CalneNia.Tests
             Assert.Equal(0, WoodPallets.GhostSlot);
             Assert.Equal(Time.frameCount, WoodPallets.GhostFrame);
 
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.Null(hand.GetHeldItem());
             Assert.True(crate.itemRigidbodyC.attached);
             Assert.Equal(0, WoodPallets.SlotOf(pallet, crate, Rules.PalletLoad.StandardCrate));
@@ -82,14 +82,14 @@ namespace CalneNia.Tests
             Snap(hand, first);
             // Another kind of load, and a pallet out of reach.
             Refused(hand, small, pallet, new Vector3(0f, 1.6f, -1.2f));
-            Click(Throw);
+            Host.Tap(Throw);
             Refused(hand, third, pallet, new Vector3(0f, 1.6f, -3.2f));
-            Click(Throw);
+            Host.Tap(Throw);
             // A full pallet, and one that is not nailed down.
             Snap(hand, second);
             Refused(hand, third, pallet, new Vector3(0f, 1.6f, -1.2f));
             Refused(hand, third, loose, new Vector3(0f, 1.6f, -1.2f));
-            Click(Throw);
+            Host.Tap(Throw);
 
             // Picking a snapped crate back up takes it off its slot.
             PickUp(hand, second);
@@ -112,7 +112,7 @@ namespace CalneNia.Tests
             Assert.Contains("Info: Wood pallet: crate put in slot 0 (LargePackage).", Host.Log);
 
             Refused(hand, large, half, new Vector3(0f, 1.6f, 2.8f));
-            Click(Throw);
+            Host.Tap(Throw);
             Snap(hand, crate, half);
             Assert.True(Vector3.Distance(new Vector3(0f, Rules.PalletHeight, 4f), crate.transform.position) < 1e-3f);
             Assert.True(Vector3.Angle(Vector3.right, crate.transform.forward) < 0.1f);
@@ -139,7 +139,7 @@ namespace CalneNia.Tests
             foreach (ShipItem item in new ShipItem[] { snapped, loose, raised, high })
             {
                 Aim(hand, item.transform.position + new Vector3(0f, 1.2f, -1.2f), item.transform.position + new Vector3(0f, 0.2f, 0f));
-                Click(Alt);
+                Host.Tap(Alt);
             }
             Assert.True(snapped.nailed);
             Assert.False(loose.nailed);
@@ -217,12 +217,12 @@ namespace CalneNia.Tests
             foreach (ShipItem crate in new ShipItem[] { left, right })
             {
                 Aim(hand, crate.transform.position + new Vector3(0f, 1.6f, -1.2f), crate.transform.position + new Vector3(0f, 0.8f, 0f));
-                Click(Alt);
+                Host.Tap(Alt);
             }
             EngineLoop.Frames(31);
             Assert.True(ropes.gameObject.activeSelf);
             Assert.Equal("wood pallet ropes StandardCrate", ropes.GetComponent<MeshFilter>().sharedMesh.name);
-            Click(Throw);
+            Host.Tap(Throw);
 
             // Unnailed pallets hold crates too when the setting says so; one that is pushed away
             // lets go of the crate it leaves behind.
@@ -249,7 +249,7 @@ namespace CalneNia.Tests
             EngineLoop.Frame();
             Assert.Equal("\ncut", Prompt(hand));
 
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.False(pallet);
             Assert.Equal(2, PalletCut.LastPieces.Count);
             Assert.All(PalletCut.LastPieces, half =>
@@ -264,7 +264,7 @@ namespace CalneNia.Tests
             ShipItem cut = PalletCut.LastPieces[0];
             Vector3 centre = cut.transform.TransformPoint(cut.GetComponent<BoxCollider>().center);
             Aim(hand, centre + new Vector3(0f, 0.5f, -1.5f), centre);
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.False(cut);
             Assert.Equal(Rules.HalfPlanks, PalletCut.LastPieces.Count);
             Assert.All(PalletCut.LastPieces, plank => Assert.True(WoodPlanks.IsPlank(plank)));
@@ -286,9 +286,9 @@ namespace CalneNia.Tests
             Assert.Equal(deck, crate.currentActualBoat);
             PickUp(hand, hammer);
             Aim(hand, new Vector3(-0.36f, 1.6f, -1.2f), new Vector3(-0.36f, 0.8f, 0f));
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.True(crate.nailed);
-            Click(Throw);
+            Host.Tap(Throw);
             pallet.nailed = false;
 
             PickUp(hand, pallet, new Vector3(0f, 0.1f, -1.5f));
@@ -311,7 +311,7 @@ namespace CalneNia.Tests
             EngineLoop.Frame();
             PickUp(hand, axe);
             Aim(hand, new Vector3(0f, 0.6f, -1.5f), new Vector3(0f, 0.125f, 0f));
-            Click(Alt);
+            Host.Tap(Alt);
             EngineLoop.Frames(2);
             Assert.False(pallet);
             Assert.Contains("Info: Wood pallet cut into two half pallets aboard.", Host.Log);
@@ -335,9 +335,9 @@ namespace CalneNia.Tests
             Aim(hand, new Vector3(0f, 0.2f, -1.5f), new Vector3(0f, 0.125f, 0f));
             EngineLoop.Frame();
             Assert.Equal("", Prompt(hand));
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.True(pallet);
-            Assert.Equal(PalletCut.LoadedNotice, Notice());
+            Assert.Equal(PalletCut.LoadedNotice, Host.Notice());
         }
 
         // A floor, a save manager, the sounds, the game playing and a hand with its targeter.
@@ -434,9 +434,9 @@ namespace CalneNia.Tests
             Snap(hand, other);
             PickUp(hand, hammer);
             Aim(hand, new Vector3(-0.36f, 1.6f, -1.2f), new Vector3(-0.36f, 0.8f, 0f));
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.True(nailed.nailed);
-            Click(Throw);
+            Host.Tap(Throw);
             Assert.Null(hand.GetHeldItem());
             pallet.nailed = false;
             return pallet;
@@ -456,15 +456,12 @@ namespace CalneNia.Tests
             return controls.text;
         }
 
-        private static string Notice() =>
-            ((TextMesh)AccessTools.Field(typeof(NotificationUi), "text").GetValue(NotificationUi.instance)).text;
-
         // Alt-clicking the held crate at a pallet that does not take it leaves it in the hand.
         private static void Refused(GoPointer hand, ShipItem crate, ShipItem pallet, Vector3 from)
         {
             if (hand.GetHeldItem() != crate) PickUp(hand, crate);
             Aim(hand, pallet.transform.position + from, pallet.transform.position + new Vector3(0f, 0.4f, 0f));
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.Equal(crate, hand.GetHeldItem());
             Assert.False(crate.itemRigidbodyC.attached);
         }
@@ -485,7 +482,7 @@ namespace CalneNia.Tests
             Vector3 at = pallet ? pallet.transform.position : Vector3.zero;
             PickUp(hand, crate);
             Aim(hand, at + new Vector3(0f, 1.6f, -1.2f), at + new Vector3(0f, 0.4f, 0f));
-            Click(Alt);
+            Host.Tap(Alt);
             Assert.True(crate.itemRigidbodyC.attached);
         }
 
@@ -496,16 +493,8 @@ namespace CalneNia.Tests
         {
             Vector3 centre = item.transform.TransformPoint(item.GetComponent<BoxCollider>().center);
             Aim(hand, centre + (from ?? new Vector3(0f, 1.1f, -1.2f)), centre);
-            Click(Use);
+            Host.Tap(Use);
             Assert.Equal(item, hand.GetHeldItem());
-        }
-
-        private static void Click(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
         }
     }
 }

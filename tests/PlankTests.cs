@@ -85,11 +85,11 @@ namespace CalneNia.Tests
         {
             Up();
             ShipItem plank = Piece(641, new Vector3(0f, 1f, 2f));
-            GoPointer hand = Hand(new Vector3(0f, 1f, 0f), Vector3.forward);
-            Tap(Use);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1f, 0f), Vector3.forward);
+            Host.Tap(Use);
             Assert.Same(plank, hand.GetHeldItem());
 
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             Assert.True(WoodPlanks.EndMode(plank));
             Assert.True(Rules.PlankDecode(plank.health).end);
             Assert.EndsWith(", end, look 0", plank.GetComponent<MeshFilter>().sharedMesh.name);
@@ -97,7 +97,7 @@ namespace CalneNia.Tests
             // The hint names what the key does next, beside the size keys of placement mode.
             Assert.Contains("length\nwidth\nthickness\nrepair mode", Controls(hand));
 
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             Assert.False(WoodPlanks.EndMode(plank));
             Assert.Contains("Info: Wood plank: repair mode.", Host.Log);
             Assert.StartsWith("placement mode", Controls(hand));
@@ -112,13 +112,13 @@ namespace CalneNia.Tests
             ShipItem thing = Piece(120, new Vector3(0.2f, 0.8f + Rules.PlankThickness, 1.5f), Quaternion.LookRotation(Vector3.down, Vector3.forward));
             thing.GetComponent<BoxCollider>().size = thing.itemRigidbodyC.GetComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
             thing.nailed = true;
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, 0f), plank.transform.position - new Vector3(0f, 1.5f, 0f));
-            Tap(Use);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, 0f), plank.transform.position - new Vector3(0f, 1.5f, 0f));
+            Host.Tap(Use);
             Assert.Same(plank, hand.GetHeldItem());
 
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             Assert.False(WoodPlanks.EndMode(plank));
-            Assert.Equal("Size fixed: things on the plank", Notice());
+            Assert.Equal("Size fixed: things on the plank", Host.Notice());
         }
 
         [Fact]
@@ -126,12 +126,12 @@ namespace CalneNia.Tests
         {
             Up();
             ShipItem plank = Piece(641, new Vector3(0f, 1f, 2f));
-            GoPointer hand = Hand(new Vector3(0f, 1f, 0f), Vector3.forward);
-            Tap(Use);
-            Tap(KeyCode.H);
-            Tap(KeyCode.Q);
-            Tap(KeyCode.O);
-            Tap(KeyCode.I);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1f, 0f), Vector3.forward);
+            Host.Tap(Use);
+            Host.Tap(KeyCode.H);
+            Host.Tap(KeyCode.Q);
+            Host.Tap(KeyCode.O);
+            Host.Tap(KeyCode.I);
 
             Rules.PlankShape shape = WoodPlanks.Shape(plank);
             Assert.Equal(Rules.PlankLengthStepped(0, 1), shape.length);
@@ -148,10 +148,10 @@ namespace CalneNia.Tests
                 Traverse.Create(plank.itemRigidbodyC.GetComponent<Crest.SimpleFloatingObject>()).Field("_objectWidth").GetValue<float>());
 
             // At a limit the key changes nothing and says so.
-            Tap(KeyCode.K);
-            Tap(KeyCode.K);
+            Host.Tap(KeyCode.K);
+            Host.Tap(KeyCode.K);
             Assert.Equal(0, WoodPlanks.Shape(plank).thick);
-            Assert.EndsWith(" m thick (thinnest)", Notice());
+            Assert.EndsWith(" m thick (thinnest)", Host.Notice());
         }
 
         [Fact]
@@ -161,12 +161,12 @@ namespace CalneNia.Tests
             Floor();
             ShipItem plank = Piece(641, new Vector3(0f, 0.9f, 1.5f));
             WoodPlanks.SetShape(plank, new Rules.PlankShape { length = 13 });
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -0.6f, 1.5f));
-            Assert.Equal(WoodPlanks.SizeText(plank), Text(hand, "descriptionText"));
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -0.6f, 1.5f));
+            Assert.Equal(WoodPlanks.SizeText(plank), Host.Text(hand, "descriptionText"));
             Assert.StartsWith(WoodPoles.Format(Rules.PlankLength(13)) + " x ", WoodPlanks.SizeText(plank));
 
             plank.amount = 0.4f;
-            Tap(Use);
+            Host.Tap(Use);
             Assert.Same(plank, hand.GetHeldItem());
             Assert.Equal(0f, plank.amount);
         }
@@ -180,11 +180,11 @@ namespace CalneNia.Tests
             prefabs.directory[217].GetComponent<MeshRenderer>().sharedMaterial.mainTexture = new Texture2D(4, 4, TextureFormat.RGBA32, false, false);
             Floor();
             ShipItem plank = Piece(641, new Vector3(0f, 0.9f, 1.5f));
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -0.6f, 1.5f));
-            Assert.Equal("pick up\nchange color", Text(hand, "controlsText"));
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -0.6f, 1.5f));
+            Assert.Equal("pick up\nchange color", Host.Text(hand, "controlsText"));
             Material before = plank.GetComponent<MeshRenderer>().sharedMaterial;
 
-            Tap(Alt);
+            Host.Tap(Alt);
             PlankMark mark = plank.GetComponent<PlankMark>();
             Assert.NotEqual(0, mark.colour);
             Assert.NotSame(before, plank.GetComponent<MeshRenderer>().sharedMaterial);
@@ -198,9 +198,9 @@ namespace CalneNia.Tests
         {
             Up();
             ShipItem plank = Piece(641, new Vector3(0f, 1f, 2f));
-            GoPointer hand = Hand(new Vector3(0f, 1f, 0f), Vector3.forward);
-            Tap(Use);
-            Tap(KeyCode.H);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1f, 0f), Vector3.forward);
+            Host.Tap(Use);
+            Host.Tap(KeyCode.H);
             hand.DropItem();
             plank.nailed = true;
             int layer = plank.itemRigidbodyC.gameObject.layer;
@@ -221,15 +221,15 @@ namespace CalneNia.Tests
             Floor();
             CrateSealUI popup = new GameObject("crate seal ui").AddComponent<CrateSealUI>();
             ShipItem bundle = Piece(642, new Vector3(0f, 0.9f, 1.5f), Quaternion.Euler(90f, 0f, 0f));
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -0.6f, 1.5f));
-            Assert.Equal("pick up\nunbundle", Text(hand, "controlsText"));
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, 0f), new Vector3(0f, -0.6f, 1.5f));
+            Assert.Equal("pick up\nunbundle", Host.Text(hand, "controlsText"));
 
-            Tap(Alt);
+            Host.Tap(Alt);
             Assert.True(Shown(popup));
             var layout = WoodPlanks.BundleLayout(bundle);
             // The player turns to the popup and confirms it.
             hand.transform.rotation = Quaternion.LookRotation(Vector3.up);
-            Tap(Use);
+            Host.Tap(Use);
 
             Assert.False(Shown(popup));
             Assert.False(bundle);
@@ -249,7 +249,7 @@ namespace CalneNia.Tests
             CrateSealUI popup = new GameObject("crate seal ui").AddComponent<CrateSealUI>();
             ShipItem bundle = Piece(642, new Vector3(0f, 0.9f, 1.5f), Quaternion.Euler(90f, 0f, 0f));
             AccessTools.Method(typeof(ShipItem), "EnterBoat").Invoke(bundle, new object[] { embark });
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, -3f), Vector3.up);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, -3f), Vector3.up);
             bundle.OnAltActivate(hand);
 
             Input.Press(Use);
@@ -274,9 +274,9 @@ namespace CalneNia.Tests
             Floor();
             CrateSealUI popup = new GameObject("crate seal ui").AddComponent<CrateSealUI>();
             ShipItem bundle = Piece(644, new Vector3(0f, 0.9f, 1.5f));
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, -3f), Vector3.up);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, -3f), Vector3.up);
             bundle.OnAltActivate(hand);
-            Tap(Use);
+            Host.Tap(Use);
 
             Assert.False(bundle);
             var poles = SaveLoadManager.instance.GetCurrentPrefabs().Where(p => p && p.prefabIndex == 643).Select(p => p.GetComponent<ShipItem>()).ToList();
@@ -291,7 +291,7 @@ namespace CalneNia.Tests
             Up();
             Floor();
             CrateSealUI popup = new GameObject("crate seal ui").AddComponent<CrateSealUI>();
-            GoPointer hand = Hand(new Vector3(0f, 1.5f, -3f), Vector3.up);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1.5f, -3f), Vector3.up);
             ShipItem bundle = Piece(642, new Vector3(0f, 0.9f, 1.5f), Quaternion.Euler(90f, 0f, 0f));
 
             // A pole nailed upright on the bundle: the notice, and no popup.
@@ -299,7 +299,7 @@ namespace CalneNia.Tests
             load.nailed = true;
             bundle.OnAltActivate(hand);
             Assert.False(Shown(popup));
-            Assert.Equal(WoodPlanks.LoadedNotice, Notice());
+            Assert.Equal(WoodPlanks.LoadedNotice, Host.Notice());
             load.DestroyItem();
             EngineLoop.Frame();
 
@@ -309,7 +309,7 @@ namespace CalneNia.Tests
             ShipItemCrate crate = Piece(120, new Vector3(3f, 1f, 0f)).gameObject.AddComponent<ShipItemCrate>();
             crate.sold = true;
             crate.OnAltActivate(hand);
-            Tap(Use);
+            Host.Tap(Use);
             Assert.False(Shown(popup));
             Assert.True(bundle);
             Assert.DoesNotContain(Host.Log, l => l.Contains("unbundled"));
@@ -319,7 +319,7 @@ namespace CalneNia.Tests
             bundle.DestroyItem();
             EngineLoop.Frames(2);
             Assert.False(Shown(popup));
-            Tap(Use);
+            Host.Tap(Use);
             Assert.DoesNotContain(Host.Log, l => l.Contains("unbundled"));
         }
 
@@ -329,9 +329,9 @@ namespace CalneNia.Tests
             Up();
             BoatDamage hull = Boat(out Collider embark);
             ShipItem plank = Aboard(embark, new Vector3(0f, 1f, 1.5f));
-            GoPointer hand = Hand(new Vector3(0f, 1f, 0f), Vector3.forward);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1f, 0f), Vector3.forward);
             Assert.Equal(Rules.HullHint(0, 0.05, 2), plank.lookText);
-            Assert.Equal("", Text(hand, "controlsText"));
+            Assert.Equal("", Host.Text(hand, "controlsText"));
 
             Settings.HammerTime.Value = 1;
             ShipItemHammer hammer = Hammer(hand);
@@ -358,7 +358,7 @@ namespace CalneNia.Tests
             // Caulked: oakum for 1% of the capacity, so hammering takes half the time.
             hull.oakum = 2.4f;
             ShipItem plank = Aboard(embark, new Vector3(0f, 1f, 1.5f));
-            GoPointer hand = Hand(new Vector3(0f, 1f, 0f), Vector3.forward);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1f, 0f), Vector3.forward);
             Assert.EndsWith("\nHull repaired per plank: 1%", plank.lookText);
             Hammer(hand);
             Input.Press(Alt);
@@ -384,7 +384,7 @@ namespace CalneNia.Tests
             Up();
             Boat(out Collider embark);
             ShipItem plank = Aboard(embark, new Vector3(0f, 1f, 1.5f));
-            GoPointer hand = Hand(new Vector3(0f, 1f, 0f), Vector3.forward);
+            GoPointer hand = Host.Eye(new Vector3(0f, 1f, 0f), Vector3.forward);
             ShipItemHammer hammer = Hammer(hand);
             float start = hammer.heldRotationOffset;
             Input.Press(Alt);
@@ -471,8 +471,6 @@ namespace CalneNia.Tests
             floor.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
         }
 
-        private static string Notice() => Traverse.Create(NotificationUi.instance).Field("text").GetValue<TextMesh>().text;
-
         /// <summary>The plug-in loaded, the prefabs registered, play running.</summary>
         private static PrefabsDirectory Up()
         {
@@ -528,39 +526,6 @@ namespace CalneNia.Tests
             return item;
         }
 
-        /// <summary>The player's eye and hand at a place, looking along a direction, with the look
-        /// prompt and the targeter.</summary>
-        private static GoPointer Hand(Vector3 at, Vector3 forward)
-        {
-            GameObject eye = new GameObject("eye") { tag = "MainCamera" };
-            eye.SetActive(false);
-            eye.transform.SetPositionAndRotation(at, Quaternion.LookRotation(forward));
-            eye.AddComponent<Camera>();
-            eye.AddComponent<GoPointerTargeter>();
-            LookUI look = eye.AddComponent<LookUI>();
-            foreach (string field in new[] { "controlsText", "hintText", "descriptionText", "textLicon", "textRIcon" })
-            {
-                GameObject text = new GameObject(field);
-                text.transform.SetParent(eye.transform, false);
-                Traverse.Create(look).Field(field).SetValue(text.AddComponent<TextMesh>());
-            }
-            GoPointer pointer = eye.AddComponent<GoPointer>();
-            eye.SetActive(true);
-            EngineLoop.Frame();
-            return pointer;
-        }
-
-        /// <summary>Presses a key for one frame and lets it go on the next.</summary>
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
-        }
-
-        private static string Controls(GoPointer hand) => Text(hand, "controlsText") + "\n" + Text(hand, "hintText");
-
-        private static string Text(GoPointer hand, string field) => Traverse.Create(hand.lookUI).Field(field).GetValue<TextMesh>().text;
+        private static string Controls(GoPointer hand) => Host.Text(hand, "controlsText") + "\n" + Host.Text(hand, "hintText");
     }
 }

@@ -54,14 +54,14 @@ namespace CalneNia.Tests
         [Fact]
         public void LengthAndDiameterKeysResizeTheHeldPole()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
-            Tap(KeyCode.Q);
+            Host.Tap(KeyCode.Q);
             Assert.Equal(2.1f, WoodPoles.Length(pole), 3);
             Assert.Equal(2.1f, pole.health, 3);
             Assert.Equal(2.1f, pole.GetComponent<BoxCollider>().size.z, 2);
             Assert.Equal(4.2f, pole.mass, 3);
-            Tap(KeyCode.O);
+            Host.Tap(KeyCode.O);
             Assert.Equal(1, WoodPoles.DiameterSteps(pole));
             Assert.Equal(0.096f, WoodPoles.Diameter(pole), 4);
             Assert.Equal(2.1f, WoodPoles.Length(pole), 3);
@@ -72,7 +72,7 @@ namespace CalneNia.Tests
         [Fact]
         public void SizeKeysStopAtTheLimitsAndRefuseWhileThingsRideThePole()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
             // Held down, the shorter key repeats after 0.4 s until the shortest pole.
             Input.Press(KeyCode.E);
@@ -80,14 +80,14 @@ namespace CalneNia.Tests
             Input.Release(KeyCode.E);
             EngineLoop.Frame();
             Assert.Equal(0.2f, WoodPoles.Length(pole), 3);
-            Assert.Equal("Wood pole 0.2 m (shortest)", Notice());
-            Tap(KeyCode.L);
+            Assert.Equal("Wood pole 0.2 m (shortest)", Host.Notice());
+            Host.Tap(KeyCode.L);
             Assert.Equal(0, WoodPoles.DiameterSteps(pole));
-            Assert.Equal("Wood pole 8.0 cm across (thinnest)", Notice());
+            Assert.Equal("Wood pole 8.0 cm across (thinnest)", Host.Notice());
             // A tap during which the wheel leaned the rod does not resize it.
             Input.Press(KeyCode.Q);
             Input.Press(KeyCode.Z);
-            Wheel(0.1f);
+            Host.Wheel(0.1f);
             Input.Release(KeyCode.Z);
             Input.Release(KeyCode.Q);
             EngineLoop.Frame();
@@ -95,17 +95,17 @@ namespace CalneNia.Tests
             Assert.Equal(0.2f, WoodPoles.Length(pole), 3);
 
             // A lamp nailed on a pole's upper side rides it once it is picked up: its size is fixed.
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.Null(hand.GetHeldItem());
-            ShipItem other = Lay(hand);
+            ShipItem other = Host.Lay(hand);
             Nailed(other.transform.TransformPoint(new Vector3(0f, WoodPoles.Diameter(other) / 2f, -0.5f)), Vector3.down);
             Pick(hand, other);
             Assert.Same(other, hand.GetHeldItem());
             Assert.True(PoleCarry.Carries(other));
-            Tap(KeyCode.Q);
-            Assert.Equal("Length fixed: things on the pole", Notice());
-            Tap(KeyCode.O);
-            Assert.Equal("Diameter fixed: things on the pole", Notice());
+            Host.Tap(KeyCode.Q);
+            Assert.Equal("Length fixed: things on the pole", Host.Notice());
+            Host.Tap(KeyCode.O);
+            Assert.Equal("Diameter fixed: things on the pole", Host.Notice());
             Assert.Equal(2f, other.health);
             Assert.Empty(EngineLoop.Errors);
         }
@@ -113,27 +113,27 @@ namespace CalneNia.Tests
         [Fact]
         public void ARodDroppedAimingAtANailedPoleOnABoatLandsAttachedAtTheGhost()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
             // The rod overlaps something: the game would keep it in the hand, outlined red.
-            PickupableItemCollisionChecker checker = Child(pole.gameObject, "checker").AddComponent<PickupableItemCollisionChecker>();
+            PickupableItemCollisionChecker checker = Host.Child(pole.gameObject, "checker").AddComponent<PickupableItemCollisionChecker>();
             checker.collisions = 1;
-            Transform deck = Boat();
+            Transform deck = Host.Boat();
             ShipItem beam = Beam(deck, hand.transform.position + Vector3.forward * 1.5f);
             EngineLoop.Frames(2);
             Assert.Same(beam, WoodPoles.AimedPole);
             Assert.False(pole.enableRedOutline);
             // The rod stands out of the beam's near face where the view meets it.
-            Assert.Equal(new Vector3(0f, 1.6f, 1.46f), WoodPoles.AimedAt.position, new Near(0.005f));
+            Assert.Equal(new Vector3(0f, 1.6f, 1.46f), WoodPoles.AimedAt.position, new Host.Near(0.005f));
             Assert.True(Ghost(hand).GetComponent<MeshRenderer>().enabled);
-            Assert.Equal(WoodPoles.AimedAt.position, Ghost(hand).transform.position, new Near(1e-4f));
+            Assert.Equal(WoodPoles.AimedAt.position, Ghost(hand).transform.position, new Host.Near(1e-4f));
             Assert.Same(pole.GetComponent<MeshFilter>().sharedMesh, Ghost(hand).GetComponent<MeshFilter>().sharedMesh);
 
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.Null(hand.GetHeldItem());
             Assert.True(pole.itemRigidbodyC.attached);
             Assert.Same(deck, pole.currentActualBoat);
-            Assert.Equal(WoodPoles.AimedAt.position, pole.transform.position, new Near(1e-4f));
+            Assert.Equal(WoodPoles.AimedAt.position, pole.transform.position, new Host.Near(1e-4f));
             Assert.Equal(WoodPoles.AimedAt.rotation, pole.transform.rotation);
             Assert.Empty(EngineLoop.Errors);
         }
@@ -141,9 +141,9 @@ namespace CalneNia.Tests
         [Fact]
         public void TheSnapKeyFitsTheGhostToTheNailedPoleAndTheDropLandsThere()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
-            Transform deck = Boat();
+            Transform deck = Host.Boat();
             // The view meets the beam 3 cm below its axis.
             ShipItem beam = Beam(deck, hand.transform.position + Vector3.forward * 1.5f + Vector3.up * 0.03f);
             EngineLoop.Frame();
@@ -154,11 +154,11 @@ namespace CalneNia.Tests
             Assert.Equal(Time.frameCount, WoodPoles.SnappedFrame);
             // A post square on the beam's face, set flush with it: on the beam's axis.
             Assert.Equal(Rules.SnapFrameSquare, WoodPoles.SnapKind);
-            Assert.Equal(aimed + Vector3.up * 0.03f, WoodPoles.AimedAt.position, new Near(0.001f));
-            Tap(KeyCode.T);
+            Assert.Equal(aimed + Vector3.up * 0.03f, WoodPoles.AimedAt.position, new Host.Near(0.001f));
+            Host.Tap(KeyCode.T);
             Input.Release(KeyCode.RightShift);
             Assert.True(pole.itemRigidbodyC.attached);
-            Assert.Equal(WoodPoles.AimedAt.position, pole.transform.position, new Near(1e-4f));
+            Assert.Equal(WoodPoles.AimedAt.position, pole.transform.position, new Host.Near(1e-4f));
             Assert.Empty(EngineLoop.Errors);
         }
 
@@ -166,12 +166,12 @@ namespace CalneNia.Tests
         public void APointedRodOnAWallIsResizedAndKeepsRestingOnIt()
         {
             // Tilted fully, the rod is put against a wall to its right: it lies along the wall.
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
-            Wheel(75f);
+            Host.Wheel(75f);
             Assert.Equal(90f, pole.heldRotationOffset);
-            Wall(new Vector3(2.05f, 1.6f, 1f));
-            Tap(KeyCode.T);
+            Host.Wall(new Vector3(2.05f, 1.6f, 1f));
+            Host.Tap(KeyCode.T);
             Assert.True(pole.itemRigidbodyC.attached);
             Assert.Equal(0f, Vector3.Dot(pole.transform.forward, Vector3.right), 3);
             Assert.Equal(2f - 0.04f, pole.transform.position.x, 3);
@@ -180,42 +180,42 @@ namespace CalneNia.Tests
             hand.transform.rotation = Quaternion.LookRotation(pole.transform.TransformPoint(new Vector3(0f, 0f, -1f)) - hand.transform.position);
             EngineLoop.Frame();
             Assert.Same(pole, WoodPoles.Pointed(hand));
-            Tap(KeyCode.Q);
+            Host.Tap(KeyCode.Q);
             Assert.Equal(2.1f, WoodPoles.Length(pole), 3);
-            Tap(KeyCode.O);
+            Host.Tap(KeyCode.O);
             Assert.Equal(1, WoodPoles.DiameterSteps(pole));
             Assert.Equal(2f - 0.048f, pole.transform.position.x, 3);
             Assert.Equal(pole.transform.position, pole.itemRigidbodyC.transform.position);
-            string controls = Text(hand, "controlsText");
+            string controls = Host.Text(hand, "controlsText");
             Assert.Contains("length", controls);
 
             // A lamp nailed on its outer side: the size is fixed and no size hints are offered.
             Nailed(pole.transform.TransformPoint(new Vector3(0f, 0f, -0.5f)) + Vector3.left * WoodPoles.Diameter(pole) / 2f, Vector3.right);
             // The hint looks again for things on the rod a second later.
             EngineLoop.Frames(70);
-            Tap(KeyCode.Q);
-            Assert.Equal("Length fixed: things on the pole", Notice());
+            Host.Tap(KeyCode.Q);
+            Assert.Equal("Length fixed: things on the pole", Host.Notice());
             Assert.Equal(2.1f, WoodPoles.Length(pole), 3);
-            Assert.DoesNotContain("length", Text(hand, "controlsText"));
+            Assert.DoesNotContain("length", Host.Text(hand, "controlsText"));
             Assert.Empty(EngineLoop.Errors);
         }
 
         [Fact]
         public void TheWheelTiltsLeansAndSpinsTheHeldRod()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
             Transform look = pole.transform.Find(WoodPoles.HeldLookName);
             // The wheel alone tilts: 1.2 degrees an input.
-            Wheel(2.5f);
+            Host.Wheel(2.5f);
             Assert.Equal(3f, pole.heldRotationOffset, 3);
             // With rotate-left held it leans, with rotate-right it spins; the game's scroll gets
             // nothing meanwhile, so the tilt stays.
             Input.Press(KeyCode.Z);
-            Wheel(0.1f);
+            Host.Wheel(0.1f);
             Input.Release(KeyCode.Z);
             Input.Press(KeyCode.X);
-            Wheel(-0.2f);
+            Host.Wheel(-0.2f);
             Input.Release(KeyCode.X);
             Assert.Equal(3f, WoodPoles.Lean(pole), 3);
             Assert.Equal(-6f, WoodPoles.Spin(pole), 3);
@@ -224,7 +224,7 @@ namespace CalneNia.Tests
             Assert.Equal(turn, look.localRotation);
             // The lean stops at 90 degrees.
             Input.Press(KeyCode.Z);
-            Wheel(10f);
+            Host.Wheel(10f);
             Assert.Equal(90f, WoodPoles.Lean(pole), 3);
             Assert.Empty(EngineLoop.Errors);
         }
@@ -232,7 +232,7 @@ namespace CalneNia.Tests
         [Fact]
         public void TheHeldPoleIsDrawnLowToTheRightOfTheHand()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
             Transform look = pole.transform.Find(WoodPoles.HeldLookName);
             Assert.True(look.gameObject.activeSelf);
@@ -240,7 +240,7 @@ namespace CalneNia.Tests
             Bounds drawn = World(look);
             Assert.Equal(1.6f, drawn.max.y, 3);
             Assert.True(drawn.min.x >= 0.3f - 1e-3f);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.False(look.gameObject.activeSelf);
             Assert.True(pole.GetComponent<MeshRenderer>().enabled);
         }
@@ -248,7 +248,7 @@ namespace CalneNia.Tests
         [Fact]
         public void ALooseRodIsLeftWhereItsHeldLookShowsItLiftedOutOfTheFloor()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
             Transform look = pole.transform.Find(WoodPoles.HeldLookName);
             GameObject floor = new GameObject("floor");
@@ -257,7 +257,7 @@ namespace CalneNia.Tests
             EngineLoop.Frame();
             Pose shown = new Pose(look.position, look.rotation);
             Assert.True(World(look).min.y < -0.2f);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.False(pole.itemRigidbodyC.attached);
             Assert.Equal(shown.rotation, pole.transform.rotation);
             Assert.Equal(shown.position.x, pole.transform.position.x, 4);
@@ -271,23 +271,23 @@ namespace CalneNia.Tests
         [Fact]
         public void TheReadoutAndHintsShowTheHeldPolesSizeAndKeys()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             global::Settings.controlsTextEnabled = false;
             ShipItem pole = Pick(hand);
-            Assert.Equal("Wood pole 2.0 m (Q/E: length, O/L: diameter)", Notice());
+            Assert.Equal("Wood pole 2.0 m (Q/E: length, O/L: diameter)", Host.Notice());
             global::Settings.controlsTextEnabled = true;
             EngineLoop.Frame();
             Assert.Equal("wood pole 2.0 m", PoleText.Text.text);
             Assert.True(PoleText.Text.transform.parent.gameObject.activeSelf);
-            Tap(KeyCode.O);
-            Wheel(2.5f);
+            Host.Tap(KeyCode.O);
+            Host.Wheel(2.5f);
             Assert.Equal("wood pole 2.0 m x 9.6 cm, tilt +3 deg", PoleText.Text.text);
-            string controls = Text(hand, "controlsText");
+            string controls = Host.Text(hand, "controlsText");
             Assert.Contains("length", controls);
             Assert.Contains("diameter", controls);
             Assert.Equal(new[] { "Q/E", "O/L" }, RodHints.Boxes.Take(2).Select(b => b.text));
             Assert.True(RodHints.Boxes[0].gameObject.activeSelf);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.T);
             Assert.False(PoleText.Text.transform.parent.gameObject.activeSelf);
             Assert.False(RodHints.Boxes[0].gameObject.activeSelf);
             Assert.Empty(EngineLoop.Errors);
@@ -296,58 +296,14 @@ namespace CalneNia.Tests
         [Fact]
         public void ThePolesLookTextShowsItsSize()
         {
-            GoPointer hand = Hand();
+            GoPointer hand = Host.Hand(throwBack: true);
             ShipItem pole = Pick(hand);
-            Tap(KeyCode.O);
-            Tap(KeyCode.T);
+            Host.Tap(KeyCode.O);
+            Host.Tap(KeyCode.T);
             hand.transform.rotation = Quaternion.LookRotation(pole.transform.TransformPoint(new Vector3(0f, 0f, -1f)) - hand.transform.position);
             EngineLoop.Frame();
             Assert.Equal("2.0 m x 9.6 cm", pole.description);
-            Assert.Contains("2.0 m x 9.6 cm", Text(hand, "descriptionText"));
-        }
-
-        /// <summary>The plug-in loaded, the prefabs registered, and the player's hand (camera,
-        /// targeter ghost, look prompt) at eye height looking along +z, with the game's keys bound.</summary>
-        private static GoPointer Hand()
-        {
-            Host.Start();
-            // The engine's frame count starts again with each test, while the plug-in's statics
-            // live on as through one game: the wheel's last lean and spin frames go back to never.
-            foreach (string stamp in new[] { "leanFrame", "spinFrame" })
-                AccessTools.Field(typeof(WoodPoles), stamp).SetValue(null, -1);
-            Host.Prefabs();
-            GameState.playing = true;
-            GameInput.Bind(InputName.Activate, KeyCode.F);
-            GameInput.Bind(InputName.AltActivate, KeyCode.G);
-            GameInput.Bind(InputName.Interact, KeyCode.T);
-            GameInput.Bind(InputName.RotateLeft, KeyCode.Z);
-            GameInput.Bind(InputName.RotateRight, KeyCode.X);
-            GameInput.Bind(InputName.ThrowBack, KeyCode.C);
-            // Nothing falls: loose items stay where they are put (the engine's bodies do not collide).
-            Physics.gravity = Vector3.zero;
-            new GameObject("save").AddComponent<SaveLoadManager>();
-            NotificationUi notices = new GameObject("notifications").AddComponent<NotificationUi>();
-            AccessTools.Field(typeof(NotificationUi), "text").SetValue(notices, Child(notices.gameObject, "text").AddComponent<TextMesh>());
-            AccessTools.Field(typeof(NotificationUi), "UI").SetValue(notices, Child(notices.gameObject, "box"));
-
-            GameObject eye = new GameObject("hand");
-            eye.transform.position = new Vector3(0f, 1.6f, 0f);
-            eye.AddComponent<Camera>().tag = "MainCamera";
-            GameObject ui = Child(eye, "look ui");
-            LookUI look = ui.AddComponent<LookUI>();
-            foreach (string name in new[] { "controlsText", "hintText", "descriptionText", "textLicon", "textRIcon" })
-                AccessTools.Field(typeof(LookUI), name).SetValue(look, Child(ui, name).AddComponent<TextMesh>());
-            GoPointerTargeter targeter = eye.AddComponent<GoPointerTargeter>();
-            GameObject ghost = new GameObject("ghost");
-            AccessTools.Field(typeof(GoPointerTargeter), "targeter").SetValue(targeter, ghost);
-            AccessTools.Field(typeof(GoPointerTargeter), "filter").SetValue(targeter, ghost.AddComponent<MeshFilter>());
-            AccessTools.Field(typeof(GoPointerTargeter), "renderer").SetValue(targeter, ghost.AddComponent<MeshRenderer>());
-            AccessTools.Field(typeof(GoPointerTargeter), "targeterMaterial").SetValue(targeter, new Material(Shader.Find("Standard")));
-            GoPointer hand = eye.AddComponent<GoPointer>();
-            hand.lookUI = look;
-            AccessTools.Field(typeof(LookUI), "pointer").SetValue(look, hand);
-            EngineLoop.Frame();
-            return hand;
+            Assert.Contains("2.0 m x 9.6 cm", Host.Text(hand, "descriptionText"));
         }
 
         /// <summary>A prefab directory as Host.Prefabs makes it, with another mod's prefab in a slot.</summary>
@@ -360,23 +316,6 @@ namespace CalneNia.Tests
             prefabs.directory[taken] = Host.Prefab("other mod " + taken, false);
             EngineLoop.Frames(2);
             return prefabs;
-        }
-
-        /// <summary>A boat (at the origin) whose deck is the frame its items live in; its walk copy
-        /// lies far below.</summary>
-        private static Transform Boat()
-        {
-            GameObject boat = new GameObject("boat");
-            boat.AddComponent<Rigidbody>().isKinematic = true;
-            boat.AddComponent<PurchasableBoat>();
-            GameObject deck = Child(boat, "deck");
-            GameObject embark = Child(deck, "embark");
-            embark.transform.localPosition = new Vector3(0f, -0.5f, 0f);
-            embark.AddComponent<BoxCollider>().size = new Vector3(8f, 0.1f, 8f);
-            GameObject walk = new GameObject("walk") { tag = "EmbarkColPlayer" };
-            walk.transform.position = new Vector3(0f, -50f, 0f);
-            embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk.transform;
-            return deck.transform;
         }
 
         /// <summary>A bought pole nailed across the view on the boat, centred on the given point.</summary>
@@ -393,30 +332,6 @@ namespace CalneNia.Tests
         private static GameObject Ghost(GoPointer hand) =>
             (GameObject)AccessTools.Field(typeof(GoPointerTargeter), "targeter").GetValue(hand.GetTargeter());
 
-        private sealed class Near : System.Collections.Generic.IEqualityComparer<Vector3>
-        {
-            private readonly float within;
-            internal Near(float within) => this.within = within;
-            public bool Equals(Vector3 a, Vector3 b) => (a - b).magnitude <= within;
-            public int GetHashCode(Vector3 v) => 0;
-        }
-
-        /// <summary>A wall (no item) 0.1 m thick, 3 m wide and high, centred on the point.</summary>
-        private static void Wall(Vector3 centre)
-        {
-            GameObject wall = new GameObject("wall");
-            wall.transform.position = centre;
-            wall.AddComponent<BoxCollider>().size = new Vector3(0.1f, 3f, 3f);
-        }
-
-        /// <summary>One frame of wheel input.</summary>
-        private static void Wheel(float input)
-        {
-            GameInput.wheel = input;
-            EngineLoop.Frame();
-            GameInput.wheel = 0f;
-        }
-
         /// <summary>The world bounds of the mesh drawn at the transform.</summary>
         private static Bounds World(Transform at)
         {
@@ -428,42 +343,8 @@ namespace CalneNia.Tests
             return world;
         }
 
-        private static string Text(GoPointer hand, string field) =>
-            ((TextMesh)AccessTools.Field(typeof(LookUI), field).GetValue(hand.lookUI)).text;
-
-        /// <summary>A key pressed for one frame and let go on the next.</summary>
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
-        }
-
-        /// <summary>The text of the last notice.</summary>
-        private static string Notice() =>
-            ((TextMesh)AccessTools.Field(typeof(NotificationUi), "text").GetValue(NotificationUi.instance)).text;
-
-        private static GameObject Child(GameObject parent, string name)
-        {
-            GameObject child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child;
-        }
-
         /// <summary>A bought pole lying across the view 1 m ahead, picked up with the Activate key.</summary>
-        private static ShipItem Pick(GoPointer hand) => Pick(hand, Lay(hand));
-
-        /// <summary>A bought pole lying across the view 1 m ahead (it runs from its origin along
-        /// its back, so 1 m each side of the view).</summary>
-        private static ShipItem Lay(GoPointer hand)
-        {
-            ShipItem pole = Object.Instantiate(WoodPoles.Template,
-                hand.transform.position + Vector3.forward + Vector3.right, Quaternion.Euler(0f, 90f, 0f)).GetComponent<ShipItem>();
-            pole.sold = true;
-            EngineLoop.Frame();
-            return pole;
-        }
+        private static ShipItem Pick(GoPointer hand) => Pick(hand, Host.Lay(hand));
 
         /// <summary>A small bought item (a lamp) nailed at the point, facing into what it is nailed
         /// on as a wall item faces its wall.</summary>

@@ -34,7 +34,7 @@ namespace CalneNia.Tests
             Begin();
             IslandMarket kicia = Island(22, 47, 50);
             kicia.knownPrices = new PriceReport[23];
-            kicia.knownPrices[22] = new PriceReport { buyPrices = Prices(47, 37) };
+            kicia.knownPrices[22] = new PriceReport { buyPrices = Host.Prices(47, 37) };
             Shopkeeper there = Keeper(kicia), elsewhere = Keeper(Island(3, 47, 100));
             ShipItem bundle = Stock(WoodPlanks.BundleTemplate), pallet = Stock(WoodPallets.Template);
             // Kicia's known price (37) sets the lumber price everywhere: 10% and 20% at Kicia,
@@ -85,7 +85,7 @@ namespace CalneNia.Tests
             Begin();
             Transform root = Scenery(1, "shipyardkeeper (11)");
             root.gameObject.AddComponent<IslandEconomy>();
-            root.gameObject.AddComponent<IslandMarket>().goodPrices = Prices(47, 37);
+            root.gameObject.AddComponent<IslandMarket>().goodPrices = Host.Prices(47, 37);
             Neighbour(root);
             new GameObject("shop area").AddComponent<ShopArea>();
             EngineLoop.Frame();
@@ -233,7 +233,7 @@ namespace CalneNia.Tests
             if (warehouse) new GameObject("warehouse").AddComponent<IslandMarketWarehouseArea>().transform.SetParent(island.transform, false);
             island.AddComponent<IslandEconomy>();
             IslandMarket market = island.AddComponent<IslandMarket>();
-            market.goodPrices = Prices(good, price);
+            market.goodPrices = Host.Prices(good, price);
             island.SetActive(true);
             return market;
         }
@@ -259,13 +259,6 @@ namespace CalneNia.Tests
             typeof(EconomyUI).GetField("currentIsland", Private).SetValue(book, market);
             book.currentSelectedGood = good;
             return book;
-        }
-
-        private static int[] Prices(int good, int price)
-        {
-            int[] prices = new int[good + 1];
-            prices[good] = price;
-            return prices;
         }
 
         /// <summary>A new island scene of that build index: its scenery root holding the named

@@ -36,7 +36,7 @@ namespace CalneNia.Tests
 
             // A load forgets what was retired before it.
             ShipItem sold = Cargo();
-            int id = Id(sold);
+            int id = Host.Id(sold);
             sold.DestroyItem();
             Assert.Contains(id, CalneNia.World.Removed);
             SaveLoadManager.instance.LoadGame();
@@ -57,7 +57,7 @@ namespace CalneNia.Tests
             SaveState saved = StateCodec.Read(GameState.modData[Slot]);
             Assert.Equal(1, saved.version);
             Assert.Equal(6 * 24 + 6.5, saved.savedHour);
-            Assert.Equal(Id(cargo), Assert.Single(saved.cargo).id);
+            Assert.Equal(Host.Id(cargo), Assert.Single(saved.cargo).id);
             TarpState record = Assert.Single(saved.tarps);
             Assert.Equal(12, record.corners.Length);
             Assert.Equal(16, record.turns.Length);
@@ -80,7 +80,7 @@ namespace CalneNia.Tests
             Assert.Contains(Host.Log, l => l.StartsWith("Error: Tent and Plank data not saved (the save's previous copy is kept)."));
             SaveState kept = StateCodec.Read(GameState.modData[Slot]);
             Assert.Equal(3 * 24 + 9.0, kept.savedHour);
-            Assert.Equal(Id(cargo), Assert.Single(kept.cargo).id);
+            Assert.Equal(Host.Id(cargo), Assert.Single(kept.cargo).id);
             Assert.Empty(kept.tarps);
         }
 
@@ -89,7 +89,7 @@ namespace CalneNia.Tests
         {
             World();
             ShipItem cargo = Cargo();
-            int id = Id(cargo);
+            int id = Host.Id(cargo);
             // Three hours with its foot in the sea, water damage on.
             Settings.WaterDamage.Value = true;
             new GameObject("sea").AddComponent<Crest.OceanRenderer>().transform.position = new Vector3(0f, 0.3f, 0f);
@@ -104,7 +104,7 @@ namespace CalneNia.Tests
             Load(Save());
             Assert.True(CalneNia.World.Ready);
             ShipItem back = Loaded(120).Single();
-            Assert.Equal(id, Id(back));
+            Assert.Equal(id, Host.Id(back));
             Assert.Same(CalneNia.World.Cargo[id], CargoRecords.Of(back));
             Assert.Equal(health, CargoCondition.Health(back));
             Assert.Empty(EngineLoop.Errors);
@@ -115,7 +115,7 @@ namespace CalneNia.Tests
         {
             World();
             ShipItem sold = Cargo();
-            int id = Id(sold);
+            int id = Host.Id(sold);
             sold.DestroyItem();
             SaveFile file = Save();
 
@@ -125,7 +125,7 @@ namespace CalneNia.Tests
             Load(broken);
             Assert.True(CalneNia.World.SaveBlocked);
             Assert.False(CalneNia.World.Ready);
-            Assert.Equal("Tent and Plank: save data unreadable; see BepInEx log.", Notices());
+            Assert.Equal("Tent and Plank: save data unreadable; see BepInEx log.", Host.Notice());
             SaveLoadManager.instance.SaveModData();
             Assert.Equal("{\"version\":2}", GameState.modData[Slot]);
 
@@ -144,7 +144,7 @@ namespace CalneNia.Tests
         {
             World();
             ShipItem cargo = Cargo();
-            int id = Id(cargo);
+            int id = Host.Id(cargo);
             cargo.DestroyItem();
             EngineLoop.Frame();
 
@@ -164,11 +164,11 @@ namespace CalneNia.Tests
             ShipItem cached = Cargo();
             SaveableObject away = Holder(cached, -3);
             away.localItems = away.gameObject.AddComponent<BoatLocalItems>();
-            away.localItems.cachedItems.Add(new SavePrefabData { instanceId = Id(cached) });
+            away.localItems.cachedItems.Add(new SavePrefabData { instanceId = Host.Id(cached) });
             ShipItem gone = Cargo();
             Holder(gone, -3);
             ShipItem loading = Cargo();
-            int[] ids = { Id(stored), Id(cached), Id(gone), Id(loading) };
+            int[] ids = { Host.Id(stored), Host.Id(cached), Host.Id(gone), Host.Id(loading) };
 
             stored.DestroyItem();
             cached.DestroyItem();
@@ -193,19 +193,19 @@ namespace CalneNia.Tests
             // The plank's look is stepped with an empty hand, then it is set to placement and made
             // thicker in the hand; the pole is made longer.
             Aim(hand, plank);
-            Tap(Alt);
-            Tap(Use);
-            Tap(KeyCode.H);
-            Tap(KeyCode.I);
-            Tap(Throw);
+            Host.Tap(Alt);
+            Host.Tap(Use);
+            Host.Tap(KeyCode.H);
+            Host.Tap(KeyCode.I);
+            Host.Tap(Throw);
             Aim(hand, pole);
-            Tap(Use);
-            Tap(KeyCode.Q);
-            Tap(Throw);
+            Host.Tap(Use);
+            Host.Tap(KeyCode.Q);
+            Host.Tap(Throw);
             // The axe cuts the pallet in two halves.
             Tool<ShipItemAxe>(hand);
             Aim(hand, pallet);
-            Tap(Alt);
+            Host.Tap(Alt);
             PlankMark mark = plank.GetComponent<PlankMark>();
             (float health, int texture, int colour, string mesh) plankWas = (plank.health, mark.texture, mark.colour, MeshName(plank));
             float length = WoodPoles.Length(pole);
@@ -237,9 +237,9 @@ namespace CalneNia.Tests
             ShipItem cup = Cargo(face, Quaternion.LookRotation(Vector3.back), 0.1f);
             cup.nailed = true;
             Aim(hand, plank);
-            Tap(Use);
+            Host.Tap(Use);
             Assert.Single(PoleCarry.Of(plank).things);
-            Tap(Throw);
+            Host.Tap(Throw);
             EngineLoop.Frames(5);
 
             Load(Save());
@@ -256,8 +256,8 @@ namespace CalneNia.Tests
             Transform deck = Boat(4, new Vector3(10f, 0f, 0f));
             Tarp onDeck = Tied(hand, new Vector3(10f, 1f, 0f), deck);
             // Colour stepped on a knot, nailed with the hammer held on a knot, and worn by days.
-            Down(hand, Square[0] + new Vector3(10f, 1f, 0f));
-            Tap(Alt);
+            Host.Down(hand, Square[0] + new Vector3(10f, 1f, 0f));
+            Host.Tap(Alt);
             Tool<ShipItemHammer>(hand);
             Input.Press(Alt);
             EngineLoop.Frames(125);
@@ -352,21 +352,7 @@ namespace CalneNia.Tests
             GameObject box = new GameObject("notification");
             NotificationUi ui = box.AddComponent<NotificationUi>();
             Traverse.Create(ui).Field("text").SetValue(box.AddComponent<TextMesh>());
-            GameObject eye = new GameObject("eye") { tag = "MainCamera" };
-            eye.SetActive(false);
-            eye.AddComponent<Camera>();
-            eye.AddComponent<GoPointerTargeter>();
-            LookUI look = eye.AddComponent<LookUI>();
-            foreach (string field in new[] { "controlsText", "hintText", "descriptionText", "textLicon", "textRIcon" })
-            {
-                GameObject text = new GameObject(field);
-                text.transform.SetParent(eye.transform, false);
-                Traverse.Create(look).Field(field).SetValue(text.AddComponent<TextMesh>());
-            }
-            GoPointer hand = eye.AddComponent<GoPointer>();
-            eye.SetActive(true);
-            EngineLoop.Frame();
-            return hand;
+            return Host.Eye(Vector3.zero, Vector3.forward);
         }
 
         /// <summary>The game's save: each current prefab's record, the mod data and the clock.</summary>
@@ -432,8 +418,6 @@ namespace CalneNia.Tests
             return item;
         }
 
-        private static int Id(ShipItem item) => item.GetComponent<SaveablePrefab>().instanceId;
-
         private static string MeshName(ShipItem item) => item.GetComponent<MeshFilter>().sharedMesh.name;
 
         /// <summary>Puts the item under a saveable object of this scene index.</summary>
@@ -484,8 +468,8 @@ namespace CalneNia.Tests
             hand.PickUpItem(pack);
             foreach (Vector3 corner in corners == 4 ? Square : Square.Take(3).Append(Square[0]))
             {
-                Down(hand, corner + at);
-                Tap(Alt);
+                Host.Down(hand, corner + at);
+                Host.Tap(Alt);
             }
             GameState.currentBoat = null;
             return Tarp.All.Last();
@@ -508,19 +492,5 @@ namespace CalneNia.Tests
             Vector3 spot = item.transform.position, from = spot + new Vector3(0f, 1.6f, -1.2f);
             hand.transform.SetPositionAndRotation(from, Quaternion.LookRotation(spot - from));
         }
-
-        /// <summary>The eye 1.5 m above the spot, looking straight down.</summary>
-        private static void Down(GoPointer hand, Vector3 spot) =>
-            hand.transform.SetPositionAndRotation(spot + Vector3.up * 1.5f, Quaternion.LookRotation(Vector3.down, Vector3.forward));
-
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
-        }
-
-        private static string Notices() => Traverse.Create(NotificationUi.instance).Field("text").GetValue<TextMesh>().text;
     }
 }

@@ -116,26 +116,26 @@ namespace CalneNia.Tests
         {
             Forget();
             GoPointer hand = Hand();
-            ShipItem pole = Hold(hand);
+            ShipItem pole = Host.Hold(hand);
             float length = WoodPoles.Length(pole);
-            Tap(KeyCode.Q);
+            Host.Tap(KeyCode.Q);
             Assert.Equal(length + 0.1f, WoodPoles.Length(pole), 3);
             // A modifier must be held too, and None turns a key off.
             Settings.PoleLongerKey.Value = new KeyboardShortcut(KeyCode.U, KeyCode.LeftControl);
             Settings.PoleShorterKey.Value = KeyboardShortcut.Empty;
-            Tap(KeyCode.U);
-            Tap(KeyCode.Q);
-            Tap(KeyCode.E);
+            Host.Tap(KeyCode.U);
+            Host.Tap(KeyCode.Q);
+            Host.Tap(KeyCode.E);
             Assert.Equal(length + 0.1f, WoodPoles.Length(pole), 3);
             Input.Press(KeyCode.LeftControl);
-            Tap(KeyCode.U);
+            Host.Tap(KeyCode.U);
             Assert.Equal(length + 0.2f, WoodPoles.Length(pole), 3);
             Assert.Equal("LeftControl + U/-", RodKeys.LengthPair(true));
             // The brace key as set; snap is Right Shift, not the Left Shift fallback.
             Settings.BraceKey.Value = new KeyboardShortcut(KeyCode.B);
-            Tap(KeyCode.H);
+            Host.Tap(KeyCode.H);
             Assert.Null(PoleBrace.Braced);
-            Tap(KeyCode.B);
+            Host.Tap(KeyCode.B);
             Assert.Same(pole, PoleBrace.Braced);
             Input.Press(KeyCode.LeftShift);
             Assert.False(RodKeys.SnapHeld());
@@ -159,7 +159,7 @@ namespace CalneNia.Tests
                 ShipItem plank = Object.Instantiate(WoodPlanks.PlankTemplate, hand.transform.position + Vector3.forward, Quaternion.identity).GetComponent<ShipItem>();
                 plank.sold = true;
                 EngineLoop.Frame();
-                Tap(KeyCode.G);
+                Host.Tap(KeyCode.G);
                 MeshRenderer renderer = plank.GetComponent<MeshRenderer>();
                 Material wood = renderer.sharedMaterial;
                 Assert.Equal("dhow hull (plank 1)", wood.name);
@@ -202,7 +202,7 @@ namespace CalneNia.Tests
             try
             {
                 GoPointer hand = Hand(typeof(global::DeftHands.Plugin));
-                ShipItem pole = Hold(hand);
+                ShipItem pole = Host.Hold(hand);
                 Assert.Same(pole, Tracker.CurrentItem);
                 Assert.False(Tracker.CurrentFlag);
                 // Leaning and tilting go on past 90 degrees and wrap at 180: two turns of 96.
@@ -218,7 +218,7 @@ namespace CalneNia.Tests
                 // Deft Hands lets go; a drop made inside the pointer's update (not the player's
                 // throw key) is refused for a braced pole, and the pole is handed back to it.
                 Tracker.SetCurrentItem(null, false);
-                Tap(KeyCode.H);
+                Host.Tap(KeyCode.H);
                 Assert.Same(pole, PoleBrace.Braced);
                 Assert.Null(Tracker.CurrentItem);
                 Harmony other = new Harmony("other.mod");
@@ -242,7 +242,7 @@ namespace CalneNia.Tests
             try
             {
                 GoPointer hand = Hand(typeof(TrackerlessHands));
-                ShipItem pole = Hold(hand);
+                ShipItem pole = Host.Hold(hand);
                 Assert.Equal(WoodPoles.NoTiltLimit, WoodPoles.LeanLimit);
                 Assert.Contains("Warning: Deft Hands: its HeldItemTracker.SetCurrentItem is gone; the braced pole is not handed back to it after a push.", Host.Log);
                 Assert.Same(pole, hand.GetHeldItem());
@@ -380,15 +380,6 @@ namespace CalneNia.Tests
             private void OnGUI() => draw?.Invoke();
         }
 
-        /// <summary>A key pressed for a frame, then let go for a frame.</summary>
-        private static void Tap(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
-        }
-
         /// <summary>The plug-in loaded after the given companions, the prefabs registered, and the
         /// player's hand at eye height looking along +z, with the game's keys bound.</summary>
         private static GoPointer Hand(params System.Type[] companions)
@@ -399,11 +390,7 @@ namespace CalneNia.Tests
             Host.Prefabs();
             GameState.playing = true;
             GameState.inCursorMenu = false;
-            GameInput.Bind(InputName.Activate, KeyCode.F);
-            GameInput.Bind(InputName.AltActivate, KeyCode.G);
-            GameInput.Bind(InputName.Interact, KeyCode.T);
-            GameInput.Bind(InputName.RotateLeft, KeyCode.Z);
-            GameInput.Bind(InputName.RotateRight, KeyCode.X);
+            Host.Keys();
             GameInput.wheel = 0f;
             GameObject eye = new GameObject("hand") { tag = "MainCamera" };
             eye.transform.position = new Vector3(0f, 1.6f, 0f);
@@ -423,18 +410,6 @@ namespace CalneNia.Tests
             GoPointer hand = eye.AddComponent<GoPointer>();
             EngineLoop.Frame();
             return hand;
-        }
-
-        /// <summary>A bought pole 1 m ahead, picked up with the Activate key.</summary>
-        private static ShipItem Hold(GoPointer hand)
-        {
-            ShipItem pole = Object.Instantiate(WoodPoles.Template, hand.transform.position + Vector3.forward + Vector3.right,
-                Quaternion.Euler(0f, 90f, 0f)).GetComponent<ShipItem>();
-            pole.sold = true;
-            EngineLoop.Frame();
-            Tap(KeyCode.F);
-            Assert.Same(pole, hand.GetHeldItem());
-            return pole;
         }
     }
 }

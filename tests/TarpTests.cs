@@ -79,7 +79,7 @@ namespace CalneNia.Tests
             Tie(hand, Square[2]);
             Assert.Equal("Canvas corner 3 tied; pick the fourth, or the first again for three.", notice.text);
             // Aimed at the fourth corner, the tarp shows as it would stand.
-            Aim(hand, Square[3]);
+            Host.Down(hand, Square[3]);
             EngineLoop.Frame();
             MeshFilter preview = Object.FindObjectsOfType<MeshFilter>().Single(f => f.name == "canvas tarp preview");
             Assert.True(preview.gameObject.activeInHierarchy);
@@ -106,7 +106,7 @@ namespace CalneNia.Tests
             Tie(hand, new Vector3(5f, 0.2f, 5f));
             Assert.Equal("Tie the canvas to the deck, the ground or something nailed down.", notice.text);
             hand.transform.position = new Vector3(0f, 9f, 0f);
-            Press(Alt);
+            Host.Tap(Alt);
             Assert.Equal("Nothing within reach to tie the canvas to.", notice.text);
             Tie(hand, Square[0]);
             Tie(hand, Square[0] + new Vector3(0.1f, 0f, 0f));
@@ -144,8 +144,8 @@ namespace CalneNia.Tests
         {
             GoPointer hand = Up();
             Tarp tarp = Tied(hand);
-            Aim(hand, Square[2]);
-            Press(Use);
+            Host.Down(hand, Square[2]);
+            Host.Tap(Use);
             Assert.Empty(Tarp.All);
             Assert.Contains("Info: Canvas tarp untied at corner 3.", Host.Log);
             EngineLoop.Frame();
@@ -161,8 +161,8 @@ namespace CalneNia.Tests
             GoPointer hand = Up();
             Tarp tarp = Tied(hand);
             Assert.Equal("", tarp.colour);
-            Aim(hand, Square[0]);
-            Press(Alt);
+            Host.Down(hand, Square[0]);
+            Host.Tap(Alt);
             Assert.Equal("1", tarp.colour);
             Assert.Equal(Rules.TarpColourChoices[1], Settings.TarpColour.Value);
             Assert.Contains("Info: Canvas tarp recoloured: " + Rules.TarpColourChoices[1] + ".", Host.Log);
@@ -174,7 +174,7 @@ namespace CalneNia.Tests
         {
             GoPointer hand = Up();
             Tarp tarp = Tied(hand);
-            Aim(hand, Square[0]);
+            Host.Down(hand, Square[0]);
             EngineLoop.Frame();
             Assert.Equal(TarpKnotHint.Change, controls.text);
             // A held item's prompt is not shown by the stand-in's pointer: shown here as the game
@@ -185,11 +185,11 @@ namespace CalneNia.Tests
             hand.lookUI.ShowLookText(knot);
             Assert.Equal(TarpKnotHint.Repair, controls.text);
             // The pack is put down out of the way.
-            Aim(hand, new Vector3(10f, 0f, 10f));
+            Host.Down(hand, new Vector3(10f, 0f, 10f));
             EngineLoop.Frames(2);
             hand.DropItem();
             Hammer(hand);
-            Aim(hand, Square[0]);
+            Host.Down(hand, Square[0]);
             EngineLoop.Frame();
             hand.lookUI.ShowLookText(knot);
             Assert.Equal(KnotNails.Lock, controls.text);
@@ -215,22 +215,22 @@ namespace CalneNia.Tests
             GameState.day += 3;
             Assert.Equal(70f, tarp.Health, 3);
             ShipItem pack = Pack(hand);
-            Aim(hand, Square[1]);
-            Press(Alt);
+            Host.Down(hand, Square[1]);
+            Host.Tap(Alt);
             Assert.Equal(100f, tarp.Health, 3);
             Assert.Equal("Canvas tarp mended to 100%; the pack has 70% left.", notice.text);
             Assert.Equal(70f, pack.health, 3);
-            Press(Alt);
+            Host.Tap(Alt);
             Assert.Equal("This canvas tarp needs no mending.", notice.text);
             GameState.day += 8;
-            Press(Alt);
+            Host.Tap(Alt);
             Assert.Equal("Canvas tarp mended to 90%; the pack is used up.", notice.text);
             Assert.Null(hand.GetHeldItem());
             GameState.day += 10;
             EngineLoop.Frame();
             Assert.True(tarp.torn);
             Pack(hand);
-            Press(Alt);
+            Host.Tap(Alt);
             Assert.Equal("This canvas is torn through; untie it and tie a new one.", notice.text);
         }
 
@@ -241,7 +241,7 @@ namespace CalneNia.Tests
             Tarp tarp = Tied(hand);
             ShipItemHammer hammer = Hammer(hand);
             float swing = hammer.heldRotationOffset;
-            Aim(hand, Square[0]);
+            Host.Down(hand, Square[0]);
             Input.Press(Alt);
             EngineLoop.Frames(125);
             Input.Release(Alt);
@@ -252,12 +252,12 @@ namespace CalneNia.Tests
             // A nailed tarp's knots are out of an empty hand's reach.
             hand.DropItem();
             EngineLoop.Frame();
-            Press(Use);
-            Press(Alt);
+            Host.Tap(Use);
+            Host.Tap(Alt);
             Assert.Single(Tarp.All);
             Assert.Equal("", tarp.colour);
             hand.PickUpItem(hammer);
-            Press(Alt);
+            Host.Tap(Alt);
             Assert.False(tarp.nailed);
             Assert.Contains("Info: Canvas tarp un-nailed: its knots can be untied again.", Host.Log);
         }
@@ -269,7 +269,7 @@ namespace CalneNia.Tests
             Tarp tarp = Tied(hand);
             ShipItemHammer hammer = Hammer(hand);
             float swing = hammer.heldRotationOffset;
-            Aim(hand, Square[0]);
+            Host.Down(hand, Square[0]);
             Input.Press(Alt);
             EngineLoop.Frames(30);
             Assert.NotEqual(swing, hammer.heldRotationOffset);
@@ -300,8 +300,8 @@ namespace CalneNia.Tests
             Assert.True(tarp.torn);
             Assert.Contains("Info: Canvas tarp worn through and torn; it covers nothing now.", Host.Log);
             // Untied, a torn tarp gives no pack back.
-            Aim(hand, Square[0]);
-            Press(Use);
+            Host.Down(hand, Square[0]);
+            Host.Tap(Use);
             Assert.Empty(Tarp.All);
             Assert.Equal("The torn canvas is thrown away.", notice.text);
             Assert.DoesNotContain(Object.FindObjectsOfType<ShipItem>(), i => Tarps.IsPack(i) && i.gameObject.activeInHierarchy);
@@ -353,8 +353,8 @@ namespace CalneNia.Tests
             Assert.Equal(cut, boat.rainIntakeReduction, 4);
             Assert.Contains(Host.Log, l => l.StartsWith("Info: Canvas tarps on boat cut the rain into its hull by "));
             // Untied, its cut goes and its pack comes back aboard.
-            Aim(hand, new Vector3(10f, 1f, 0f));
-            Press(Use);
+            Host.Down(hand, new Vector3(10f, 1f, 0f));
+            Host.Tap(Use);
             Assert.Equal(0f, boat.rainIntakeReduction, 4);
             ShipItem pack = Object.FindObjectsOfType<ShipItem>().Single(i => Tarps.IsPack(i) && i.gameObject.activeInHierarchy);
             Assert.Same(deck, pack.currentActualBoat);
@@ -375,8 +375,8 @@ namespace CalneNia.Tests
             Tie(hand, Square[3]);
             Assert.Single(Tarp.All);
             Hammer(hand);
-            Aim(hand, new Vector3(0.15f, 0.3f, 0.15f));
-            Press(Alt);
+            Host.Down(hand, new Vector3(0.15f, 0.3f, 0.15f));
+            Host.Tap(Alt);
             Assert.False(post.nailed);
             Assert.Empty(Tarp.All);
             Assert.Contains("Info: Hammer un-nailed " + post.name + ": 1 canvas tarp(s) untied from it.", Host.Log);
@@ -403,8 +403,8 @@ namespace CalneNia.Tests
             ShipItem pole = Object.Instantiate(WoodPoles.Template, new Vector3(1f, 0.05f, 2f), Quaternion.identity).GetComponent<ShipItem>();
             pole.sold = true;
             Hammer(hand);
-            Aim(hand, new Vector3(1f, 0.05f, 1f));
-            Press(Alt);
+            Host.Down(hand, new Vector3(1f, 0.05f, 1f));
+            Host.Tap(Alt);
             Assert.True(pole.nailed);
             CapsuleCollider tent = Assert.Single(tarp.cloth.capsuleColliders);
             Assert.Same(pole.transform, tent.transform.parent);
@@ -436,8 +436,8 @@ namespace CalneNia.Tests
             Tie(hand, on + new Vector3(-2f, 0f, 2f));
             Tie(hand, on + new Vector3(-2f, 0f, 0f));
             Assert.Single(Tarp.All);
-            Aim(hand, pole.transform.TransformPoint(new Vector3(0f, 0f, -0.75f * WoodPoles.Length(pole))));
-            Press(Use);
+            Host.Down(hand, pole.transform.TransformPoint(new Vector3(0f, 0f, -0.75f * WoodPoles.Length(pole))));
+            Host.Tap(Use);
             Assert.Same(pole, hand.GetHeldItem());
             Assert.Empty(Tarp.All);
             Assert.Contains(Host.Log, l => l.Contains(" picked up with 1 locked thing(s) on it") && l.EndsWith("; 1 canvas tarp(s) untied."));
@@ -521,24 +521,10 @@ namespace CalneNia.Tests
             return Tarp.All.Single();
         }
 
-        // The eye looks straight down at the spot from 1.5 m above it.
-        private static void Aim(GoPointer hand, Vector3 spot)
-        {
-            hand.transform.SetPositionAndRotation(spot + Vector3.up * 1.5f, Quaternion.LookRotation(Vector3.down, Vector3.forward));
-        }
-
         private static void Tie(GoPointer hand, Vector3 spot)
         {
-            Aim(hand, spot);
-            Press(Alt);
-        }
-
-        private static void Press(KeyCode key)
-        {
-            Input.Press(key);
-            EngineLoop.Frame();
-            Input.Release(key);
-            EngineLoop.Frame();
+            Host.Down(hand, spot);
+            Host.Tap(Alt);
         }
 
         // A boat with a deck floor at y 1 around x 10, its walkway and hull damage.
