@@ -169,10 +169,10 @@ namespace CalneNia
 
         internal static string PuntForwardName => "Q";
 
-        /// <summary>The throw-back key the game has, written fresh whenever it changes.</summary>
+        /// <summary>The game's RotateRight key, which strokes back, written fresh whenever it changes.</summary>
         internal static string PuntBackName()
         {
-            KeyCode current = GameInput.GetKeyCode(InputName.ThrowBack);
+            KeyCode current = GameInput.GetKeyCode(InputName.RotateRight);
             // The null test makes the first call build the string even when the key equals the
             // field's default, KeyCode.None.
             if (back == null || current != backKey)

@@ -1,6 +1,7 @@
 // Bracing and punting with a pole (JOBS D1-D4): a bought pole picked up by the player's hand,
 // braced with the brace key against a dock or a boat, punted off the sea bottom from a boat, and
 // put into an inventory slot while braced.
+using System.Linq;
 using CalneNia;
 using HarmonyLib;
 using UnityEngine;
@@ -135,6 +136,9 @@ namespace CalneNia.Tests
             Assert.Same(pole, PoleBrace.Punting);
             Assert.Equal(PoleBrace.PuntOn, Host.Notice());
             Assert.False(pole.wallAttachment);
+            // The hint's boxes: punt forward, punt back (RotateRight, not ThrowBack on C), leave.
+            EngineLoop.Frame();
+            Assert.Equal(new[] { "Q", "X", "P" }, RodHints.Boxes.Take(3).Select(b => b.text));
 
             // The forward key strokes: the tip is on the bottom, so the boat is pushed ahead. The
             // pole is drawn hanging down to the bottom, its top leaned ahead.
