@@ -148,6 +148,7 @@ namespace CalneNia.Tests
             // The crate comes to rest a little above the cargo (a ray starting inside a collider
             // does not meet it).
             ShipItem crate = Item<ShipItem>(new Vector3(5f, 1.6f, 0f), 1f);
+            crate.gameObject.AddComponent<Good>(); // a good, which the axe chops
             GoPointer hand = new GameObject("hand").AddComponent<GoPointer>();
             hand.transform.position = new Vector3(5f, 1.6f, -1f);
             hand.PickUpItem(crate);

@@ -288,8 +288,8 @@ namespace CalneNia.Tests
             Aim(hand, new Vector3(-0.36f, 1.6f, -1.2f), new Vector3(-0.36f, 0.8f, 0f));
             Host.Tap(Alt);
             Assert.True(crate.nailed);
+            Unnail(hand, pallet);
             Host.Tap(Throw);
-            pallet.nailed = false;
 
             PickUp(hand, pallet, new Vector3(0f, 0.1f, -1.5f));
             Aim(hand, new Vector3(3f, 1f, 2f), new Vector3(3f, 0f, 4f));
@@ -325,13 +325,20 @@ namespace CalneNia.Tests
         }
 
         [Fact]
-        public void TheAxeRefusesALoadedPallet()
+        public void TheAxeRefusesANailedOrLoadedPallet()
         {
             GoPointer hand = World();
+            ShipItem nailed = Pallet(new Vector3(4f, 0f, 0f));
             ShipItem pallet = Loaded(hand, out _, out _);
             ShipItem axe = Tool<ShipItemAxe>(new Vector3(0f, 0f, -3f));
             EngineLoop.Frame();
             PickUp(hand, axe);
+            Aim(hand, new Vector3(4f, 0.2f, -1.5f), new Vector3(4f, 0.125f, 0f));
+            Assert.Equal("", Prompt(hand));
+            Host.Tap(Alt);
+            Assert.True(nailed);
+            Assert.Equal(PalletCut.NailedNotice, Host.Notice());
+
             Aim(hand, new Vector3(0f, 0.2f, -1.5f), new Vector3(0f, 0.125f, 0f));
             EngineLoop.Frame();
             Assert.Equal("", Prompt(hand));
@@ -340,7 +347,7 @@ namespace CalneNia.Tests
             Assert.Equal(PalletCut.LoadedNotice, Host.Notice());
         }
 
-        // A floor, a save manager, the sounds, the game playing and a hand with its targeter.
+        // A floor, a save manager, the sounds, the game playing and a hand with its targeter and look prompt.
         private static GoPointer World()
         {
             Host.Start();
@@ -361,7 +368,13 @@ namespace CalneNia.Tests
             GameObject ghost = new GameObject("targeter");
             ghost.transform.SetParent(eye.transform, false);
             Traverse.Create(ghost.AddComponent<GoPointerTargeter>()).Field("targeterMaterial").SetValue(new Material(Shader.Find("Standard")));
-            return eye.AddComponent<GoPointer>();
+            GoPointer hand = eye.AddComponent<GoPointer>();
+            // The look prompt, which finds the hand above it.
+            LookUI look = Host.Child(eye, "look").AddComponent<LookUI>();
+            foreach (string name in new[] { "controlsText", "hintText" })
+                AccessTools.Field(typeof(LookUI), name).SetValue(look, Host.Child(look.gameObject, name).AddComponent<TextMesh>());
+            hand.lookUI = look;
+            return hand;
         }
 
         // A bought pallet from the directory, nailed down.
@@ -422,7 +435,7 @@ namespace CalneNia.Tests
             AccessTools.Method(typeof(ShipItem), "EnterBoat").Invoke(item, new object[] { deck.GetComponentInChildren<Collider>() });
 
         // A nailed pallet with a crate in each slot, the first nailed with the hammer; then the
-        // pallet is un-nailed and the hand is empty.
+        // pallet is un-nailed with the hammer and the hand is empty.
         private static ShipItem Loaded(GoPointer hand, out ShipItemCrate nailed, out ShipItemCrate other)
         {
             ShipItem pallet = Pallet(Vector3.zero);
@@ -436,24 +449,25 @@ namespace CalneNia.Tests
             Aim(hand, new Vector3(-0.36f, 1.6f, -1.2f), new Vector3(-0.36f, 0.8f, 0f));
             Host.Tap(Alt);
             Assert.True(nailed.nailed);
+            Unnail(hand, pallet);
             Host.Tap(Throw);
             Assert.Null(hand.GetHeldItem());
-            pallet.nailed = false;
             return pallet;
         }
 
-        // The look prompt's controls line for what the hand points at, as the game shows it.
+        // The held hammer, aimed low at the pallet's front between its slots, un-nails it.
+        private static void Unnail(GoPointer hand, ShipItem pallet)
+        {
+            Aim(hand, pallet.transform.position + new Vector3(0f, 0.2f, -1.5f), pallet.transform.position + new Vector3(0f, 0.125f, 0f));
+            Host.Tap(Alt);
+            Assert.False(pallet.nailed);
+        }
+
+        // The look prompt's controls line for what the hand points at, as the pointer shows it.
         private static string Prompt(GoPointer hand)
         {
-            GameObject look = new GameObject("look");
-            look.transform.SetParent(hand.transform, false);
-            LookUI ui = look.AddComponent<LookUI>();
-            TextMesh controls = new GameObject("controls").AddComponent<TextMesh>();
-            AccessTools.Field(typeof(LookUI), "controlsText").SetValue(ui, controls);
-            AccessTools.Field(typeof(LookUI), "hintText").SetValue(ui, new GameObject("hint").AddComponent<TextMesh>());
-            ui.ShowLookText(hand.GetPointedAtItem());
-            Object.DestroyImmediate(look);
-            return controls.text;
+            EngineLoop.Frame();
+            return Host.Text(hand, "controlsText");
         }
 
         // Alt-clicking the held crate at a pallet that does not take it leaves it in the hand.

@@ -367,10 +367,20 @@ namespace CalneNia.Tests
             Assert.False(plank);
             Assert.Equal(0.04f, hull.hullDamage, 4);
 
-            // A plank only lying aboard, not set against the hull, gets no hint and no hammering.
+            // A plank taken off the hull and put down lying aboard loses its hint and gets no
+            // hammering.
             EngineLoop.Frame();
             ShipItem loose = Aboard(embark, new Vector3(0f, 1f, 1.5f));
-            loose.itemRigidbodyC.attached = false;
+            Assert.EndsWith("\nHull repaired per plank: 1%", Host.Text(hand, "descriptionText"));
+            Host.Tap(Throw);
+            Host.Tap(Use);
+            Host.Tap(Throw);
+            Assert.False(loose.itemRigidbodyC.attached);
+            hand.transform.rotation = Quaternion.LookRotation(loose.transform.position - hand.transform.position);
+            EngineLoop.Frame();
+            Assert.Same(loose, hand.GetPointedAtItem());
+            Assert.DoesNotContain("Hull", Host.Text(hand, "descriptionText"));
+            Hammer(hand);
             Input.Press(Alt);
             EngineLoop.Frames(10);
             Input.Release(Alt);
@@ -419,11 +429,11 @@ namespace CalneNia.Tests
 
         // ---- set-up helpers ----
 
-        /// <summary>A boat whose hull is 5% damaged, capacity 240 (2 planks per 1% with no price).</summary>
+        /// <summary>A still boat whose hull is 5% damaged, capacity 240 (2 planks per 1% with no price).</summary>
         private static BoatDamage Boat(out Collider embark)
         {
             GameObject boat = new GameObject("boat");
-            boat.AddComponent<Rigidbody>();
+            boat.AddComponent<Rigidbody>().isKinematic = true; // moored: it does not fall
             boat.AddComponent<PurchasableBoat>();
             BoatDamage damage = boat.AddComponent<BoatDamage>();
             damage.hullDamage = 0.05f;

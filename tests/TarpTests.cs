@@ -177,12 +177,8 @@ namespace CalneNia.Tests
             Host.Down(hand, Square[0]);
             EngineLoop.Frame();
             Assert.Equal(TarpKnotHint.Change, controls.text);
-            // A held item's prompt is not shown by the stand-in's pointer: shown here as the game
-            // shows the pointed knot's.
-            TarpKnot knot = tarp.knots[0].GetComponent<TarpKnot>();
             Pack(hand);
             EngineLoop.Frame();
-            hand.lookUI.ShowLookText(knot);
             Assert.Equal(TarpKnotHint.Repair, controls.text);
             // The pack is put down out of the way.
             Host.Down(hand, new Vector3(10f, 0f, 10f));
@@ -191,18 +187,15 @@ namespace CalneNia.Tests
             Hammer(hand);
             Host.Down(hand, Square[0]);
             EngineLoop.Frame();
-            hand.lookUI.ShowLookText(knot);
             Assert.Equal(KnotNails.Lock, controls.text);
             Input.Press(Alt);
             EngineLoop.Frames(125);
             Input.Release(Alt);
             EngineLoop.Frame();
-            hand.lookUI.ShowLookText(knot);
             Assert.Equal(KnotNails.Unlock, controls.text);
             hand.DropItem();
             Pack(hand);
             EngineLoop.Frame();
-            hand.lookUI.ShowLookText(knot);
             Assert.Equal(TarpKnotHint.NailedRepair, controls.text);
         }
 
@@ -352,6 +345,9 @@ namespace CalneNia.Tests
             Assert.True(cut > 0f);
             Assert.Equal(cut, boat.rainIntakeReduction, 4);
             Assert.Contains(Host.Log, l => l.StartsWith("Info: Canvas tarps on boat cut the rain into its hull by "));
+            // The game refreshing the boat's parts puts the tarps' cut back once.
+            boat.GetComponent<BoatCustomParts>().RefreshParts();
+            Assert.Equal(cut, boat.rainIntakeReduction, 4);
             // Untied, its cut goes and its pack comes back aboard.
             Host.Down(hand, new Vector3(10f, 1f, 0f));
             Host.Tap(Use);
@@ -408,6 +404,12 @@ namespace CalneNia.Tests
             Assert.True(pole.nailed);
             CapsuleCollider tent = Assert.Single(tarp.cloth.capsuleColliders);
             Assert.Same(pole.transform, tent.transform.parent);
+            // Un-nailed by the hammer, it lets go of the cloth; nailed again, it holds it up.
+            Host.Tap(Alt);
+            Assert.False(pole.nailed);
+            Assert.Empty(tarp.cloth.capsuleColliders);
+            Host.Tap(Alt);
+            Assert.Single(tarp.cloth.capsuleColliders);
             // Removed, it lets go of the cloth; the tarp, tied to the ground, stays.
             pole.DestroyItem();
             Assert.Empty(tarp.cloth.capsuleColliders);
@@ -535,6 +537,7 @@ namespace CalneNia.Tests
             root.AddComponent<Rigidbody>().isKinematic = true;
             root.AddComponent<PurchasableBoat>();
             BoatDamage damage = root.AddComponent<BoatDamage>();
+            root.AddComponent<BoatCustomParts>();
             deck = new GameObject("deck").transform;
             deck.SetParent(root.transform, false);
             GameObject floor = new GameObject("floor");

@@ -72,11 +72,19 @@ public partial class BoatCustomColors : MonoBehaviour
     private Material initialTrimMat;
 }
 
-/// <summary>A boat's optional parts; refreshing them re-applies which are installed.</summary>
+/// <summary>A boat's optional parts; refreshing them re-applies which are installed, which puts
+/// the hull's rain intake reduction back to what the parts keep out.</summary>
 public partial class BoatCustomParts : MonoBehaviour
 {
+    /// <summary>The share of rain the installed parts keep out, set by the host.</summary>
+    public float rainIntakeReduction;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RefreshParts() { }
+    public void RefreshParts()
+    {
+        BoatDamage damage = GetComponent<BoatDamage>();
+        if (damage) damage.rainIntakeReduction = rainIntakeReduction;
+    }
 }
 
 public partial class Mast : MonoBehaviour

@@ -159,9 +159,10 @@ public partial class ShipItem : PickupableItem
 
     public ItemRigidbody GetItemRigidbody() => itemRigidbodyC;
 
-    /// <summary>The look text follows the item's state; the game writes it before showing it.</summary>
+    /// <summary>The look text follows the item's state; the game writes it before showing it. A
+    /// plain item has none.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void UpdateLookText() { }
+    public virtual void UpdateLookText() => lookText = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void DestroyItem()
@@ -242,11 +243,11 @@ public partial class ShipItemAxe : ShipItem
 {
     private ShipItem currentlyChoppedItem;
 
-    /// <summary>The axe may be used on a pointed item that is loose and sold.</summary>
+    /// <summary>The axe may be used on a pointed good that is loose and sold.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AllowOnItemClick(GoPointerButton lookedAtButton)
     {
-        return lookedAtButton is ShipItem item && item.sold && !item.nailed && !item.held && item != this;
+        return lookedAtButton is ShipItem item && item.sold && !item.nailed && !item.held && item != this && item.GetComponent<Good>();
     }
 
     /// <summary>Starts a chop at the pointed item; the blow lands on the next update.</summary>

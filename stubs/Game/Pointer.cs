@@ -8,7 +8,8 @@
 //   pointer.DropItem()        lets it go (the hand empties, item.OnDrop runs while item.held still
 //                             names the hand, then item.held is cleared).
 //   Each LateUpdate casts a ray along the pointer's forward (DoRaycast) to find the pointed button,
-//   reads the keys bound in GameInput and poses the held item in front of the hand.
+//   reads the keys bound in GameInput, poses the held item in front of the hand and shows the
+//   pointed button's look text, or else the held item's.
 //   Keys: GameInput.Bind(InputName, KeyCode), then UnityEngine.Input.Press/Release. Activate picks
 //   up the pointed item or presses the pointed button; Interact held builds throw power and its
 //   release drops; AltActivate presses the held item (or, with an empty hand, the pointed button)
@@ -87,8 +88,8 @@ public partial class GoPointer : MonoBehaviour
     }
 
     /// <summary>Finds the button under the pointer's forward ray within reach. An item counts
-    /// through its own colliders or its rigidbody copy's; the held item and nailed items other
-    /// than crates are passed over.</summary>
+    /// through its own colliders or its rigidbody copy's; the held item is passed over, and so,
+    /// by an empty hand, are nailed items other than crates.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoRaycast()
     {
@@ -106,7 +107,7 @@ public partial class GoPointer : MonoBehaviour
             }
             if (!button || button == heldItem) continue;
             ShipItem item = button as ShipItem;
-            if (item && !(item is ShipItemCrate) && item.nailed) break;
+            if (item && !heldItem && !(item is ShipItemCrate) && item.nailed) break;
             found = button;
             distance = hit.distance;
             break;
@@ -131,8 +132,8 @@ public partial class GoPointer : MonoBehaviour
         if (GameState.playing && !GameState.inCursorMenu) Keys();
         Hold();
         if (!lookUI) return;
-        if (heldItem) lookUI.ShowHoldText(heldItem);
-        else if (pointedAtButton) lookUI.ShowLookText(pointedAtButton);
+        if (pointedAtButton) lookUI.ShowLookText(pointedAtButton);
+        else if (heldItem) lookUI.ShowHoldText(heldItem);
         else lookUI.ClearText();
     }
 
