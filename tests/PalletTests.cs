@@ -364,16 +364,9 @@ namespace CalneNia.Tests
             GameInput.Bind(InputName.Activate, Use);
             GameInput.Bind(InputName.AltActivate, Alt);
             GameInput.Bind(InputName.Interact, Throw);
-            GameObject eye = new GameObject("hand");
-            GameObject ghost = new GameObject("targeter");
-            ghost.transform.SetParent(eye.transform, false);
-            Traverse.Create(ghost.AddComponent<GoPointerTargeter>()).Field("targeterMaterial").SetValue(new Material(Shader.Find("Standard")));
-            GoPointer hand = eye.AddComponent<GoPointer>();
-            // The look prompt, which finds the hand above it.
-            LookUI look = Host.Child(eye, "look").AddComponent<LookUI>();
-            foreach (string name in new[] { "controlsText", "hintText" })
-                AccessTools.Field(typeof(LookUI), name).SetValue(look, Host.Child(look.gameObject, name).AddComponent<TextMesh>());
-            hand.lookUI = look;
+            // The test host's hand with its look prompt; its targeter shows the ghost in a material.
+            GoPointer hand = Host.Eye(Vector3.zero, Vector3.forward);
+            Traverse.Create(hand.GetTargeter()).Field("targeterMaterial").SetValue(new Material(Shader.Find("Standard")));
             return hand;
         }
 
