@@ -899,6 +899,13 @@ namespace CalneNia {
             riders.Remove(r.crate);
             if (r.crate && r.crate.itemRigidbodyC) {
                 riderCopies.Remove(r.crate.itemRigidbodyC);
+                // Its colliders are solid again, as AfterStep leaves them under a pallet set down.
+                r.crate.itemRigidbodyC.GetComponentsInChildren(true, copyColliders);
+                foreach (Collider c in copyColliders) {
+                    if (c) {
+                        c.isTrigger = false;
+                    }
+                }
             } else {
                 // A destroyed crate's body cannot be looked up, so every destroyed key is swept.
                 foreach (ItemRigidbody stale in riderCopies.Keys.Where(k => !k).ToList()) {

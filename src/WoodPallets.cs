@@ -1392,6 +1392,15 @@ namespace CalneNia
             if (keyed)
             {
                 riderCopies.Remove(item.itemRigidbodyC);
+                // Its colliders are solid again, as AfterStep leaves them under a pallet set down.
+                item.itemRigidbodyC.GetComponentsInChildren<Collider>(true, copyColliders);
+                foreach (var collider in copyColliders)
+                {
+                    if (collider)
+                    {
+                        collider.isTrigger = false;
+                    }
+                }
             }
             else
             {

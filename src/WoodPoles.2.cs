@@ -557,9 +557,9 @@ namespace CalneNia
       if (Physics.Raycast(new Ray(copy.position, ahead), out var hit, 1.3f) && hit.distance >= 0.1f)
       {
         attachPos(held) = hit.point;
-        // On floors the up vector is turned by the tilt too, so the rod keeps its tilt about the
-        // player's right.
-        attachRot(held) = Quaternion.LookRotation(-hit.normal, hit.normal.y > 0.8f ? Quaternion.AngleAxis(-tilt, right) * held.transform.up : Vector3.up);
+        // On floors and ceilings the up vector is turned by the tilt too, so the rod keeps its
+        // tilt about the player's right.
+        attachRot(held) = Quaternion.LookRotation(-hit.normal, Mathf.Abs(hit.normal.y) > 0.8f ? Quaternion.AngleAxis(-tilt, right) * held.transform.up : Vector3.up);
         inRangeOfWall(held) = true;
         return true;
       }

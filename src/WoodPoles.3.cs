@@ -711,7 +711,7 @@ namespace CalneNia {
             if (Physics.Raycast(new Ray(copy.position, along), out hit, 1.3f) && hit.distance >= BundleBand) {
                 attachPos(held) = hit.point;
                 attachRot(held) = Quaternion.LookRotation(-hit.normal,
-                    hit.normal.y > 0.8f
+                    Mathf.Abs(hit.normal.y) > 0.8f
                         ? Quaternion.AngleAxis(-tilt, right) * held.transform.up : Vector3.up);
                 inRangeOfWall(held) = true;
                 return true;

@@ -1329,10 +1329,10 @@ namespace CalneNia
                 hit.distance >= BundleBand)
             {
                 attachPos(held) = hit.point;
-                // On a floor-like hit the up is the rod's up turned back by the tilt; on a wall it
-                // is world up.
+                // On a floor- or ceiling-like hit the up is the rod's up turned back by the tilt; on
+                // a wall it is world up.
                 attachRot(held) = Quaternion.LookRotation(-hit.normal,
-                    hit.normal.y > .8f
+                    Mathf.Abs(hit.normal.y) > .8f
                         ? Quaternion.AngleAxis(-angle, across) * held.transform.up
                         : Vector3.up);
                 inRangeOfWall(held) = true;

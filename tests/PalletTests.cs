@@ -185,7 +185,10 @@ namespace CalneNia.Tests
             GoPointer hand = World();
             ShipItem carrying = Loaded(hand, out ShipItemCrate rider, out _);
             PickUp(hand, carrying, new Vector3(0f, 0.1f, -1.5f));
+            Assert.All(rider.itemRigidbodyC.GetComponentsInChildren<Collider>(true), c => Assert.True(c.isTrigger));
             carrying.DestroyItem();
+            // Its colliders are solid again, so it does not fall through what it lands on.
+            Assert.DoesNotContain(rider.itemRigidbodyC.GetComponentsInChildren<Collider>(true), c => c.isTrigger);
             Assert.False(rider.nailed);
             Assert.False(rider.itemRigidbodyC.attached);
             Assert.False(WoodPallets.Riding(rider));
