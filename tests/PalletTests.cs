@@ -249,7 +249,6 @@ namespace CalneNia.Tests
             EngineLoop.Frame();
             PickUp(hand, axe);
             Aim(hand, new Vector3(0f, 0.6f, -1.5f), new Vector3(0f, 0.125f, 0f));
-            EngineLoop.Frame();
             Assert.Equal("\ncut", Prompt(hand));
 
             Host.Tap(Alt);
@@ -343,14 +342,14 @@ namespace CalneNia.Tests
             Assert.Equal(PalletCut.NailedNotice, Host.Notice());
 
             Aim(hand, new Vector3(0f, 0.2f, -1.5f), new Vector3(0f, 0.125f, 0f));
-            EngineLoop.Frame();
             Assert.Equal("", Prompt(hand));
             Host.Tap(Alt);
             Assert.True(pallet);
             Assert.Equal(PalletCut.LoadedNotice, Host.Notice());
         }
 
-        // A floor, a save manager, the sounds, the game playing and a hand with its targeter and look prompt.
+        // A floor, a save manager, the sounds, the game playing and a hand with its targeter and
+        // look prompt.
         private static GoPointer World()
         {
             Host.Start();
