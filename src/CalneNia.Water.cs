@@ -228,7 +228,7 @@ internal static class Lanterns
         var light = lightOf(item);
         if (!light) return;
         var save = item.GetComponent<SaveablePrefab>();
-        lit.Add(new Lit { item = item, light = light, big = save && save.prefabIndex == 133 });
+        lit.Add(new Lit { item = item, light = light, big = save && save.prefabIndex == Rules.BigLanternPrefab });
         Version++;
     }
 
@@ -693,7 +693,7 @@ internal static class OpenedCargoShopPatch
     internal static void Postfix(ShipItem item, ref int __result)
     {
         // Applies only to sold bottles out of trade, whose result is set to 25.
-        if (item && item.sold && item is ShipItemBottle && CargoCondition.OutOfTrade(item)) __result = 25;
+        if (item && item.sold && item is ShipItemBottle && CargoCondition.OutOfTrade(item)) __result = Rules.OpenedBarrelPrice;
     }
 }
 
