@@ -63,7 +63,7 @@ internal static class ForcedMove {
         // to 25 below; triggers and colliders outside walk are ignored.
         RaycastHit[] hits = Physics.RaycastAll(walk.TransformPoint(new Vector3(x, 15f, z)), -walk.up, 40f, -1, QueryTriggerInteraction.Ignore)
             .Where(h => h.collider.transform.IsChildOf(walk)).OrderBy(h => h.distance).ToArray();
-        return hits.Length > 0 ? hits[0] : (RaycastHit?)null;
+        return hits.Length > 0 ? hits[0] : null;
     }
 }
 
@@ -282,7 +282,7 @@ internal static class ShopSaleValuePatch {
         if (!m) return 0;
         // The market at port 22, when present, sets the lumber price for every port; the share
         // still uses this market's own port index.
-        IslandMarket board = Port.ports != null && 22 < Port.ports.Length && Port.ports[22] ? Port.ports[22].GetComponent<IslandMarket>() : null;
+        IslandMarket board = Port.ports != null && Rules.KiciaPort < Port.ports.Length && Port.ports[Rules.KiciaPort] ? Port.ports[Rules.KiciaPort].GetComponent<IslandMarket>() : null;
         int ask = LumberAsk(board ? board : m);
         return ask <= 0 ? 0 : Rules.WoodShare(ask, Rules.WoodHundredths(pallet, m.GetPortIndex()));
     }
@@ -291,8 +291,8 @@ internal static class ShopSaleValuePatch {
         PriceReport report = m.knownPrices != null && m.GetPortIndex() >= 0 && m.GetPortIndex() < m.knownPrices.Length ? m.knownPrices[m.GetPortIndex()] : null;
         // The market's own known buy price for good 47 is used when positive; otherwise the live
         // price is used.
-        return report?.buyPrices != null && 47 < report.buyPrices.Length && report.buyPrices[47] > 0
-            ? report.buyPrices[47] : m.GetGoodPrice(47);
+        return report?.buyPrices != null && WoodEntry.WoodPlanks.LumberGood < report.buyPrices.Length && report.buyPrices[WoodEntry.WoodPlanks.LumberGood] > 0
+            ? report.buyPrices[WoodEntry.WoodPlanks.LumberGood] : m.GetGoodPrice(WoodEntry.WoodPlanks.LumberGood);
     }
 }
 [HarmonyPatch(typeof(Shopkeeper), nameof(Shopkeeper.SellItem))]
@@ -364,7 +364,7 @@ public sealed class WaterHoldClock {
     public void Step(float seconds, bool starting, bool justWoke) {
         // The 10-second hold restarts on load or new game and on the first frame of a wake;
         // negative steps are clamped so the time left never goes below 0.
-        if (starting || (justWoke && !wasWoken)) left = 10f;
+        if (starting || (justWoke && !wasWoken)) left = Rules.WaterHoldSeconds;
         else if (left > 0f) left = Math.Max(0f, left - Math.Max(0f, seconds));
         wasWoken = justWoke;
     }
