@@ -142,8 +142,8 @@ internal static class WoodVendors
             // the three kinds one behind another.
             Pose BlockAt(Vector3 local) => new Pose(pose.position + pose.rotation * local, pose.rotation);
             slots.Add(("stack", BlockAt(new Vector3(0f, 0f, 0.64f))));
-            slots.Add(("planks", BlockAt(new Vector3(0f, 0f, 1.77f))));
-            slots.Add(("poles", BlockAt(new Vector3(0f, 0f, 2.51f))));
+            slots.Add(("planks", BlockAt(new Vector3(0f, 0f, Rules.PlankRowsZ))));
+            slots.Add(("poles", BlockAt(new Vector3(0f, 0f, Rules.PoleRowsZ))));
         }
         // The rows come from integer division: for example, 12 bundles in 3 columns give 4 rows,
         // while 10 bundles in 3 columns give 3 rows, so only 9 are laid out.
@@ -167,14 +167,14 @@ internal static class WoodVendors
             // Box sizes match the stock laid out below. The stack is 8 pallets of 0.252, which is
             // 2.016 high. The planks are 6 rows of 0.119, which is 0.714 high. The poles take 0.2
             // per row and per column.
-            Vector3 local = what == "stack" ? new Vector3(1.45f, 2.016f, 1.28f)
+            Vector3 size = what == "stack" ? new Vector3(Rules.PalletWidth, 2.016f, Rules.PalletDepth)
                 : what == "planks" ? new Vector3(1.75f, 0.714f, 0.68f)
-                : new Vector3(2f, poleRows * 0.2f, poleColumns * 0.2f);
+                : new Vector3(2f, poleRows * Rules.PoleBundleStep, poleColumns * Rules.PoleBundleStep);
             // Each axis is padded by 0.3, and the centre is raised by half the unpadded height.
             // For example, the stack box is 1.75 × 2.316 × 1.58 and centred 1.008 up, so it
             // reaches 0.15 below the base.
-            trigger.size = local + new Vector3(0.3f, 0.3f, 0.3f);
-            trigger.center = new Vector3(0f, local.y / 2f, 0f);
+            trigger.size = size + new Vector3(0.3f, 0.3f, 0.3f);
+            trigger.center = new Vector3(0f, size.y / 2f, 0f);
         }
 
         var shop = area.AddComponent<ShopArea>();
@@ -221,10 +221,10 @@ internal static class WoodVendors
         {
             if (what == "stack")
             {
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < Rules.VendorPallets; i++)
                 {
                     // Eight pallets stacked 0.252 apart, so the top one sits 1.764 above the slot.
-                    Slot(root, WoodPallets.Template, new Pose(at.position + at.rotation * new Vector3(0f, i * 0.252f, 0f), at.rotation));
+                    Slot(root, WoodPallets.Template, new Pose(at.position + at.rotation * new Vector3(0f, i * Rules.PalletStep, 0f), at.rotation));
                 }
             }
             else if (what == "planks")
@@ -242,8 +242,8 @@ internal static class WoodVendors
                     {
                         // Columns sit at -0.17 and +0.17 across the slot, and rows climb 0.119
                         // each, making 12 bundles.
-                        float across = (col - 0.5f) * 0.34f;
-                        Slot(root, WoodPlanks.BundleTemplate, new Pose(at.position + at.rotation * new Vector3(0f, half + row * 0.119f, across) - rotation * mesh.bounds.center, rotation));
+                        float across = (col - 0.5f) * Rules.PlankBundleAcross;
+                        Slot(root, WoodPlanks.BundleTemplate, new Pose(at.position + at.rotation * new Vector3(0f, half + row * Rules.PlankBundleStep, across) - rotation * mesh.bounds.center, rotation));
                     }
                 }
             }
@@ -261,7 +261,7 @@ internal static class WoodVendors
                     {
                         // Columns are centred on the slot: with 3 columns, (col - 1) × 0.2 gives
                         // -0.2, 0 and 0.2.
-                        Slot(root, WoodPoles.BundleTemplate, new Pose(at.position + at.rotation * new Vector3(0f, up + row * 0.2f, (col - (poleColumns - 1) / 2f) * 0.2f) - rotation * mesh.bounds.center, rotation));
+                        Slot(root, WoodPoles.BundleTemplate, new Pose(at.position + at.rotation * new Vector3(0f, up + row * Rules.PoleBundleStep, (col - (poleColumns - 1) / 2f) * Rules.PoleBundleStep) - rotation * mesh.bounds.center, rotation));
                     }
                 }
             }
