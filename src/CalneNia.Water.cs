@@ -451,8 +451,8 @@ internal static class CoverEvents
         open.Expand(new Vector3(0.5f, 0f, 0.5f));
         foreach (var crate in CargoCondition.Active)
         {
-            var boxed = crate.Item ? crate.Item.currentActualBoat : null;
-            if (!boxed || boxed.GetComponentInParent<BoatDamage>() != damage) continue;
+            var onBoat = crate.Item ? crate.Item.currentActualBoat : null;
+            if (!onBoat || onBoat.GetComponentInParent<BoatDamage>() != damage) continue;
             var at = Local(crate.WorldBounds, boat);
             // Needs an overlapping footprint and a bottom below the area's top.
             if (at.max.x > open.min.x && at.min.x < open.max.x && at.max.z > open.min.z && at.min.z < open.max.z && at.min.y < open.max.y)
