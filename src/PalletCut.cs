@@ -59,7 +59,7 @@ namespace CalneNia
             if (pallet.nailed)
                 return NailedNotice;
 
-            return WoodPallets.Loaded(pallet, false, 0.02f).Count > 0 ? LoadedNotice : null;
+            return WoodPallets.Loaded(pallet, false, WoodPallets.SlotMatch).Count > 0 ? LoadedNotice : null;
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace CalneNia
 
             var rotation = t.rotation * Quaternion.LookRotation(Vector3.down, Vector3.forward);
 
-            for (int bin = 0; bin < 5; ++bin)
+            for (int bin = 0; bin < Rules.HalfPlanks; ++bin)
             {
                 var center = WoodPlanks.PlankMeshes != null
                     ? WoodPlanks.PlankMeshes[bin].bounds.center

@@ -57,7 +57,7 @@ namespace CalneNia
 
             next = Time.time + 0.5f;
 
-            var loaded = WoodPallets.Loaded(item, false, 0.02f);
+            var loaded = WoodPallets.Loaded(item, false, WoodPallets.SlotMatch);
 
             WoodPallets.Moved(item, SnappedCrates, loaded);
 

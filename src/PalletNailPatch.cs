@@ -41,7 +41,7 @@ namespace CalneNia
             if (!Physics.Raycast(body.position + body.up * 0.1f, Vector3.down, out RaycastHit hit, 4f, ~0))
                 return;
 
-            __result = hit.collider.gameObject.layer == 8
+            __result = hit.collider.gameObject.layer == WoodPlanks.TableLayer
                        || !hit.collider.GetComponent<ShipItem>();
         }
     }

@@ -123,8 +123,8 @@ namespace CalneNia
             }
             // A half pallet takes exactly half the full pallet's figures: mass 22.5 against 45,
             // and value 375 against 750.
-            pallet.mass = half ? 22.5f : 45f;
-            pallet.value = half ? 375 : 750;
+            pallet.mass = half ? Rules.HalfMass : Rules.PalletMass;
+            pallet.value = half ? Rules.HalfValue : Rules.PalletValue;
             WoodPlanks.Float(pallet);
             pallet.name = half ? "half pallet" : "wood pallet";
             // The rigidbody caches its mass; update it so the weight follows the size.
@@ -143,7 +143,7 @@ namespace CalneNia
             }
             // Writes the half mark into health before ApplyHalf runs. ApplyHalf reads the mark
             // through IsHalf to pick the half mesh, mass and value.
-            pallet.health = -645f;
+            pallet.health = Rules.HalfMark;
             ApplyHalf(pallet);
         }
 
@@ -187,7 +187,7 @@ namespace CalneNia
                     var full = plank.color;
                     // Each colour channel is scaled by 0.85 and alpha is kept; a channel of 0.8,
                     // for example, becomes 0.68.
-                    const float darker = 0.85f;
+                    const float darker = Rules.PalletShade;
                     wood.color = new Color(
                         full.r * darker, full.g * darker, full.b * darker, full.a);
                 }
@@ -204,7 +204,7 @@ namespace CalneNia
                     directory2[217], holder.transform,
                     "645 wood pallet", mesh, wood,
                     PalletIndex, "wood pallet",
-                    750, 45f, true);
+                    Rules.PalletValue, Rules.PalletMass, true);
 
                 // A pallet is not a trade good and should not sell.
                 UnityEngine.Object.DestroyImmediate(pallet.GetComponent<Good>());
@@ -369,7 +369,7 @@ namespace CalneNia
             // The slot point is raised by 0.25 and the bottom-centre offset is subtracted, giving
             // the crate's origin. A slot at (0.3, 0, 0) with a bottom centre at (0, -0.2, 0) gives
             // (0.3, 0.45, 0). The slot must be a valid index into Rules.LoadSlots.
-            return new Pose(Rules.LoadSlots(load, half)[slot] + new Vector3(0, 0.25f, 0) - standsOn, across);
+            return new Pose(Rules.LoadSlots(load, half)[slot] + new Vector3(0, Rules.PalletHeight, 0) - standsOn, across);
         }
 
         /// <summary>
@@ -929,7 +929,7 @@ namespace CalneNia
             var normals = new List<Vector3>();
             var indices = new List<int>();
             // Half the rope's thickness, making the tube 0.025 units across.
-            const float half_width = 0.0125f;
+            const float half_width = Rules.RopeHalf;
             foreach (var loop in Rules.RopeLoops(load, half))
             {
                 for (int i = 0; i < loop.Length; i++)
