@@ -121,15 +121,15 @@ namespace CalneNia
             bool half = WoodPallets.IsHalf(pallet);
 
             var boat = pallet.currentActualBoat;
-            Collider cabin = null;
+            Collider boatCollider = null;
 
-            // The boat collider is read by name. If the field is missing, cabin stays null and
+            // The boat collider is read by name. If the field is missing, boatCollider stays null and
             // Finish falls back to destroying the pallet instead of boarding.
             if (boat)
             {
                 try
                 {
-                    cabin = Fields.Get<Collider>(pallet, "currentBoatCollider");
+                    boatCollider = Fields.Get<Collider>(pallet, "currentBoatCollider");
                 }
                 catch (System.MissingFieldException)
                 {
@@ -144,13 +144,13 @@ namespace CalneNia
 
             // A whole pallet yields two half poses and a half yields five plank poses; each entry
             // also carries the plank look index.
-            var seams = half ? PlankPoses(pallet) : HalfPoses(pallet);
+            var poses = half ? PlankPoses(pallet) : HalfPoses(pallet);
 
             WoodPlanks.Retire(pallet);
 
-            var pieces = new List<ShipItem>(seams.Count);
+            var pieces = new List<ShipItem>(poses.Count);
 
-            foreach (var (pose, index) in seams)
+            foreach (var (pose, index) in poses)
             {
                 // Halves are cloned from the pallet template and planks from the plank template,
                 // each at its computed world pose.
@@ -180,7 +180,7 @@ namespace CalneNia
 
             // The old pallet is not destroyed here; Finish either destroys it or passes it to
             // WoodPlanks.Board after the stock chop returns.
-            pending = new Pending {old = pallet, pieces = pieces, boat = boat, embark = cabin};
+            pending = new Pending {old = pallet, pieces = pieces, boat = boat, embark = boatCollider};
 
             LastCut = pallet;
             LastPieces = pieces;
@@ -204,14 +204,14 @@ namespace CalneNia
                 // Converts poses into boat-local space: position through InverseTransformPoint,
                 // and rotation as the inverse boat rotation times the world rotation. A destroyed
                 // piece gets a default pose, so the indexes still line up with pieces.
-                var seams = p.pieces.Select(x => x
+                var poses = p.pieces.Select(x => x
                                                     ? new Pose(p.boat.InverseTransformPoint(x.transform.position),
                                                                Quaternion.Inverse(p.boat.rotation) * x.transform.rotation)
                                                     : default).ToList();
 
                 // Boarding runs as a coroutine on the plugin, and the old pallet is handed over
                 // instead of being destroyed here.
-                Plugin.Instance.StartCoroutine(WoodPlanks.Board(p.old, p.pieces, seams, p.boat, p.embark));
+                Plugin.Instance.StartCoroutine(WoodPlanks.Board(p.old, p.pieces, poses, p.boat, p.embark));
                 return;
             }
 
@@ -257,9 +257,9 @@ namespace CalneNia
                     ? WoodPlanks.PlankMeshes[bin].bounds.center
                     : Vector3.zero;
 
-                var base_ = t.TransformPoint(new Vector3(0f, 0.002f, (bin - 2f) * 0.155f));
+                var slot = t.TransformPoint(new Vector3(0f, 0.002f, (bin - 2f) * 0.155f));
 
-                poses.Add((new Pose(base_ - rotation * new Vector3(center.x, center.y, 0f), rotation), bin));
+                poses.Add((new Pose(slot - rotation * new Vector3(center.x, center.y, 0f), rotation), bin));
             }
 
             return poses;
