@@ -155,17 +155,17 @@ namespace CalneNia
             {
                 return;
             }
-            var directory2 = directory.directory;
+            var prefabs = directory.directory;
             // An occupied index means another prefab is already there, so the pallet backs off
             // rather than overwrite it.
-            if (directory2.Length > PalletIndex && directory2[PalletIndex])
+            if (prefabs.Length > PalletIndex && prefabs[PalletIndex])
             {
                 Plugin.Log?.LogError("Prefab slot 645 is used by another mod; wood pallets are disabled.");
                 return;
             }
             // The pallet is cloned from the lumber prefab at index 217, so it cannot be built when
             // that entry is missing.
-            if (directory2.Length <= 217 || !directory2[217])
+            if (prefabs.Length <= 217 || !prefabs[217])
             {
                 Plugin.Log?.LogError("Lumber prefab missing; wood pallets are disabled.");
                 return;
@@ -178,7 +178,7 @@ namespace CalneNia
                 holder.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(holder);
 
-                var plank = directory2[217].GetComponent<MeshRenderer>().sharedMaterial;
+                var plank = prefabs[217].GetComponent<MeshRenderer>().sharedMaterial;
                 // A copy of the plank material, darkened below, so the lumber prefab's shared
                 // material itself is not changed.
                 var wood = new Material(plank) { name = plank.name + " (pallet)" };
@@ -201,7 +201,7 @@ namespace CalneNia
                 // mesh, darkened material, index, value 750 and mass 45. These are the same
                 // full-pallet figures ApplyHalf uses.
                 var pallet = WoodPlanks.Template(
-                    directory2[217], holder.transform,
+                    prefabs[217], holder.transform,
                     "645 wood pallet", mesh, wood,
                     PalletIndex, "wood pallet",
                     Rules.PalletValue, Rules.PalletMass, true);
@@ -227,13 +227,13 @@ namespace CalneNia
                 // A directory array too short for the pallet's index is copied into a longer one.
                 // The copy replaces the directory's own array, so later lookups by index find the
                 // pallet.
-                if (directory2.Length <= PalletIndex)
+                if (prefabs.Length <= PalletIndex)
                 {
                     var grown = new GameObject[PalletIndex + 1];
-                    Array.Copy(directory2, grown, directory2.Length);
-                    directory.directory = directory2 = grown;
+                    Array.Copy(prefabs, grown, prefabs.Length);
+                    directory.directory = prefabs = grown;
                 }
-                directory2[PalletIndex] = pallet;
+                prefabs[PalletIndex] = pallet;
                 // Template is set last, after the directory entry, so Registered reads true only
                 // once every step above has succeeded.
                 Template = pallet;
@@ -273,10 +273,10 @@ namespace CalneNia
         private static Bounds Drawn(ShipItem item)
         {
             var index = WoodPlanks.Index(item);
-            Bounds size;
-            if (drawn.TryGetValue(index, out size))
+            Bounds bounds;
+            if (drawn.TryGetValue(index, out bounds))
             {
-                return size;
+                return bounds;
             }
             // The prefab is measured when its index is in range and filled; otherwise the item's
             // own object is. Either way the result goes into the same cache entry.
@@ -286,7 +286,7 @@ namespace CalneNia
             // Each renderer's local bounds, corner by corner, moved into the prefab's own space.
             var toLocal = prefab.transform.worldToLocalMatrix;
             var any = false;
-            size = default(Bounds);
+            bounds = default(Bounds);
             // Inactive children are included. Filters without a shared mesh or a MeshRenderer are
             // skipped, since they draw nothing.
             foreach (MeshFilter visual in prefab.GetComponentsInChildren<MeshFilter>(true))
@@ -309,19 +309,19 @@ namespace CalneNia
                     // actually reaches it.
                     if (!any)
                     {
-                        size = new Bounds(point, Vector3.zero);
+                        bounds = new Bounds(point, Vector3.zero);
                         any = true;
                     }
                     else
                     {
-                        size.Encapsulate(point);
+                        bounds.Encapsulate(point);
                     }
                 }
             }
             // When no drawable renderer was found, the cached value is the default: a zero-size
             // box at the origin.
-            drawn[index] = size;
-            return size;
+            drawn[index] = bounds;
+            return bounds;
         }
 
         /// <summary>
@@ -352,12 +352,12 @@ namespace CalneNia
             // The rotation whose forward is the length axis and whose up is the width axis. It
             // becomes the crate's rotation in the pallet frame and is applied to the bounds
             // corners below.
-            var across = Quaternion.LookRotation(lengthwise, widthwise);
+            var rotation = Quaternion.LookRotation(lengthwise, widthwise);
             // The box of the turned crate, and the centre of its bottom face.
             Vector3 low = Vector3.positiveInfinity, high = Vector3.negativeInfinity;
             for (int corner = 0; corner < 8; corner++)
             {
-                var point = across * (bounds.center + Vector3.Scale(bounds.extents, new Vector3(
+                var point = rotation * (bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                     (corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1)));
                 low = Vector3.Min(low, point);
                 high = Vector3.Max(high, point);
@@ -369,7 +369,7 @@ namespace CalneNia
             // The slot point is raised by 0.25 and the bottom-centre offset is subtracted, giving
             // the crate's origin. A slot at (0.3, 0, 0) with a bottom centre at (0, -0.2, 0) gives
             // (0.3, 0.45, 0). The slot must be a valid index into Rules.LoadSlots.
-            return new Pose(Rules.LoadSlots(load, half)[slot] + new Vector3(0, Rules.PalletHeight, 0) - standsOn, across);
+            return new Pose(Rules.LoadSlots(load, half)[slot] + new Vector3(0, Rules.PalletHeight, 0) - standsOn, rotation);
         }
 
         /// <summary>
@@ -501,9 +501,9 @@ namespace CalneNia
                 // The centre is lifted by half the large-crate height and the half extents grow by
                 // the same amount. The box's bottom stays at the collider's while its top rises by
                 // the full large-crate height, whatever load is held.
-                var deck = palletCollider.center + new Vector3(0, height / 2f, 0);
-                var top = palletCollider.size / 2f + new Vector3(0, height / 2f, 0);
-                if (Enter(candidate.transform, deck, top, eye, reach, out var at))
+                var centre = palletCollider.center + new Vector3(0, height / 2f, 0);
+                var extents = palletCollider.size / 2f + new Vector3(0, height / 2f, 0);
+                if (Enter(candidate.transform, centre, extents, eye, reach, out var at))
                 {
                     pallet = candidate;
                     reach = at;
@@ -1168,16 +1168,16 @@ namespace CalneNia
             }
             int letGo = 0;
             // Walks backwards so that RemoveAt does not skip any entry.
-            for (int keep = snapped.Count - 1; keep >= 0; keep--)
+            for (int i = snapped.Count - 1; i >= 0; i--)
             {
-                var crate = snapped[keep];
+                var crate = snapped[i];
                 var body = crate ? crate.itemRigidbodyC : null;
                 // Tested with the looser PickupMatch. A destroyed crate has no body, so it is
                 // neither let go nor kept.
-                var whereTheyWere = body && SlotOf(pallet, crate, LoadOf(crate), PickupMatch) >= 0;
+                var inSlot = body && SlotOf(pallet, crate, LoadOf(crate), PickupMatch) >= 0;
                 // Rules.PalletLetsGo decides from attached, held, whether the crate is in a slot
                 // here or on any pallet, and nailed.
-                if (body && Rules.PalletLetsGo(body.attached, crate.held, whereTheyWere || OnPallet(crate), crate.nailed, true))
+                if (body && Rules.PalletLetsGo(body.attached, crate.held, inSlot || OnPallet(crate), crate.nailed, true))
                 {
                     body.attached = false;
                     letGo++;
@@ -1185,9 +1185,9 @@ namespace CalneNia
                 // A crate is dropped from the list when it is out of its slot, no longer attached
                 // (including one just let go above), held or nailed. A crate still attached in its
                 // slot is kept for next time.
-                if (!whereTheyWere || !body.attached || crate.held || crate.nailed)
+                if (!inSlot || !body.attached || crate.held || crate.nailed)
                 {
-                    snapped.RemoveAt(keep);
+                    snapped.RemoveAt(i);
                 }
             }
             return letGo;
@@ -1241,10 +1241,10 @@ namespace CalneNia
         {
             // A rider copy returns early here, so a crate being carried is never also handled as a
             // carrying pallet.
-            if (riderCopies.TryGetValue(copy, out var holding))
+            if (riderCopies.TryGetValue(copy, out var pallet))
             {
                 // A destroyed pallet counts as held, so its riders' colliders stay triggers.
-                var held = !holding || holding.held;
+                var held = !pallet || pallet.held;
                 // copyColliders is refilled on every call.
                 copy.GetComponentsInChildren<Collider>(true, copyColliders);
                 foreach (var collider in copyColliders)
@@ -1308,20 +1308,20 @@ namespace CalneNia
                     // Board hands the crate to PoleCarry.ChangeShip, with a log prefix.
                     Board(crate, pallet);
                 }
-                var walk = crate.itemRigidbodyC;
+                var body = crate.itemRigidbodyC;
                 // On a boat the body is placed relative to the boat's walk collider.
-                if (PoleBrace.onBoat(walk) && crate.currentActualBoat && crate.currentWalkCol)
+                if (PoleBrace.onBoat(body) && crate.currentActualBoat && crate.currentWalkCol)
                 {
                     // The world pose is taken into the boat's local space, then out through the
                     // walk collider's transform; the rotation is treated the same way.
-                    walk.transform.SetPositionAndRotation(
+                    body.transform.SetPositionAndRotation(
                         crate.currentWalkCol.TransformPoint(crate.currentActualBoat.InverseTransformPoint(position)),
                         crate.currentWalkCol.rotation * (Quaternion.Inverse(crate.currentActualBoat.rotation) * turn));
                 }
                 else
                 {
                     // Off a boat, the rigidbody copy simply takes the world pose.
-                    walk.transform.SetPositionAndRotation(position, turn);
+                    body.transform.SetPositionAndRotation(position, turn);
                 }
             }
             // Put down and nailed: the ride is over.
@@ -1388,8 +1388,7 @@ namespace CalneNia
             riders.Remove(item);
             // Unity's bool test is false for a destroyed crate or body, and then its key cannot be
             // looked up.
-            bool keyed = item && item.itemRigidbodyC;
-            if (keyed)
+            if (item && item.itemRigidbodyC)
             {
                 riderCopies.Remove(item.itemRigidbodyC);
                 // Its colliders are solid again, as AfterStep leaves them under a pallet set down.
