@@ -475,8 +475,8 @@ namespace CalneNia
             int idx = WoodPlanks.Index(item);
             // An index of 641 is checked against the plank settings and registration, and 643
             // against the pole ones. Any other index is not steppable.
-            return idx == 641 ? Settings.PlankTexture != null && WoodPlanks.Registered
-                : idx == 643 && Settings.PoleTexture != null && WoodPoles.Registered;
+            return idx == WoodPlanks.PlankIndex ? Settings.PlankTexture != null && WoodPlanks.Registered
+                : idx == WoodPoles.PoleIndex && Settings.PoleTexture != null && WoodPoles.Registered;
         }
 
         // Moves a plank's or pole's look one step on and saves the chosen colour.

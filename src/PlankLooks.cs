@@ -33,12 +33,12 @@ namespace CalneNia {
       int texture, colour;
       // Only the prefab at index 641 is read for a PlankMark, and only 643 for a PoleHeldLook. Any
       // other prefab, or one lacking the component, leaves the result untouched.
-      if (__instance.prefabIndex == 641) {
+      if (__instance.prefabIndex == WoodPlanks.PlankIndex) {
         var mark = __instance.GetComponent<PlankMark>();
         if (!mark) return;
         texture = mark.texture;
         colour = mark.colour;
-      } else if (__instance.prefabIndex == 643) {
+      } else if (__instance.prefabIndex == WoodPoles.PoleIndex) {
         var mark = __instance.GetComponent<PoleHeldLook>();
         if (!mark) return;
         texture = mark.texture;
