@@ -24,21 +24,21 @@ namespace CalneNia
     internal static class WoodWeights
     {
         // The saved weight kept to its step and range, or the fallback when there is no setting.
-        internal static float PlankLb => Rules.WeightStep(Settings.PlankWeight?.Value ?? 5f, 1f, 10f, 5f);
+        internal static float PlankLb => Rules.WeightStep(Settings.PlankWeight?.Value ?? 5f, Rules.PlankWeightStep, Rules.PlankWeightMost, 5f);
         /// <summary>
         /// The pole weight is snapped to steps of 0.5 up to 2, with 2 used when no setting exists.
         /// The plank weight above uses steps of 1 up to 10, with a fallback of 5.
         /// </summary>
-        internal static float PoleLbm => Rules.WeightStep(Settings.PoleWeight?.Value ?? 2f, 0.5f, 2f, 2f);
+        internal static float PoleLbm => Rules.WeightStep(Settings.PoleWeight?.Value ?? 2f, Rules.PoleWeightStep, Rules.PoleWeightMost, 2f);
 
         // A slider kept to its step and its range, with its label beside it.
-        internal static void DrawPlank(ConfigEntryBase entry) { Draw(Settings.PlankWeight, 1f, 10f, 5f, false); }
+        internal static void DrawPlank(ConfigEntryBase entry) { Draw(Settings.PlankWeight, Rules.PlankWeightStep, Rules.PlankWeightMost, 5f, false); }
         /// <summary>
         /// Both drawers ignore the entry they are handed and draw from the matching setting. They
         /// pass the same step, top and fallback as the weight properties, so the slider and the
         /// stored value agree.
         /// </summary>
-        internal static void DrawPole(ConfigEntryBase entry) { Draw(Settings.PoleWeight, 0.5f, 2f, 2f, true); }
+        internal static void DrawPole(ConfigEntryBase entry) { Draw(Settings.PoleWeight, Rules.PoleWeightStep, Rules.PoleWeightMost, 2f, true); }
 
         /// <summary>
         /// The slider runs from zero to the top and Rules.WeightStep settles where it lands. The
