@@ -288,10 +288,10 @@ namespace CalneNia
             Dictionary<Renderer, Material[]> before = CustomShipPaintCompat.Before;
             if (before == null || before.Count == 0) return;
             const string mark = " (override)";
-            foreach (Renderer boat in before.Keys)
+            foreach (Renderer renderer in before.Keys)
             {
-                if (!boat) continue;
-                Material[] slots = boat.sharedMaterials;
+                if (!renderer) continue;
+                Material[] slots = renderer.sharedMaterials;
                 bool changed = false;
                 for (int i = 0; i < slots.Length; i++)
                 {
@@ -300,16 +300,16 @@ namespace CalneNia
                     // names one of our materials. For example, "Hull (plank 3) (override)" maps
                     // back to "Hull (plank 3)".
                     if (!baked || !baked.name.EndsWith(mark, StringComparison.Ordinal)
-                        || !own.TryGetValue(baked.name.Substring(0, baked.name.Length - mark.Length), out Material lift)
-                        || !lift) continue;
+                        || !own.TryGetValue(baked.name.Substring(0, baked.name.Length - mark.Length), out Material ours)
+                        || !ours) continue;
                     // The override is destroyed before its slot takes our material back.
                     UnityEngine.Object.Destroy(baked);
-                    slots[i] = lift;
+                    slots[i] = ours;
                     changed = true;
                 }
                 // sharedMaterials hands out a copy of the array, so the renderer sees changes only
                 // once the array is assigned back. It is assigned only when a slot changed.
-                if (changed) boat.sharedMaterials = slots;
+                if (changed) renderer.sharedMaterials = slots;
             }
         }
 
