@@ -208,7 +208,7 @@ namespace CalneNia
         private static void DrawPunt()
         {
             var pole = Punting;
-            if (!pole || !(bool)pole.held) return;
+            if (!pole || !pole.held) return;
             var look = pole.transform.Find("wood pole held look");
             if (!look) return;
             var hands = TestEye?.Invoke() ?? pole.held.transform;
@@ -275,7 +275,7 @@ namespace CalneNia
         internal static void StartPunt(ShipItem pole)
         {
             // Same requirements as Keys(), checked again for callers from elsewhere.
-            if (!pole || !(bool)pole.held || !pole.sold || pole.nailed || !WoodPoles.IsPole(pole)) return;
+            if (!pole || !pole.held || !pole.sold || pole.nailed || !WoodPoles.IsPole(pole)) return;
             // Punting needs a current boat and no swimming; otherwise only the notice shows.
             if (!GameState.currentBoat || PlayerSwimming.swimming)
             { Notice.Show(PuntAboard); return; }
@@ -387,7 +387,7 @@ namespace CalneNia
         internal static void PuntStep()
         {
             var pole = Punting;
-            if (!pole || !(bool)pole.held || !GameState.playing || GameState.sleeping || GameState.recovering)
+            if (!pole || !pole.held || !GameState.playing || GameState.sleeping || GameState.recovering)
             {
                 Unpushed();
                 return;
@@ -534,7 +534,7 @@ namespace CalneNia
             // it is held.
             var copy = pole ? pole.itemRigidbodyC : null;
             var body = copy ? copy.GetBody() : null;
-            if (!body || !(bool)pole.held || !pole.sold || pole.nailed) return;
+            if (!body || !pole.held || !pole.sold || pole.nailed) return;
             Braced = pole;
             pole.wallAttachment = false;
             hasLast = false;
@@ -635,7 +635,7 @@ namespace CalneNia
             // playing; it returns true when it placed the copy and handled the push.
             var pole = Braced;
             var body = copy ? copy.GetBody() : null;
-            if (!pole || !(bool)pole.held || pole.nailed || !body)
+            if (!pole || !pole.held || pole.nailed || !body)
             {
                 Release();
                 return false;
@@ -987,7 +987,7 @@ namespace CalneNia
             // Lay 0.5 draws 0.51 after 0.01 s.
             if ((object)Punting != null) DrawPunt();
             var pole = Braced;
-            if (!pole || !(bool)pole.held) return;
+            if (!pole || !pole.held) return;
             var look = pole.transform.Find("wood pole held look");
             if (!look) return;
             var eye = TestEye?.Invoke() ?? pole.held.transform;

@@ -169,9 +169,8 @@ namespace CalneNia
         // stove.
         private static bool Fixed(ShipItem item)
         {
-            // held is read through the PickupableItem cast. A wall-mounted item counts only while
-            // its rigidbody is also attached.
-            if (item == null || !item.sold || ((PickupableItem)item).held ||
+            // A wall-mounted item counts only while its rigidbody is also attached.
+            if (item == null || !item.sold || item.held ||
                 item.itemRigidbodyC == null)
                 return false;
             if (!(item.nailed || (item.wallAttachment && item.itemRigidbodyC.attached))) return false;
@@ -279,7 +278,7 @@ namespace CalneNia
             // hook is being held, or the hook's joint holds something else.
             var hanging = t.item != null ? t.item.GetComponent<HangableItem>() : null;
             return hanging != null && hanging.IsHanging() &&
-                t.hook != null && !((PickupableItem)t.hook).held &&
+                t.hook != null && !t.hook.held &&
                 HungOn(t.hook) == t.item;
         }
 
@@ -546,7 +545,7 @@ namespace CalneNia
         private static bool Saved(Load load)
             => load != null && load.pole != null && load.pole.itemRigidbodyC != null
                && load.things.Count > 0
-               && (((PickupableItem)load.pole).held
+               && (load.pole.held
                    || !(load.pole.nailed || load.pole.itemRigidbodyC.attached));
 
         // A plank or pole lying on its own, not held, not nailed, not braced,
@@ -554,7 +553,7 @@ namespace CalneNia
         private static bool Unfixed(ShipItem item)
         {
             ItemRigidbody c = item != null ? item.itemRigidbodyC : null;
-            return c != null && item.sold && !((PickupableItem)item).held
+            return c != null && item.sold && !item.held
                    && !item.nailed && PoleBrace.Braced != item && !riding.ContainsKey(item)
                    && !loads.ContainsKey(c) && c.GetCurrentInventorySlot() == null
                    && c.GetCurrentBox() == null && !c.inStove
@@ -613,9 +612,9 @@ namespace CalneNia
                 if (held != null && held.pole == item)
                 {
                     if (!Saved(held)) return;
-                    record.kind = ((PickupableItem)item).held ? 3 : 2;
+                    record.kind = item.held ? 3 : 2;
                     record.up = Rules.UpCode(held.up);
-                    if (((PickupableItem)item).held) frame = Frame(item);
+                    if (item.held) frame = Frame(item);
                 }
                 else if (Unfixed(item) && !item.itemRigidbodyC.attached) record.kind = 4;
                 else return;
@@ -943,7 +942,7 @@ namespace CalneNia
                         && loads.TryGetValue(base2.itemRigidbodyC, out other))))
                     continue;
                 if (other == load || other.pole == null
-                    || ((PickupableItem)other.pole).held) continue;
+                    || other.pole.held) continue;
                 CopyPose(base2, out Vector3 oAt, out Quaternion oTurn);
                 if (Rules.Rides(Piece(base2, oAt, oTurn), piece, joinSideBySide, Near))
                 {
@@ -1241,7 +1240,7 @@ namespace CalneNia
         {
             ShipItem item = copy.GetShipItem();
             return item == null || !riding.TryGetValue(item, out Load load)
-                || load.pole == null || ((PickupableItem)load.pole).held;
+                || load.pole == null || load.pole.held;
         }
 
         // Each fixed step the riders are laid out where the base shows them;
@@ -1255,7 +1254,7 @@ namespace CalneNia
             // A base put into a slot or the stove, or into a box while neither held nor attached,
             // drops its riders loose.
             if (c == null || c.GetCurrentInventorySlot() != null || c.inStove
-                || (c.GetCurrentBox() != null && !((PickupableItem)pole).held && !c.attached))
+                || (c.GetCurrentBox() != null && !pole.held && !c.attached))
             {
                 LetGo(load);
                 return;
@@ -1266,7 +1265,7 @@ namespace CalneNia
             if (load.things.RemoveAll(t =>
                 {
                     bool off = t.item == null || t.item.itemRigidbodyC == null
-                        || ((PickupableItem)t.item).held
+                        || t.item.held
                         || (t.hung ? !StillHung(t) : !(t.item.nailed || t.item.itemRigidbodyC.attached));
                     if (off) Unride(t.item);
                     return off;
@@ -1305,7 +1304,7 @@ namespace CalneNia
             }
             // Checked after layout, so the riders are placed before the group of a set-down, fixed
             // base ends.
-            if (!((PickupableItem)pole).held && (pole.nailed || c.attached)) { End(load); return; }
+            if (!pole.held && (pole.nailed || c.attached)) { End(load); return; }
             // The base's box collider is stretched along z to the chain's reach, centered at half
             // of it behind the pole, and the body takes the group's mass. Example: reach 3.5 gives
             // size z 3.5 and center z -1.75. Steady runs again only when one of them changed by
@@ -1384,7 +1383,7 @@ namespace CalneNia
             foreach (Load load in loads.Values)
             {
                 if (load.pole == null) continue;
-                if (!((PickupableItem)load.pole).held) continue;
+                if (!load.pole.held) continue;
                 Transform frame = Frame(load.pole);
                 foreach (Thing thing in load.things)
                     if (thing.item != null && !thing.hung)

@@ -90,10 +90,10 @@ static class PoleLookTextPatch
     static void Postfix(ShipItem __instance)
     {
         if (WoodPoles.IsPole(__instance))
-            ((GoPointerButton)__instance).description = WoodPoles.SizeText(__instance);
-        else if (WoodPlanks.IsPlank(__instance) && ((GoPointerButton)__instance).lookText == ""
+            __instance.description = WoodPoles.SizeText(__instance);
+        else if (WoodPlanks.IsPlank(__instance) && __instance.lookText == ""
             && !Rules.PlankPlain(WoodPlanks.Shape(__instance)))
-            ((GoPointerButton)__instance).description = WoodPlanks.SizeText(__instance);
+            __instance.description = WoodPlanks.SizeText(__instance);
     }
 }
 
