@@ -907,7 +907,7 @@ namespace CalneNia
                     // Scaled by the boat's mass and divided by its speed once that is over 1: with
                     // mass 1000, speed 0.5 and DockPush -0.55, the force is 687.5 against the
                     // axis.
-                    force = 1.25f * DockPush * boat.mass * axis / Mathf.Max(1f, boat.velocity.magnitude);
+                    force = Rules.PolePush * DockPush * boat.mass * axis / Mathf.Max(1f, boat.velocity.magnitude);
                 }
                 else
                 {
@@ -938,7 +938,7 @@ namespace CalneNia
                 LastSpeed = ContactBoat.velocity.magnitude;
                 // With the default values, mass 2000 and speed 0.5, the force is 7500 along the
                 // axis plus 2500 up.
-                var force = 1.25f * (pushMult * mass * axis + upMult * mass * Vector3.up) /
+                var force = Rules.PolePush * (pushMult * mass * axis + upMult * mass * Vector3.up) /
                     Mathf.Max(1f, ContactBoat.velocity.magnitude);
                 // Applied at the contact's horizontal position, at eye height plus the offset. A
                 // contact that is neither the player's boat nor another boat only gets planted.

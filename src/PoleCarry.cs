@@ -231,8 +231,8 @@ namespace CalneNia
                 box != null, box != null ? box.center : Vector3.zero,
                 box != null ? box.size : Vector3.zero);
             int belongs = WoodPlanks.Index(item);
-            p.plank = WoodPlanks.Registered && belongs == 641;
-            p.pole = WoodPoles.Registered && belongs == 643;
+            p.plank = WoodPlanks.Registered && belongs == WoodPlanks.PlankIndex;
+            p.pole = WoodPoles.Registered && belongs == WoodPoles.PoleIndex;
             p.nailed = item.nailed;
             if (p.pole)
             {
@@ -891,7 +891,7 @@ namespace CalneNia
             {
                 // The game's righting is kept only for a piece that rests with
                 // no chosen side up.
-                RodFloatPatch.righting(floater) = load.up != Vector3.zero || !rests ? 0f : 8f;
+                RodFloatPatch.righting(floater) = load.up != Vector3.zero || !rests ? 0f : Rules.CrestRighting;
                 RodHeave.Set(c, floater, load);
             }
             Plugin.Log?.LogInfo((plank ? "Wood plank" : "Wood pole") + " dropped with " + load.things.Count
@@ -1172,7 +1172,7 @@ namespace CalneNia
             SimpleFloatingObject floater = c != null ? RodFloatPatch.floater(c) : null;
             // A group that chose an up side had its righting zeroed; the value 8 is put back
             // whether or not Steady ran. The rigidbody is reset only if Steady changed it.
-            if (load.up != Vector3.zero && floater != null) RodFloatPatch.righting(floater) = 8f;
+            if (load.up != Vector3.zero && floater != null) RodFloatPatch.righting(floater) = Rules.CrestRighting;
             if (!load.steady) return;
             load.steady = false;
             Rigidbody body = c != null ? c.GetBody() : null;

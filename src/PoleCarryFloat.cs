@@ -35,7 +35,7 @@ static class RodFloatPatch
         // load with its own up axis gets no floater righting; Step rights it toward that axis
         // instead.
         righting(sfo) = Rules.FloatRightingOff(plank, plank && WoodPlanks.EndMode(si))
-            || load != null && load.up != Vector3.zero ? 0f : 8f;
+            || load != null && load.up != Vector3.zero ? 0f : Rules.CrestRighting;
         RodHeave.Set(__instance, sfo, load);
     }
 }
@@ -203,8 +203,8 @@ internal sealed class RodHeave : MonoBehaviour
         // The last three samples are the body position and points 0.1 along world x and z; they
         // drive the wet test, the water velocity and the wave normal.
         at[k] = pos;
-        at[k + 1] = new Vector3(pos.x + 0.1f, pos.y, pos.z);
-        at[k + 2] = new Vector3(pos.x, pos.y, pos.z + 0.1f);
+        at[k + 1] = new Vector3(pos.x + Rules.CrestNormalStep, pos.y, pos.z);
+        at[k + 2] = new Vector3(pos.x, pos.y, pos.z + Rules.CrestNormalStep);
         // 浮き点と本体の位置、その近くの 2 点をまとめて海面に問い合わせる。
         ICollProvider cp = ocean.CollisionProvider;
         // When there is no provider or the query fails, all water heights and speeds count as 0,
@@ -267,14 +267,14 @@ internal sealed class RodHeave : MonoBehaviour
             // A load's up axis is turned toward world up at a fixed 8; otherwise the floater's
             // righting value aligns the item's up with the wave normal from the three probes.
             if (up != Vector3.zero)
-                body.AddTorque(Vector3.Cross(rot * up, Vector3.up) * 8f,
+                body.AddTorque(Vector3.Cross(rot * up, Vector3.up) * Rules.CrestRighting,
                     ForceMode.Acceleration);
             else
             {
                 float righting = RodFloatPatch.righting(floater);
                 if (righting != 0f)
                     body.AddTorque(Vector3.Cross(rot * Vector3.up, good
-                            ? Rules.CrestNormal(water[k], water[k + 1], water[k + 2], 0.1f)
+                            ? Rules.CrestNormal(water[k], water[k + 1], water[k + 2], Rules.CrestNormalStep)
                             : Vector3.up) * righting, ForceMode.Acceleration);
             }
             // Angular velocity is rotated into the inertia tensor's principal frame by the
