@@ -132,15 +132,15 @@ namespace CalneNia
             List<SaveablePrefab> prefabs = rod != null && SaveLoadManager.instance != null
                 ? SaveLoadManager.instance.GetCurrentPrefabs() : null;
             if (prefabs == null) return false;
-            Rules.RidePiece pole = Piece(rod);
+            Rules.RidePiece rodPiece = Piece(rod);
             foreach (SaveablePrefab saveable in prefabs)
             {
                 ShipItem item = saveable != null ? saveable.GetComponent<ShipItem>() : null;
                 if (item == null || item == rod || !Fixed(item)) continue;
                 Rules.RidePiece p = Piece(item);
-                if (Rules.FaceOn(pole, p, Near)
-                    || (p.nailed && pole.boxed && p.boxed && (pole.plank || pole.pole) && (p.plank || p.pole)
-                        && Rules.BoxRests(pole.box, p.box, Near)))
+                if (Rules.FaceOn(rodPiece, p, Near)
+                    || (p.nailed && rodPiece.boxed && p.boxed && (rodPiece.plank || rodPiece.pole) && (p.plank || p.pole)
+                        && Rules.BoxRests(rodPiece.box, p.box, Near)))
                     return true;
             }
             return false;
@@ -324,11 +324,11 @@ namespace CalneNia
             // live group, that group's laid-out riders win instead, and Forget ends the old group
             // completely so Form can rebuild it.
             Prune();
-            Load loadingBase = Of(pole);
+            Load live = Of(pole);
             List<Thing> known = Recall(pole);
-            if (loadingBase != null)
-                known = loadingBase.things.Where(t => !t.hung && t.item != null).ToList();
-            Forget(loadingBase);
+            if (live != null)
+                known = live.things.Where(t => !t.hung && t.item != null).ToList();
+            Forget(live);
             List<SaveablePrefab> prefabs = SaveLoadManager.instance != null
                 ? SaveLoadManager.instance.GetCurrentPrefabs() : null;
             if (prefabs == null) return;
@@ -339,14 +339,14 @@ namespace CalneNia
             var index = new Dictionary<ShipItem, int>();
             foreach (SaveablePrefab saveable in prefabs)
             {
-                ShipItem item2 = saveable != null
+                ShipItem candidate = saveable != null
                     ? saveable.GetComponent<ShipItem>() : null;
-                if (item2 == pole || !Fixed(item2) || index.ContainsKey(item2)) continue;
-                index[item2] = candidates.Count;
-                candidates.Add(item2);
-                candidateRides.Add(Piece(item2));
+                if (candidate == pole || !Fixed(candidate) || index.ContainsKey(candidate)) continue;
+                index[candidate] = candidates.Count;
+                candidates.Add(candidate);
+                candidateRides.Add(Piece(candidate));
             }
-            Rules.RidePiece pieceP = Piece(pole);
+            Rules.RidePiece polePiece = Piece(pole);
 
             // Which saved things came off this very base before, walked back
             // through their wood pieces: a thing known that way rides again,
@@ -360,11 +360,11 @@ namespace CalneNia
             // Riders known from before are kept without a new ride test, with their recorded
             // piece, and go first in the order. Wood among them is queued so the walk can also
             // reach what stands on them.
-            Dictionary<ShipItem, ShipItem> known2 = KeptRiders(pole, known, index);
-            if (known2 != null)
+            Dictionary<ShipItem, ShipItem> knownVia = KeptRiders(pole, known, index);
+            if (knownVia != null)
             {
                 for (int i = 0; i < candidates.Count; i++)
-                    if (known2.TryGetValue(candidates[i], out ShipItem via))
+                    if (knownVia.TryGetValue(candidates[i], out ShipItem via))
                     {
                         kept[i] = true;
                         keptVia[i] = via;
@@ -383,28 +383,28 @@ namespace CalneNia
             {
                 int through = settled.Dequeue();
                 ShipItem from = through < 0 ? pole : candidates[through];
-                Rules.RidePiece piece = through < 0 ? pieceP : candidateRides[through];
+                Rules.RidePiece piece = through < 0 ? polePiece : candidateRides[through];
                 for (int i = 0; i < candidates.Count; i++)
                 {
                     if (kept[i] || !Rules.Rides(piece, candidateRides[i], joinSideBySide, Near)) continue;
-                    ShipItem item2 = candidates[i];
+                    ShipItem candidate = candidates[i];
                     kept[i] = true;
-                    if (item2.nailed)
+                    if (candidate.nailed)
                     {
-                        order.Add(item2);
+                        order.Add(candidate);
                         keptVia[i] = from;
                         if (candidateRides[i].plank || candidateRides[i].pole)
                             settled.Enqueue(i);
                     }
-                    else left.Add(item2);
+                    else left.Add(candidate);
                 }
             }
             // Riders that are touching but not nailed leave any group they were in and are set
             // loose, so they fall away instead of being carried.
-            foreach (ShipItem item2 in left)
+            foreach (ShipItem loose in left)
             {
-                Leave(item2);
-                item2.itemRigidbodyC.attached = false;
+                Leave(loose);
+                loose.itemRigidbodyC.attached = false;
             }
             // Nothing locked on the base: no group is formed, and the pole is carried alone.
             if (order.Count == 0)
@@ -468,7 +468,7 @@ namespace CalneNia
                 Thing t = things[i];
                 nailed[i] = t.item.nailed && candidates.ContainsKey(t.item);
                 through[i] = t.via == pole ? -1
-                    : t.via != null && inGroup.TryGetValue(t.via, out int in2) ? in2 : -2;
+                    : t.via != null && inGroup.TryGetValue(t.via, out int viaIndex) ? viaIndex : -2;
             }
             bool[] keeps = Rules.KeptRiders(through, nailed);
             var map = new Dictionary<ShipItem, ShipItem>();
@@ -693,13 +693,13 @@ namespace CalneNia
             // Each item's own saved id, to point a middle's link at it.
             var byId = new Dictionary<int, ShipItem>();
             var hangs = new Dictionary<ShipItem, List<ShipItem>>();
-            var prevFound = new Dictionary<ShipItem, int>();
+            var linkIds = new Dictionary<ShipItem, int>();
             foreach (var it in items)
             {
                 int id = it.Key != null ? IdOf(it.Key) : 0;
                 if (id > 0) byId[id] = it.Key;
             }
-            int joined = 0, hookedAgain = 0, lonely = 0, unfixed = 0, gone = 0;
+            int joined = 0, rebuiltThings = 0, heldGroups = 0, unfixed = 0, gone = 0;
             foreach (var it in items)
             {
                 ShipItem item = it.Key;
@@ -726,14 +726,14 @@ namespace CalneNia
                 if (!hangs.TryGetValue(targetBase, out List<ShipItem> list))
                     hangs[targetBase] = list = new List<ShipItem>();
                 list.Add(item);
-                prevFound[item] = record.linkId;
+                linkIds[item] = record.linkId;
             }
             var loaded = new List<Load>();
             var foundAll = new List<List<ShipItem>>();
             var linksAll = new List<List<ShipItem>>();
             var pendingHeldAll = 0;
-            var noneHeld = new List<ShipItem>();
-            var noneRides = new List<Rules.RidePiece>();
+            var noRiders = new List<ShipItem>();
+            var foundPieces = new List<Rules.RidePiece>();
             foreach (var it in items)
             {
                 ShipItem item = it.Key;
@@ -741,7 +741,7 @@ namespace CalneNia
                 if (item == null || (record.kind != 2 && record.kind != 3)) continue;
                 bool held = record.kind == 3;
                 List<ShipItem> mine;
-                if (!hangs.TryGetValue(item, out mine)) mine = noneHeld;
+                if (!hangs.TryGetValue(item, out mine)) mine = noRiders;
                 else hangs.Remove(item);
                 // A base that is no longer loose (held, nailed, braced, stored or already in a
                 // group) takes none of its riders back.
@@ -755,20 +755,20 @@ namespace CalneNia
                 // candidate. Candidates whose box center lies farther than this from the base's
                 // are dropped. Example: base reach 1 and two riders of reach 0.5 give 2 + 0.1 + 1
                 // + 1 = 4.1, so a rider 5 away is left as loaded.
-                float lib = 2f * piece.reach + 0.1f;
+                float bound = 2f * piece.reach + 0.1f;
                 var found = new List<ShipItem>(mine.Count);
-                noneRides.Clear();
+                foundPieces.Clear();
                 foreach (ShipItem f in mine)
                 {
                     // Skips riders no longer fixed, already riding, or bases themselves.
                     if (!Fixed(f) || riding.ContainsKey(f) || loads.ContainsKey(f.itemRigidbodyC)) continue;
                     Rules.RidePiece pieceF = Piece(f);
                     found.Add(f);
-                    noneRides.Add(pieceF);
-                    lib += 2f * pieceF.reach;
+                    foundPieces.Add(pieceF);
+                    bound += 2f * pieceF.reach;
                 }
                 for (int i = found.Count - 1; i >= 0; i--)
-                    if ((noneRides[i].box.c - piece.box.c).sqrMagnitude > lib * lib) found.RemoveAt(i);
+                    if ((foundPieces[i].box.c - piece.box.c).sqrMagnitude > bound * bound) found.RemoveAt(i);
                 gone += mine.Count - found.Count;
                 var foundSet = new HashSet<ShipItem>(found);
                 var links = new List<ShipItem>(found.Count);
@@ -776,10 +776,10 @@ namespace CalneNia
                 // rider, and the rider's own id or a missing id gives null.
                 foreach (ShipItem f in found)
                 {
-                    int linkId = prevFound[f];
+                    int linkId = linkIds[f];
                     links.Add(linkId == 0 ? item
-                        : byId.TryGetValue(linkId, out ShipItem piecePrev)
-                            && piecePrev != f && foundSet.Contains(piecePrev) ? piecePrev : null);
+                        : byId.TryGetValue(linkId, out ShipItem linked)
+                            && linked != f && foundSet.Contains(linked) ? linked : null);
                 }
                 // A group held at save is not rebuilt now. Its riders wait in recalled for the
                 // next PickedUp of that base, where KeptRiders decides which still ride.
@@ -792,7 +792,7 @@ namespace CalneNia
                             recs.Add(new Thing { item = found[i], via = links[i] });
                         recalled[item] = recs;
                         pendingHeldAll += recs.Count;
-                        lonely++;
+                        heldGroups++;
                     }
                     continue;
                 }
@@ -813,16 +813,16 @@ namespace CalneNia
                 {
                     Form(load, foundAll[i], linksAll[i]);
                     joined++;
-                    hookedAgain += foundAll[i].Count;
+                    rebuiltThings += foundAll[i].Count;
                 }
                 else unfixed++;
                 load.pole.itemRigidbodyC.attached = false;
             }
-            if (joined + lonely + pendingHeldAll + unfixed + gone > 0)
+            if (joined + heldGroups + pendingHeldAll + unfixed + gone > 0)
                 Plugin.Log?.LogInfo("Wood groups after the load: " + joined + " rebuilt with "
-                    + hookedAgain + " thing(s)"
+                    + rebuiltThings + " thing(s)"
                     + (pendingHeldAll > 0 ? ", " + pendingHeldAll + " thing(s) kept for the next pick-up of "
-                        + lonely + " group(s) held at the save" : "")
+                        + heldGroups + " group(s) held at the save" : "")
                     + (unfixed > 0 ? ", " + unfixed + " lone plank(s) or pole(s) freed" : "")
                     + (gone > 0 ? ", " + gone + " left as loaded (base missing or out of reach)" : "") + ".");
         }
@@ -860,15 +860,15 @@ namespace CalneNia
                 Rules.RidePiece ride = Piece(item);
                 for (int p = 0; p < loose.Count; p++)
                 {
-                    bool is2 = false;
-                    for (int i = 0; i < poleSides[p].Count && !is2; i++)
+                    bool joined = false;
+                    for (int i = 0; i < poleSides[p].Count && !joined; i++)
                         if (Rules.Rides(poleSides[p][i], ride, false, Near))
                         {
                             found[p].Add(item);
                             links[p].Add(poleSets[p][i]);
-                            is2 = true;
+                            joined = true;
                         }
-                    if (is2) break;
+                    if (joined) break;
                 }
             }
         }
@@ -935,19 +935,19 @@ namespace CalneNia
                 Collider col = joinHits[i];
                 if (col == null) continue;
                 ItemRigidbody ic = col.GetComponentInParent<ItemRigidbody>();
-                ShipItem base2 = ic != null ? ic.GetShipItem() : col.GetComponentInParent<ShipItem>();
-                if (base2 == null || base2 == item || !Wood(base2)) continue;
-                if (!(riding.TryGetValue(base2, out Load other)
-                    || (base2.itemRigidbodyC != null
-                        && loads.TryGetValue(base2.itemRigidbodyC, out other))))
+                ShipItem wood = ic != null ? ic.GetShipItem() : col.GetComponentInParent<ShipItem>();
+                if (wood == null || wood == item || !Wood(wood)) continue;
+                if (!(riding.TryGetValue(wood, out Load other)
+                    || (wood.itemRigidbodyC != null
+                        && loads.TryGetValue(wood.itemRigidbodyC, out other))))
                     continue;
                 if (other == load || other.pole == null
                     || other.pole.held) continue;
-                CopyPose(base2, out Vector3 oAt, out Quaternion oTurn);
-                if (Rules.Rides(Piece(base2, oAt, oTurn), piece, joinSideBySide, Near))
+                CopyPose(wood, out Vector3 oAt, out Quaternion oTurn);
+                if (Rules.Rides(Piece(wood, oAt, oTurn), piece, joinSideBySide, Near))
                 {
                     into = other;
-                    via = base2;
+                    via = wood;
                 }
             }
             if (into == null) return;
@@ -1126,9 +1126,9 @@ namespace CalneNia
             ItemRigidbody c = pole != null ? pole.itemRigidbodyC : null;
             Rigidbody body = c != null ? c.GetBody() : null;
             SimpleFloatingObject floater = c != null ? RodFloatPatch.floater(c) : null;
-            BoxCollider frame = pole != null ? pole.GetComponent<BoxCollider>() : null;
+            BoxCollider box = pole != null ? pole.GetComponent<BoxCollider>() : null;
             // Without a body, a float, a base box or any rider, the rigidbody is set back instead.
-            if (body == null || floater == null || frame == null || load.things.Count == 0)
+            if (body == null || floater == null || box == null || load.things.Count == 0)
             {
                 Unsteady(load);
                 return;
@@ -1138,18 +1138,18 @@ namespace CalneNia
             // The center is the mass-weighted mean of the box centers in the base frame. Example:
             // base 2 kg centered at z = -1 and a 1 kg rider at (0, 0.1, -1): (0, 0.1, -3)/3 = (0,
             // 0.033, -1). With a total of 0 the base box center is used.
-            Vector3 center = frame.center * pole.mass;
+            Vector3 center = box.center * pole.mass;
             foreach (Thing thing in load.things)
             {
                 if (thing.hung || thing.item == null) continue;
                 BoxCollider tc = thing.item.GetComponent<BoxCollider>();
                 center += (thing.at + thing.turn * (tc != null ? tc.center : Vector3.zero)) * thing.item.mass;
             }
-            center = total > 0f ? center / total : frame.center;
+            center = total > 0f ? center / total : box.center;
             // Each box's inertia is taken about the group center and summed along the base's axes,
             // so the tensor rotation is set to identity. GroupInertia then works from that sum,
             // the body's mass and the group total.
-            Vector3 diag = Rules.BoxInertia(frame.size, pole.mass, Quaternion.identity, frame.center - center);
+            Vector3 diag = Rules.BoxInertia(box.size, pole.mass, Quaternion.identity, box.center - center);
             foreach (Thing thing in load.things)
             {
                 if (thing.hung || thing.item == null) continue;
