@@ -212,8 +212,8 @@ namespace CalneNia
             var look = pole.transform.Find("wood pole held look");
             if (!look) return;
             var hands = TestEye?.Invoke() ?? pole.held.transform;
-            var (at, axis) = PuntPose(pole, hands, Time.time);
-            look.SetPositionAndRotation(at, axis);
+            var (at, turn) = PuntPose(pole, hands, Time.time);
+            look.SetPositionAndRotation(at, turn);
         }
 
         // Brace and punt keys for the held pole.

@@ -279,9 +279,9 @@ internal sealed class RodHeave : MonoBehaviour
             }
             // Angular velocity is rotated into the inertia tensor's principal frame by the
             // conjugate rotation, the drag torque is found there, then rotated back.
-            Quaternion of = rot * body.inertiaTensorRotation;
-            total += of * Rules.TurnDragTorque(
-                new Quaternion(-of.x, -of.y, -of.z, of.w) * angVel, body.inertiaTensor,
+            Quaternion principal = rot * body.inertiaTensorRotation;
+            total += principal * Rules.TurnDragTorque(
+                new Quaternion(-principal.x, -principal.y, -principal.z, principal.w) * angVel, body.inertiaTensor,
                 floater._dragInWaterRotational, Time.fixedDeltaTime);
         }
         if (total != Vector3.zero) body.AddTorque(total, ForceMode.Force);
