@@ -492,7 +492,7 @@ namespace CalneNia
         public static int TearSeed(float[] sides)
         {
             int seed = 17;
-            foreach (int side in sides.Select(x => (int)Math.Round((double)(x * 10f))).OrderBy(x => x))
+            foreach (int side in sides.Select(x => (int)Math.Round(x * 10f)).OrderBy(x => x))
                 seed = seed * 31 + side;
             return seed;
         }
@@ -1127,7 +1127,7 @@ namespace CalneNia
         /// give 0. Rounding is to even, so 0.5 itself gives 0.
         /// </summary>
         public static int PlankTextureLoad(float value) =>
-            float.IsNaN(value) || value < 0.5f || value > PlankTextureNames.Length - 0.5f ? 0 : (int)Math.Round((double)value);
+            float.IsNaN(value) || value < 0.5f || value > PlankTextureNames.Length - 0.5f ? 0 : (int)Math.Round(value);
 
         /// <summary>
         /// After rounding, accepts values from PlankCustomLeast up to 24, the last sail colour, and
@@ -1136,7 +1136,7 @@ namespace CalneNia
         public static int PlankColourLoad(float value)
         {
             if (float.IsNaN(value) || float.IsInfinity(value)) return 0;
-            double rounded = Math.Round((double)value);
+            double rounded = Math.Round(value);
             if (!(rounded >= PlankCustomLeast) || !(rounded <= SailColourNames.Length)) return 0;
             return (int)rounded;
         }
@@ -1749,7 +1749,7 @@ namespace CalneNia
         /// 1.7.
         /// </summary>
         public static float PlankLength(int code) =>
-            code > 0 && code < PlankLengthCodes ? (float)Math.Round((double)(PlankMinLength + (code - 1) * PlankLengthStep), 1) : PlankLength0;
+            code > 0 && code < PlankLengthCodes ? (float)Math.Round(PlankMinLength + (code - 1) * PlankLengthStep, 1) : PlankLength0;
 
         public static float PlankWidth(int steps) => PlankWidth0 * (1f + PlankWidthStep * Clamp(steps, PlankMinWidthSteps, PlankMaxWidthSteps));
 
@@ -2228,7 +2228,7 @@ namespace CalneNia
         /// up 1) gives halfUp.
         /// </summary>
         public static float RestLift(float side, float up, float halfSide, float halfUp, bool round) =>
-            round ? halfSide * (float)Math.Sqrt((double)(side * side + up * up))
+            round ? halfSide * (float)Math.Sqrt(side * side + up * up)
                 : halfSide * Math.Abs(side) + halfUp * Math.Abs(up);
 
         /// <summary>
