@@ -937,8 +937,8 @@ namespace CalneNia
         /// cos 45° (about 0.707).
         /// </summary>
         public static bool SnapStandsUp(float along, int keptKind) =>
-            keptKind == 3 || keptKind == 5 || keptKind == 6 || keptKind == 9 ? along >= Math.Cos(SnapTurn * Math.PI / 180 * 1.5) :
-            keptKind == 1 || keptKind == 2 || keptKind == 4 || keptKind == 7 || keptKind == 8 ? along > Math.Sin(SnapTurn * Math.PI / 180 * 1.5) :
+            keptKind == SnapEndFace || keptKind == SnapPosts || keptKind == SnapFrameSquare || keptKind == SnapStanding ? along >= Math.Cos(SnapTurn * Math.PI / 180 * 1.5) :
+            keptKind == SnapBeside || keptKind == SnapEnds || keptKind == SnapSquare || keptKind == SnapFrameBeside || keptKind == SnapFrameFace ? along > Math.Sin(SnapTurn * Math.PI / 180 * 1.5) :
             along >= Math.Cos(SnapTurn * Math.PI / 180);
 
         /// <summary>
@@ -1303,7 +1303,7 @@ namespace CalneNia
         /// across offset and the facing have the same sign, and −1 when they differ.
         /// </summary>
         public static float PuntSide(float across, float facing, float was) =>
-            Math.Abs(across) < 0.05f ? was : (across > 0) == (facing >= 0) ? 1 : -1;
+            Math.Abs(across) < PuntSideDeadBand ? was : (across > 0) == (facing >= 0) ? 1 : -1;
         /// <summary>
         /// A negative bottom distance means the free tip length is used. Otherwise the bottom
         /// distance is divided by the upright factor, floored at 0.5, and capped at free. Bottom
@@ -1778,7 +1778,7 @@ namespace CalneNia
         /// A pallet counts as roped only when it has slots and every one is both loaded and nailed.
         /// </summary>
         public static bool Roped(int slots, int loaded, int nailed) => slots > 0 && loaded == slots && nailed == slots;
-        public static int PoleBundlesAt(bool shared) => shared ? 6 : 9;
+        public static int PoleBundlesAt(bool shared) => shared ? KiciaPoleBundles : VendorPoleBundles;
         public static int PoleColumnsAt(bool shared) => 3;
 
         /// <summary>
@@ -2247,7 +2247,7 @@ namespace CalneNia
                 int b = (i + 1) % 3, c = (i + 2) % 3;
                 if (Math.Abs(off[b]) > h[b] + near || Math.Abs(off[c]) > h[c] + near) continue;
                 float side = off[i] >= 0 ? 1 : -1;
-                if (vert[i] * side > -0.05f) continue;
+                if (vert[i] * side > -LieFacing) continue;
                 var normal = on.box.Axis(i) * side;
                 float rx = Vector3.Dot(item.box.x, normal), ry = Vector3.Dot(item.box.y, normal);
                 float sideways = RestLift(rx, ry, item.halfSide, item.halfUp, item.pole);
