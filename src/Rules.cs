@@ -1604,13 +1604,13 @@ namespace CalneNia
                 return ev3 != 0 || ev2 < 0 || ev2 > 6 ? default : new GroupRecord { kind = ev4 == GroupHeldMark ? GroupHeld : GroupBase, up = (int)ev2 };
             if (ev4 > GroupRiderMark || ev4 < GroupRiderMark - GroupLinkTop ||
                 ev2 < 0 || ev2 >= GroupWhole || ev3 < 0 || ev3 >= GroupWhole) return default;
-            int eN = (int)ev2, je = (int)ev3, leader = (int)(GroupRiderMark - ev4);
+            int first = (int)ev2, second = (int)ev3, leader = (int)(GroupRiderMark - ev4);
             // Example round trip: base id 70000 with link id 300 is written as 2888048, 32769 and
             // GroupRiderMark. Reading gives 4464 | 1<<16 = 70000 and 44 | 1<<8 = 300. A base id of
             // zero or less reads as empty.
-            int id = eN & 0xFFFF | (je & 0x7FFF) << 16;
+            int id = first & 0xFFFF | (second & 0x7FFF) << 16;
             return id <= 0 ? default : new GroupRecord {
-                kind = GroupRider, baseId = id, linkId = eN >> 16 | je >> 15 << 8 | leader << 17 };
+                kind = GroupRider, baseId = id, linkId = first >> 16 | second >> 15 << 8 | leader << 17 };
         }
         /// <summary>
         /// Codes 1–6 stand for +x, −x, +y, −y, +z and −z along the dominant axis, with ties going
@@ -1652,13 +1652,13 @@ namespace CalneNia
                 return;
             }
             if (r.kind != GroupRider || r.baseId <= 0) return;
-            int eN = r.baseId, je = r.linkId > 0 ? r.linkId : 0;
+            int baseId = r.baseId, linkId = r.linkId > 0 ? r.linkId : 0;
             // Each of the first two floats carries at most 24 bits, so GroupRead's GroupWhole
             // check accepts them and the float keeps every bit. A negative link id is written as
             // 0.
-            ev2 = eN & 0xFFFF | (je & 0xFF) << 16;
-            ev3 = eN >> 16 & 0x7FFF | (je >> 8 & 0x1FF) << 15;
-            ev4 = GroupRiderMark - (je >> 17 & GroupLinkTop);
+            ev2 = baseId & 0xFFFF | (linkId & 0xFF) << 16;
+            ev3 = baseId >> 16 & 0x7FFF | (linkId >> 8 & 0x1FF) << 15;
+            ev4 = GroupRiderMark - (linkId >> 17 & GroupLinkTop);
         }
         private static bool Whole(float f) => !float.IsNaN(f) && !float.IsInfinity(f) && f == Math.Floor(f);
         public struct GroupRecord { public int kind, baseId, linkId, up; }
