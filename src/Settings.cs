@@ -93,7 +93,7 @@ namespace CalneNia
         /// is that choice.
         /// </summary>
         internal static double DryingSpeed { get { return Rules.DryingSpeed(DryingSpeedOption != null ? (int)DryingSpeedOption.Value : 0, WaterDamageSpeed); } }
-        internal static int LanternCover { get { return LanternCoverOption?.Value ?? 70; } }
+        internal static int LanternCover { get { return LanternCoverOption?.Value ?? Rules.LanternCoverDefault; } }
 
         /// <summary>
         /// The option is written only when the clicked index differs from the stored one, so
@@ -145,8 +145,8 @@ namespace CalneNia
                 new ConfigDescription("How fast wet cargo dries.", null,
                     new ConfigurationManagerAttributes { CustomDrawer = DryingSpeedButtons }));
             // The value is kept between 20 and 90, and each change notifies Lanterns.
-            LanternCoverOption = config.Bind("Cargo", "Lantern drying as % covered", 70,
-                new ConfigDescription("Near a lit lantern, cargo dries as if this % covered. Big lantern: 20% less.", new AcceptableValueRange<int>(20, 90)));
+            LanternCoverOption = config.Bind("Cargo", "Lantern drying as % covered", Rules.LanternCoverDefault,
+                new ConfigDescription("Near a lit lantern, cargo dries as if this % covered. Big lantern: 20% less.", new AcceptableValueRange<int>(Rules.LanternCoverLeast, Rules.LanternCoverMost)));
             LanternCoverOption.SettingChanged += (s, e) => Lanterns.Changed();
             // A local helper that binds one keyboard shortcut with a display name and a sort Order
             // for the configuration manager.
@@ -219,9 +219,9 @@ namespace CalneNia
             PlankColourCode = config.Bind("Wood plank", "Plank color code", "#FFFFFF",
                 new ConfigDescription("#RRGGBB for Custom Color.", null, new ConfigurationManagerAttributes { Browsable = false }));
             PlankWeight = config.Bind("Wood plank", "Plank weight", 5f,
-                new ConfigDescription("Weight of a shop-size plank. Other sizes scale by volume.", new AcceptableValueRange<float>(0.01f, 10f), new ConfigurationManagerAttributes { CustomDrawer = WoodWeights.DrawPlank }));
+                new ConfigDescription("Weight of a shop-size plank. Other sizes scale by volume.", new AcceptableValueRange<float>(Rules.WoodLeast, Rules.PlankWeightMost), new ConfigurationManagerAttributes { CustomDrawer = WoodWeights.DrawPlank }));
             PoleWeight = config.Bind("Wood pole", "Pole weight", 2f,
-                new ConfigDescription("Weight per meter of pole. Thicker poles weigh more.", new AcceptableValueRange<float>(0.01f, 2f), new ConfigurationManagerAttributes { CustomDrawer = WoodWeights.DrawPole }));
+                new ConfigDescription("Weight per meter of pole. Thicker poles weigh more.", new AcceptableValueRange<float>(Rules.WoodLeast, Rules.PoleWeightMost), new ConfigurationManagerAttributes { CustomDrawer = WoodWeights.DrawPole }));
             JoinSideBySide = config.Bind("Wood plank", "Join side by side", true,
                 "Pick up planks or poles nailed side by side together.");
             // Either weight changing calls WoodWeights.Changed.
