@@ -86,11 +86,11 @@ namespace CalneNia {
                 return;
             }
             // free-handed, or holding the pack; a nailed cover can only be mended
-            bool sling = pointer ? Tarps.HoldsPack(pointer) : Tarps.HoldingPack;
+            bool pack = pointer ? Tarps.HoldsPack(pointer) : Tarps.HoldingPack;
             // Holding anything other than the pack, the prompt is left as it is.
-            if (held && !sling) return;
+            if (held && !pack) return;
             if (knot.Nailed) {
-                if (!sling) return;
+                if (!pack) return;
                 showR.Invoke(__instance);
                 ___controlsText.text = NailedRepair;
                 return;
@@ -99,7 +99,7 @@ namespace CalneNia {
             showR.Invoke(__instance);
             // Both buttons apply: the left unties, and the right repairs with the pack or changes
             // the colour without it.
-            ___controlsText.text = sling ? Repair : Change;
+            ___controlsText.text = pack ? Repair : Change;
         }
     }
 
