@@ -62,7 +62,7 @@ namespace CalneNia {
                     ship = ship,
                     corners = shifting.SelectMany(v => new[] { v.x, v.y, v.z }).ToArray(),
                     turns = turns.SelectMany(q => new[] { q.x, q.y, q.z, q.w }).ToArray(),
-                    wear = 100f - t.Health,
+                    wear = Rules.TarpFullHealth - t.Health,
                     colour = t.colour,
                     nailed = t.nailed
                 });
@@ -142,14 +142,14 @@ namespace CalneNia {
                     .Select(i => new Quaternion(s.turns[4 * i], s.turns[4 * i + 1], s.turns[4 * i + 2], s.turns[4 * i + 3])).ToArray();
                 // Wear is clamped to 0..100 and turned back into health: a wear of 30 gives 70,
                 // and a wear of -5 gives 100.
-                float wear = 100f - Mathf.Clamp(s.wear, 0f, 100f);
+                float health = Rules.TarpFullHealth - Mathf.Clamp(s.wear, 0f, Rules.TarpFullHealth);
                 try {
                     if (s.ship >= 0) {
                         // The deck frame is looked up from the saved index; if the ship can't be
                         // found, the record is logged and skipped.
                         Transform frame = FrameOf(Pledges.Find(s.ship));
                         if (!(bool)frame) { Plugin.Log?.LogWarning("A canvas tarp's ship (" + s.ship + ") is gone; the tarp is dropped."); continue; }
-                        TarpCloth.Build(frame, true, shifting, turns, wear, null, null, s.colour, s.nailed);
+                        TarpCloth.Build(frame, true, shifting, turns, health, null, null, s.colour, s.nailed);
                     } else {
                         // back from real coordinates into the floating origin frame
                         Transform root = FloatingOriginManager.instance.transform;
@@ -157,7 +157,7 @@ namespace CalneNia {
                         // the floating origin's local space.
                         shifting = shifting.Select(p => root.InverseTransformPoint(FloatingOriginManager.instance.RealPosToShiftingPos(p))).ToArray();
                         turns = turns.Select(q => Quaternion.Inverse(root.rotation) * q).ToArray();
-                        TarpCloth.Build(root, false, shifting, turns, wear, null, null, s.colour, s.nailed);
+                        TarpCloth.Build(root, false, shifting, turns, health, null, null, s.colour, s.nailed);
                     }
                 } catch (Exception e) { Plugin.Log?.LogError("A canvas tarp could not be rebuilt; it is dropped. " + e); }
             }

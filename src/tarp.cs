@@ -23,7 +23,7 @@ namespace CalneNia {
         internal Cloth cloth;
         internal GameObject[] knots;
         internal double startClock;
-        internal float startHealth = 100f;
+        internal float startHealth = Rules.TarpFullHealth;
         internal bool torn, nailed;
         internal float shown = -1f, sky;
         internal Material material;
@@ -184,9 +184,9 @@ namespace CalneNia {
                 if (UISoundPlayer.instance) UISoundPlayer.instance.PlayUISound(UISounds.small_knock, 1f, 0.7f);
             }
             if (h.heldRotationOffset > -35f) back = false;
-            h.heldRotationOffset += Time.deltaTime * 550f * (back ? 1 : -1);
+            h.heldRotationOffset += Time.deltaTime * Rules.KnotSwingSpeed * (back ? 1 : -1);
             // The cover is nailed after two seconds of holding the hammer on one of its knots.
-            if (timer < 2f) return false;
+            if (timer < Rules.KnotNailSeconds) return false;
             tarp.nailed = true;
             if (UISoundPlayer.instance) UISoundPlayer.instance.PlayUISound(UISounds.door_stuff_snap, 1f, 0.6f);
             Plugin.Log?.LogInfo("Canvas tarp nailed: all " + (tarp.knots?.Length ?? 0) + " knots.");
