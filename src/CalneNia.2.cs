@@ -53,8 +53,8 @@ namespace CalneNia
         {
             // b is the unhung thing that is the hook. If the hook isn't one, the pole's own
             // position stands in for it.
-            PoleCarry.Thing b = load.things.Find(h => (UnityEngine.Object)h.item == (UnityEngine.Object)t.hook && !h.hung);
-            Transform a = ((UnityEngine.Component)t.item).transform, hk = ((UnityEngine.Component)t.hook).transform;
+            PoleCarry.Thing b = load.things.Find(h => h.item == t.hook && !h.hung);
+            Transform a = t.item.transform, hk = t.hook.transform;
             // The part keeps its current world rotation and doesn't turn with the pole. With the
             // hook's thing at (1,0,0) on an unrotated pole at the origin, a part 0.2 below its
             // hook lands at (1,-0.2,0).
@@ -65,17 +65,17 @@ namespace CalneNia
         internal static void Draw(GoPointerTargeter targeter)
         {
             // Stops when the mod is off, the targeter is gone or it isn't aiming.
-            if (!PoleCarry.Active || !(bool)(UnityEngine.Object)targeter || !active(targeter)) return;
+            if (!PoleCarry.Active || !targeter || !active(targeter)) return;
 
-            GoPointer gp = ((UnityEngine.Component)targeter).GetComponent<GoPointer>();
-            var kit = (bool)(UnityEngine.Object)gp ? gp.GetHeldItem() as ShipItem : null;
+            GoPointer gp = targeter.GetComponent<GoPointer>();
+            var kit = gp ? gp.GetHeldItem() as ShipItem : null;
             PoleCarry.Load load = PoleCarry.Of(kit);
             if (load == null || load.things.Count == 0) return;
 
             MeshFilter f = kit.GetComponent<MeshFilter>();
             Material m = material(targeter);
             // Draws only while the targeter is previewing this very pole's mesh.
-            if (!(bool)(UnityEngine.Object)f || activeMesh(targeter) != f.sharedMesh || !(bool)(UnityEngine.Object)m) return;
+            if (!f || activeMesh(targeter) != f.sharedMesh || !m) return;
 
             Pose pose = new Pose(activePos(targeter), activeRot(targeter));
             // Early returns leave the previous list in place, so ShownFrame tells which frame
@@ -86,14 +86,14 @@ namespace CalneNia
             foreach (PoleCarry.Thing t in load.things)
             {
                 // Skips destroyed items, and hung items whose hook is gone.
-                if (!(bool)(UnityEngine.Object)t.item || (t.hung && !(bool)(UnityEngine.Object)t.hook)) continue;
+                if (!t.item || (t.hung && !t.hook)) continue;
                 Pose part = Place(load, t, pose);
                 Shown.Add(new KeyValuePair<ShipItem, Pose>(t.item, part));
                 // toPart carries the item's current world space to its ghost pose, so each child
                 // renderer keeps its offset from the item.
                 Matrix4x4 toPart = Matrix4x4.TRS(part.position, part.rotation, Vector3.one)
-                    * ((UnityEngine.Component)t.item).transform.worldToLocalMatrix;
-                ((UnityEngine.Component)t.item).GetComponentsInChildren(false, renderers);
+                    * t.item.transform.worldToLocalMatrix;
+                t.item.GetComponentsInChildren(false, renderers);
                 // The shared list is refilled for each part, and false leaves out inactive
                 // children.
                 foreach (Renderer r in renderers)
@@ -103,7 +103,7 @@ namespace CalneNia
                     // kinds are skipped.
                     Mesh mesh = r is SkinnedMeshRenderer s ? s.sharedMesh
                         : r is MeshRenderer ? r.GetComponent<MeshFilter>()?.sharedMesh : null;
-                    if (!(bool)(UnityEngine.Object)mesh) continue;
+                    if (!mesh) continue;
                     Matrix4x4 at = toPart * r.transform.localToWorldMatrix;
                     // There is one draw per submesh, all with the targeter's single material on
                     // layer 0.

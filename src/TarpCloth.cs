@@ -74,13 +74,13 @@ namespace CalneNia {
             t.colour = colour ?? "";
             t.nailed = nailed;
             t.knots = corners.Select((at, i) => Knot(t, i)).ToArray();
-            if (holders != null && holders.Any(h => (bool)h)) Holders[t] = holders;
+            if (holders != null && holders.Any(h => h)) Holders[t] = holders;
             Tarp.Made.Add(t);
             Fade(t, t.Health);
             cover.SetActive(true);
             // Nailed poles already standing under it hold it up.
-            foreach (ShipItem pole in WoodPoles.Live.Where(p => (bool)p && p.nailed)) if (Under(t, pole)) Hold(t, pole, true);
-            if ((bool)pack) Tarps.UseUp(pack);
+            foreach (ShipItem pole in WoodPoles.Live.Where(p => p && p.nailed)) if (Under(t, pole)) Hold(t, pole, true);
+            if (pack) Tarps.UseUp(pack);
             Plugin.Log?.LogInfo("Canvas tarp " + (pack ? "tied" : "rebuilt") + ": " + corners.Length + " corners "
                                 + (onShip ? "on " + parent.name : "ashore") + ", health "
                                 + t.Health.ToString("F0", CultureInfo.InvariantCulture)
@@ -187,7 +187,7 @@ namespace CalneNia {
         // The wearing setting is changing: each tarp keeps the wear it had under the old setting
         // and starts its clock again. Returns the setting now in force, to pass back next time.
         internal static bool Rebase(bool wasWearing) {
-            foreach (Tarp t in Tarp.All.Concat(Tarp.Made).Where(x => (bool)x).Distinct()) t.Rebase(wasWearing);
+            foreach (Tarp t in Tarp.All.Concat(Tarp.Made).Where(x => x).Distinct()) t.Rebase(wasWearing);
             return Settings.TarpWearing;
         }
 
@@ -196,8 +196,8 @@ namespace CalneNia {
         // changed.
         internal static int PoleMoved(ShipItem pole, bool leaving) {
             int changed = 0;
-            foreach (Tarp t in Tarp.All.Where(x => (bool)x && (bool)x.cloth).ToList())
-                if (Hold(t, pole, !leaving && (bool)pole && pole.nailed && Under(t, pole))) changed++;
+            foreach (Tarp t in Tarp.All.Where(x => x && x.cloth).ToList())
+                if (Hold(t, pole, !leaving && pole && pole.nailed && Under(t, pole))) changed++;
             return changed;
         }
 
@@ -215,8 +215,8 @@ namespace CalneNia {
             CapsuleCollider[] had = t.cloth.capsuleColliders ?? new CapsuleCollider[0];
             CapsuleCollider tent = pole ? TentPole(pole, holds) : null;
             if (!tent || had.Contains(tent) == holds) return false;
-            t.cloth.capsuleColliders = holds ? had.Where(c => (bool)c).Concat(new[] { tent }).ToArray()
-                                             : had.Where(c => (bool)c && c != tent).ToArray();
+            t.cloth.capsuleColliders = holds ? had.Where(c => c).Concat(new[] { tent }).ToArray()
+                                             : had.Where(c => c && c != tent).ToArray();
             return true;
         }
 

@@ -28,14 +28,14 @@ namespace CalneNia {
             List<TarpState> list = waiting != null ? new List<TarpState>(waiting) : new();
             // Unity's bool conversion is false for destroyed objects, so this drops entries whose
             // objects have been destroyed.
-            Tarp.Made.RemoveAll(x => !(bool)x); // drop ones that have gone
+            Tarp.Made.RemoveAll(x => !x); // drop ones that have gone
             // Awake never runs on an object that was never active, so such a tarp is missing from
             // All and is picked up from Made; Distinct keeps a tarp listed in both from being
             // saved twice.
             foreach (Tarp t in Tarp.All.Concat(Tarp.Made.Where(x => x.gameObject.scene.IsValid() && !x.gameObject.activeInHierarchy))
-                                        .Where(x => (bool)x).Distinct()) {
-                Transform parent = (bool)t ? t.transform.parent : null;
-                if (!(bool)parent || t.corners == null) continue; // mid-teardown, or never finished
+                                        .Where(x => x).Distinct()) {
+                Transform parent = t ? t.transform.parent : null;
+                if (!parent || t.corners == null) continue; // mid-teardown, or never finished
                 // Corners and turns are local to the tarp's transform; they are turned into world
                 // points and world rotations first.
                 Vector3[] shifting = t.corners.Select(t.transform.TransformPoint).ToArray();
@@ -45,10 +45,10 @@ namespace CalneNia {
                 if (t.onShip) {
                     // write the points in the frame of the ship's walkable deck
                     PurchasableBoat boat = Up<PurchasableBoat>(parent);
-                    Transform frame = (bool)boat ? FrameOf(boat) : null;
+                    Transform frame = boat ? FrameOf(boat) : null;
                     // A negative index from Pledges is treated as a ship it does not know.
-                    ship = (bool)boat ? Pledges.Index(boat) : -1;
-                    if (!(bool)frame || ship < 0) continue; // no deck frame, or an unknown ship: not kept
+                    ship = boat ? Pledges.Index(boat) : -1;
+                    if (!frame || ship < 0) continue; // no deck frame, or an unknown ship: not kept
                     shifting = shifting.Select(frame.InverseTransformPoint).ToArray();
                     turns = turns.Select(q => Quaternion.Inverse(frame.rotation) * q).ToArray();
                 } else {
@@ -74,7 +74,7 @@ namespace CalneNia {
         /// null at the root.
         /// </summary>
         internal static T Up<T>(Transform t) where T : Component {
-            for (; (bool)t; t = t.parent) { T c = t.GetComponent<T>(); if ((bool)c) return c; }
+            for (; t; t = t.parent) { T c = t.GetComponent<T>(); if (c) return c; }
             return null;
         }
         // A saved record, checked again before it builds anything.
@@ -96,10 +96,10 @@ namespace CalneNia {
             // Inactive children are searched too. Walk colliders tagged EmbarkColPlayer are
             // preferred, otherwise the first walk collider is taken. A null ship, or one with no
             // walk collider, gives null.
-            BoatEmbarkCollider walkway = (bool)ship ? ship.GetComponentsInChildren<BoatEmbarkCollider>(true)
+            BoatEmbarkCollider walkway = ship ? ship.GetComponentsInChildren<BoatEmbarkCollider>(true)
                 .Where(c => c.walkCollider)
                 .OrderBy(c => c.CompareTag("EmbarkColPlayer") ? 0 : 1).FirstOrDefault() : null;
-            return (bool)walkway ? walkway.transform.parent : null;
+            return walkway ? walkway.transform.parent : null;
         }
         // --- restoring ---------------------------------------------------------------
         internal static void Clear() {
@@ -108,14 +108,14 @@ namespace CalneNia {
             TarpRain.ClearRain();
             // every tarp in the scene is removed
             foreach (Tarp t in Tarp.All.Concat(UnityEngine.Resources.FindObjectsOfTypeAll<Tarp>()
-                         .Where(x => (bool)x && x.gameObject.scene.IsValid())).Distinct().ToList())
-                if ((bool)t) UnityEngine.Object.Destroy(t.gameObject);
+                         .Where(x => x && x.gameObject.scene.IsValid())).Distinct().ToList())
+                if (t) UnityEngine.Object.Destroy(t.gameObject);
         }
         internal static void Loaded() {
             // Both saved lists are read together, and a null list counts as empty.
             List<TarpState> saved = (World.State.tarps ?? new List<TarpState>()).Concat(World.State.otherTarps ?? new List<TarpState>()).ToList();
             // With nothing saved, or no plugin to run a coroutine on, no rebuild is started.
-            if (saved.Count == 0 || !(bool)Plugin.Instance) return;
+            if (saved.Count == 0 || !Plugin.Instance) return;
             waiting = new List<TarpState>(saved);
             // The same list object is handed to Rebuild so it can later check that waiting still
             // refers to it.
@@ -148,7 +148,7 @@ namespace CalneNia {
                         // The deck frame is looked up from the saved index; if the ship can't be
                         // found, the record is logged and skipped.
                         Transform frame = FrameOf(Pledges.Find(s.ship));
-                        if (!(bool)frame) { Plugin.Log?.LogWarning("A canvas tarp's ship (" + s.ship + ") is gone; the tarp is dropped."); continue; }
+                        if (!frame) { Plugin.Log?.LogWarning("A canvas tarp's ship (" + s.ship + ") is gone; the tarp is dropped."); continue; }
                         TarpCloth.Build(frame, true, shifting, turns, health, null, null, s.colour, s.nailed);
                     } else {
                         // back from real coordinates into the floating origin frame

@@ -81,7 +81,7 @@ namespace CalneNia {
             }
             yield return new WaitForSeconds(2f);
             // once the cloth has settled, its shape is the cover
-            if (!torn && (bool)cloth && cloth.vertices.Length == layout.points.Length) {
+            if (!torn && cloth && cloth.vertices.Length == layout.points.Length) {
                 SetCover(cloth.vertices);
                 TarpCover.RecheckUnder(this);
             }
@@ -90,8 +90,8 @@ namespace CalneNia {
         void OnDestroy() {
             All.Remove(this);
             // Each tarp owns its material and texture, and both are destroyed with it.
-            if ((bool)material) Destroy(material);
-            if ((bool)texture) Destroy(texture);
+            if (material) Destroy(material);
+            if (texture) Destroy(texture);
         }
     }
 
@@ -117,7 +117,7 @@ namespace CalneNia {
         /// Null unless the knot is being looked at.
         /// </summary>
         internal GoPointer By => isLookedAt ? pointedAtBy : null;
-        internal bool Nailed => (bool)tarp && tarp.nailed;
+        internal bool Nailed => tarp && tarp.nailed;
         internal void Unlook() { isLookedAt = false; pointedAtBy = null; }
         public override void OnActivate(GoPointer activatingPointer) {
             if (!Nailed) Tarps.Untie(tarp, corner, activatingPointer);
