@@ -65,14 +65,14 @@ static class TarpCover
         {
             // During a scan the roof's data is cached per cloth; a null
             // triangle list means the roof has no readable mesh.
-            if (scanDepth > 0 && scanRoofs.TryGetValue(roof, out var hit))
+            if (scanDepth > 0 && scanRoofs.TryGetValue(roof, out var cached))
             {
-                if (hit.tri == null || !Crosses(roof.transform, hit.v, hit.tri, hit.aabb, p, up * reach))
+                if (cached.tri == null || !Crosses(roof.transform, cached.v, cached.tri, cached.aabb, p, up * reach))
                     continue;
                 return true;
             }
-            var body = roof.GetComponent<SkinnedMeshRenderer>();
-            Mesh mesh = body ? body.sharedMesh : null;
+            var skin = roof.GetComponent<SkinnedMeshRenderer>();
+            Mesh mesh = skin ? skin.sharedMesh : null;
             if (!mesh) { if (scanDepth > 0) scanRoofs[roof] = (null, null, default); continue; }
             if (!roofTriangles.TryGetValue(mesh, out int[] tri))
                 tri = roofTriangles[mesh] = mesh.isReadable ? mesh.triangles : null;
@@ -136,9 +136,9 @@ static class TarpCover
     internal static void RecheckUnder(Tarp t)
     {
         if (!t || t.coverShape == null) return;
-        var nt = t.cloth ? t.cloth.transform : t.transform;
-        var aabb = new Bounds(nt.TransformPoint(t.coverShape[0]), Vector3.zero);
-        foreach (var p in t.coverShape) aabb.Encapsulate(nt.TransformPoint(p));
+        var space = t.cloth ? t.cloth.transform : t.transform;
+        var aabb = new Bounds(space.TransformPoint(t.coverShape[0]), Vector3.zero);
+        foreach (var p in t.coverShape) aabb.Encapsulate(space.TransformPoint(p));
 
         // On a boat the recheck goes through the vessel's own frame.
         if (t.onShip)

@@ -24,10 +24,10 @@ namespace CalneNia
             TarpKnot knot = Tarps.PointedKnot(activatingPointer);
             if (knot && knot.tarp)
             {
-                string fixedIt = Tarps.Repair(knot.tarp, held);
-                if (fixedIt != null)
+                string said = Tarps.Repair(knot.tarp, held);
+                if (said != null)
                 {
-                    Notice.Show(fixedIt);
+                    Notice.Show(said);
                 }
                 // The original is skipped once the pack has handled the press, even when nothing
                 // changed and no notice shows.

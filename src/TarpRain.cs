@@ -89,19 +89,19 @@ static class TarpRain
         var toFrame = frame.worldToLocalMatrix
             * (t.cloth ? t.cloth.transform : t.transform).localToWorldMatrix;
         var v = t.layout.points.Select(toFrame.MultiplyPoint3x4).ToArray();
-        int hits = 0, total = 0;
+        int open = 0, total = 0;
         foreach (var p in SkyPoints(TopOutline(t.corners), SkyRays))
         {
-            // Samples outside the mesh's footprint count toward neither hits nor total.
+            // Samples outside the mesh's footprint count toward neither the open count nor the total.
             if (SheetTop(v, t.layout.triangles, p.x, p.y) is not float y) continue;
             var top = new Vector3(p.x, y + SkyLift, p.y);
             total++;
             if (!WalkAbove(walk.TransformPoint(top), walk.up, walk, rigging)
                 && !TarpCover.CoverAbove(frame.TransformPoint(top), frame.up, SkyReach, t))
-                hits++;
+                open++;
         }
         // With no usable samples, sky is 0. For example, 18 open points out of 24 give 0.75.
-        t.sky = total > 0 ? (float)hits / total : 0;
+        t.sky = total > 0 ? (float)open / total : 0;
         t.skyKnown = true;
     }
 

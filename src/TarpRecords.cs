@@ -38,7 +38,7 @@ namespace CalneNia {
                 if (!parent || t.corners == null) continue; // mid-teardown, or never finished
                 // Corners and turns are local to the tarp's transform; they are turned into world
                 // points and world rotations first.
-                Vector3[] shifting = t.corners.Select(t.transform.TransformPoint).ToArray();
+                Vector3[] points = t.corners.Select(t.transform.TransformPoint).ToArray();
                 Quaternion[] turns = t.turns.Select(q => t.transform.rotation * q).ToArray();
                 // -1 marks a ground tarp, the lowest ship value ValidRecord accepts.
                 int ship = -1;
@@ -49,18 +49,18 @@ namespace CalneNia {
                     // A negative index from Pledges is treated as a ship it does not know.
                     ship = boat ? Pledges.Index(boat) : -1;
                     if (!frame || ship < 0) continue; // no deck frame, or an unknown ship: not kept
-                    shifting = shifting.Select(frame.InverseTransformPoint).ToArray();
+                    points = points.Select(frame.InverseTransformPoint).ToArray();
                     turns = turns.Select(q => Quaternion.Inverse(frame.rotation) * q).ToArray();
                 } else {
                     // off a ship the points are kept in real coordinates, free of the floating origin's shifts
-                    shifting = shifting.Select(FloatingOriginManager.instance.ShiftingPosToRealPos).ToArray();
+                    points = points.Select(FloatingOriginManager.instance.ShiftingPosToRealPos).ToArray();
                 }
                 // Each corner is flattened to three floats and each turn to four, so four corners
                 // give 12 and 16 floats. Wear is stored as 100 minus health: a health of 70 is
                 // saved as 30.
                 list.Add(new TarpState {
                     ship = ship,
-                    corners = shifting.SelectMany(v => new[] { v.x, v.y, v.z }).ToArray(),
+                    corners = points.SelectMany(v => new[] { v.x, v.y, v.z }).ToArray(),
                     turns = turns.SelectMany(q => new[] { q.x, q.y, q.z, q.w }).ToArray(),
                     wear = Rules.TarpFullHealth - t.Health,
                     colour = t.colour,
@@ -136,7 +136,7 @@ namespace CalneNia {
             if (waiting != saved) yield break; // a newer load (or a new game) has claimed them
             foreach (TarpState s in saved) {
                 int count = s.corners.Length / 3;
-                Vector3[] shifting = Enumerable.Range(0, count)
+                Vector3[] points = Enumerable.Range(0, count)
                     .Select(i => new Vector3(s.corners[3 * i], s.corners[3 * i + 1], s.corners[3 * i + 2])).ToArray();
                 Quaternion[] turns = Enumerable.Range(0, count)
                     .Select(i => new Quaternion(s.turns[4 * i], s.turns[4 * i + 1], s.turns[4 * i + 2], s.turns[4 * i + 3])).ToArray();
@@ -149,15 +149,15 @@ namespace CalneNia {
                         // found, the record is logged and skipped.
                         Transform frame = FrameOf(Pledges.Find(s.ship));
                         if (!frame) { Plugin.Log?.LogWarning("A canvas tarp's ship (" + s.ship + ") is gone; the tarp is dropped."); continue; }
-                        TarpCloth.Build(frame, true, shifting, turns, health, null, null, s.colour, s.nailed);
+                        TarpCloth.Build(frame, true, points, turns, health, null, null, s.colour, s.nailed);
                     } else {
                         // back from real coordinates into the floating origin frame
                         Transform root = FloatingOriginManager.instance.transform;
                         // Undoes what Records did: real position to shifting position, then into
                         // the floating origin's local space.
-                        shifting = shifting.Select(p => root.InverseTransformPoint(FloatingOriginManager.instance.RealPosToShiftingPos(p))).ToArray();
+                        points = points.Select(p => root.InverseTransformPoint(FloatingOriginManager.instance.RealPosToShiftingPos(p))).ToArray();
                         turns = turns.Select(q => Quaternion.Inverse(root.rotation) * q).ToArray();
-                        TarpCloth.Build(root, false, shifting, turns, health, null, null, s.colour, s.nailed);
+                        TarpCloth.Build(root, false, points, turns, health, null, null, s.colour, s.nailed);
                     }
                 } catch (Exception e) { Plugin.Log?.LogError("A canvas tarp could not be rebuilt; it is dropped. " + e); }
             }

@@ -102,10 +102,10 @@ namespace CalneNia {
             // Checks every frame until the named child exists, then points the outline at it and
             // switches itself off.
             cakeslice.Outline outline = GetComponent<cakeslice.Outline>();
-            Transform peek = transform.Find(child);
-            if (!outline || !peek) return;
-            outline.meshFilter = peek.GetComponent<MeshFilter>();
-            outline.meshRenderer = peek.GetComponent<MeshRenderer>();
+            Transform look = transform.Find(child);
+            if (!outline || !look) return;
+            outline.meshFilter = look.GetComponent<MeshFilter>();
+            outline.meshRenderer = look.GetComponent<MeshRenderer>();
             enabled = false; // one is enough
         }
     }
