@@ -51,15 +51,15 @@ namespace CalneNia
         // A hung part keeps its world offset from its hook, moved to where the hook sits on the pole.
         private static Pose Hung(PoleCarry.Load load, PoleCarry.Thing t, Pose pole)
         {
-            // b is the unhung thing that is the hook. If the hook isn't one, the pole's own
+            // hookThing is the unhung thing that is the hook. If the hook isn't one, the pole's own
             // position stands in for it.
-            PoleCarry.Thing b = load.things.Find(h => h.item == t.hook && !h.hung);
-            Transform a = t.item.transform, hk = t.hook.transform;
+            PoleCarry.Thing hookThing = load.things.Find(h => h.item == t.hook && !h.hung);
+            Transform item = t.item.transform, hook = t.hook.transform;
             // The part keeps its current world rotation and doesn't turn with the pole. With the
             // hook's thing at (1,0,0) on an unrotated pole at the origin, a part 0.2 below its
             // hook lands at (1,-0.2,0).
-            return new Pose((b != null ? pole.position + pole.rotation * b.at : pole.position)
-                + (a.position - hk.position), a.rotation);
+            return new Pose((hookThing != null ? pole.position + pole.rotation * hookThing.at : pole.position)
+                + (item.position - hook.position), item.rotation);
         }
 
         internal static void Draw(GoPointerTargeter targeter)
@@ -68,11 +68,11 @@ namespace CalneNia
             if (!PoleCarry.Active || !targeter || !active(targeter)) return;
 
             GoPointer gp = targeter.GetComponent<GoPointer>();
-            var kit = gp ? gp.GetHeldItem() as ShipItem : null;
-            PoleCarry.Load load = PoleCarry.Of(kit);
+            var pole = gp ? gp.GetHeldItem() as ShipItem : null;
+            PoleCarry.Load load = PoleCarry.Of(pole);
             if (load == null || load.things.Count == 0) return;
 
-            MeshFilter f = kit.GetComponent<MeshFilter>();
+            MeshFilter f = pole.GetComponent<MeshFilter>();
             Material m = material(targeter);
             // Draws only while the targeter is previewing this very pole's mesh.
             if (!f || activeMesh(targeter) != f.sharedMesh || !m) return;

@@ -155,18 +155,18 @@ namespace CalneNia
             root.LookAt(head);
 
             bool plank = WoodPlanks.IsPlank(rod);
-            bool tracked = Settings.RodWeightShown;
+            bool weightShown = Settings.RodWeightShown;
             var angled = WoodPoles.Angle(rod, out char kind, out int angle);
             // Compares the rod reference, plank flag, health, weight setting, angle and font flag
             // with those of the last build; mass counts only while the weight is shown.
-            if (lineText == null || (object)rod != (object)lineFor || plank != linePlank || rod.health != lineHealth || tracked != lineWeight || (tracked && rod.mass != lineMass)
+            if (lineText == null || (object)rod != (object)lineFor || plank != linePlank || rod.health != lineHealth || weightShown != lineWeight || (weightShown && rod.mass != lineMass)
                 || angled != lineAngled || kind != lineKind || angle != lineAngle || degreeSign != lineDegree)
             {
                 lineText = (plank ? "wood plank " + WoodPlanks.SizeText(rod) : "wood pole " + WoodPoles.SizeText(rod)) + WeightText(rod) + WoodPoles.AngleText(rod, degreeSign);
                 lineFor = rod;
                 linePlank = plank;
                 lineHealth = rod.health;
-                lineWeight = tracked;
+                lineWeight = weightShown;
                 lineMass = rod.mass;
                 lineAngled = angled;
                 lineKind = kind;

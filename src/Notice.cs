@@ -102,10 +102,10 @@ namespace CalneNia
                     widest = Mathf.Max(widest, f.sharedMesh.bounds.size.x * Scale(f.transform, box.transform));
                 }
             }
-            float text = Scale(mesh.transform, box.transform);
+            float textScale = Scale(mesh.transform, box.transform);
             // The box width is converted into the text's local units. Example: a box 4 wide with a
             // text scale of 0.5 gives 8. A zero text scale yields 0, which leaves wrapping off.
-            return text > 0f ? widest / text : 0f;
+            return textScale > 0f ? widest / textScale : 0f;
         }
 
         private static float Scale(Transform t, Transform root)

@@ -87,28 +87,28 @@ namespace CalneNia
 
             var pole = WoodPoles.IsPole(rod);
             var punting = pole && ReferenceEquals(PoleBrace.Punting, rod);
-            bool endword = WoodPlanks.EndMode(rod);
+            bool endMode = WoodPlanks.EndMode(rod);
             bool held = PoleCarry.Carries(rod);
             // The snap line is offered for poles and end-mode planks, unless the rod is the one
             // being punted or braced.
-            bool snapped = (pole || endword) && !punting && !ReferenceEquals(PoleBrace.Braced, rod);
+            bool snapped = (pole || endMode) && !punting && !ReferenceEquals(PoleBrace.Braced, rod);
             // Packs the five flags into bits 1, 2, 4, 8 and 16. A held, snapped pole that is not
             // punting gives 1|8|16 = 25, so any flag change alters the cache key.
-            int architecture = (pole ? 1 : 0) | (punting ? 2 : 0) | (endword ? 4 : 0) | (held ? 8 : 0) | (snapped ? 16 : 0);
+            int state = (pole ? 1 : 0) | (punting ? 2 : 0) | (endMode ? 4 : 0) | (held ? 8 : 0) | (snapped ? 16 : 0);
             int stamp = RodKeys.Stamp();
             // The punt-back key name joins the cache key only while punting; otherwise it is null.
             string back = punting ? RodKeys.PuntBackName() : null;
 
-            if (architecture != shownState || stamp != shownStamp || back != shownBack)
+            if (state != shownState || stamp != shownStamp || back != shownBack)
             {
-                shownState = architecture;
+                shownState = state;
                 shownStamp = stamp;
                 shownBack = back;
                 // While punting, punt lines replace all others. Each line is a (key, text) pair:
                 // the text goes into the controls text and the key into a box.
                 shownLines = punting
                     ? Rules.PuntHintLines(RodKeys.PuntForwardName, back, RodKeys.PuntName())
-                    : Rules.RodHintLines(pole, endword, held, BraceKey(), RodKeys.LengthPair(pole),
+                    : Rules.RodHintLines(pole, endMode, held, BraceKey(), RodKeys.LengthPair(pole),
                                          RodKeys.WidthPair(pole), RodKeys.ThickPair(), RodKeys.PuntName(),
                                          snapped ? RodKeys.SnapName() : null);
 
@@ -238,23 +238,23 @@ namespace CalneNia
             if (ReferenceEquals(owner, ui) && boxes != null && Alive())
                 return true;
 
-            var box = textLicon(ui);
-            var top = textRIcon(ui);
+            var left = textLicon(ui);
+            var right = textRIcon(ui);
 
             // Both icon texts are needed: the right one is cloned, and the pair fixes the line
             // spacing.
-            if (!box || !top)
+            if (!left || !right)
                 return false;
 
-            lastLine = top.transform.localPosition;
-            lineStep = top.transform.localPosition - box.transform.localPosition;
+            lastLine = right.transform.localPosition;
+            lineStep = right.transform.localPosition - left.transform.localPosition;
 
             // The mouse icon sits under the cloned text; its renderer is turned off in the clones.
             var mouse = mouseRIcon(ui);
             // mouseSlot is the relative path from the right icon text to the mouse icon. It is set
             // only when the icon is a true descendant, so it can be found again inside each clone.
-            string mouseSlot = mouse && mouse.transform != top.transform && mouse.transform.IsChildOf(top.transform)
-                ? PathIn(top.transform, mouse.transform) : null;
+            string mouseSlot = mouse && mouse.transform != right.transform && mouse.transform.IsChildOf(right.transform)
+                ? PathIn(right.transform, mouse.transform) : null;
 
             boxes = new TextMesh[5];
             boxKeys = new string[5];
@@ -263,16 +263,16 @@ namespace CalneNia
             {
                 // Clones go under the right icon text's parent with its local transform kept, and
                 // rotation and scale are copied again explicitly.
-                var clone = UnityEngine.Object.Instantiate(top.gameObject, top.transform.parent, false);
+                var clone = UnityEngine.Object.Instantiate(right.gameObject, right.transform.parent, false);
 
                 clone.name = "EconomyOverhaul key box " + i;
-                clone.transform.localRotation = top.transform.localRotation;
-                clone.transform.localScale = top.transform.localScale;
+                clone.transform.localRotation = right.transform.localRotation;
+                clone.transform.localScale = right.transform.localScale;
 
-                var wheel = mouseSlot != null ? clone.transform.Find(mouseSlot) : null;
+                var icon = mouseSlot != null ? clone.transform.Find(mouseSlot) : null;
 
-                if (wheel && wheel.GetComponent<Renderer>())
-                    wheel.GetComponent<Renderer>().enabled = false;
+                if (icon && icon.GetComponent<Renderer>())
+                    icon.GetComponent<Renderer>().enabled = false;
 
                 // Each clone starts hidden until Show or ShowPointed gives it a key and a
                 // position.
