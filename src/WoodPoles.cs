@@ -579,15 +579,15 @@ namespace CalneNia
             for (int s = 0; s <= Sides; s++)
             {
                 float a = s * 2f * Mathf.PI / Sides;
-                var out0 = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
+                var radial = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
                 // t runs 0, 1, 0 around the rod. For 8 sides, s = 0, 4 and 8 give 0, 1 and 0, so
                 // the texture mirrors around the rod instead of wrapping.
                 float t = 1f - Mathf.Abs(2f * s / Sides - 1f);
                 foreach (float z in rings)
                 {
                     // The rod starts at z = 0 and runs along -z to -length.
-                    vertices.Add(out0 * radius + Vector3.back * z);
-                    normals.Add(out0);
+                    vertices.Add(radial * radius + Vector3.back * z);
+                    normals.Add(radial);
                     uvs.Add(Rules.PoleUv(texture, Rules.PoleAlong(texture, z), t));
                 }
             }
@@ -776,12 +776,12 @@ namespace CalneNia
             }
 
             // Snaps the requested length to the pole's allowed length, as Format shows it.
-            float tenths = Rules.PoleLength(metres);
+            float length = Rules.PoleLength(metres);
             steps = Mathf.Clamp(steps, 0, MaxDiameterSteps);
             // The size lives only in the health, so it is written first, before anything reads
             // Length or DiameterSteps back.
-            pole.health = Rules.PoleCode(tenths, steps);
-            var mesh = ShowLook(pole, tenths, steps);
+            pole.health = Rules.PoleCode(length, steps);
+            var mesh = ShowLook(pole, length, steps);
             var box = pole.GetComponent<BoxCollider>();
             if (box)
             {
@@ -798,7 +798,7 @@ namespace CalneNia
                 pickupBox.center = mesh.bounds.center;
             }
             // The mass comes from Rules for the new length and diameter step.
-            pole.mass = Rules.PoleMass(tenths, steps, WoodWeights.PoleLbm);
+            pole.mass = Rules.PoleMass(length, steps, WoodWeights.PoleLbm);
             WoodPlanks.Float(pole);
             // The rigidbody's mass is refreshed only when a body exists.
             if (body && body.GetBody())
@@ -1625,10 +1625,10 @@ namespace CalneNia
             look.localPosition = Vector3.zero;
             look.localRotation = Quaternion.identity;
             WoodPallets.Place(rod, tip);
-            var drop = rod.currentActualBoat;
+            var ship = rod.currentActualBoat;
             var deck = rod.currentWalkCol;
             // On a ship's deck the lift runs along the deck's up; otherwise along world up.
-            var up = drop && deck
+            var up = ship && deck
                 ? deck.up
                 : Vector3.up;
             var lift = DropClear(copy, up);
@@ -1637,11 +1637,11 @@ namespace CalneNia
             {
                 return;
             }
-            if (drop && deck)
+            if (ship && deck)
             {
                 // DropClear works in the space of the walking copy under the deck. This carries
                 // the lift into the ship's orientation, where the item itself lives.
-                lift = drop.rotation * (Quaternion.Inverse(deck.rotation) * lift);
+                lift = ship.rotation * (Quaternion.Inverse(deck.rotation) * lift);
             }
             WoodPallets.Place(rod, new Pose(tip.position + lift, tip.rotation));
         }
@@ -1985,10 +1985,10 @@ namespace CalneNia
             bool round = IsPole(held);
             // Whether a snap is kept from the last frame; a kept one gets looser tolerances.
             bool incumbent = keptTarget;
-            var onto = new SnapPiece(aimedPos, aimed, box.center, box.size, 2, round);
+            var heldPiece = new SnapPiece(aimedPos, aimed, box.center, box.size, 2, round);
             // Whether the held rod stands on end. Rules judges this from how closely its length
             // axis lines up with the normal, given the kept kind.
-            bool stood = Rules.SnapStandsUp(Mathf.Abs(Vector3.Dot(onto.Z, normal)),
+            bool stood = Rules.SnapStandsUp(Mathf.Abs(Vector3.Dot(heldPiece.Z, normal)),
                 incumbent ? keptKind : 0);
             // The pole or plank the aim showed on this frame. A fit against that one is built
             // around its face.
@@ -1996,14 +1996,14 @@ namespace CalneNia
                 ? AimedPole
                 : null;
             // The displayed target counts only if it is the same type as the held rod.
-            var kept = displayed && IsPole(displayed) == round ? displayed : null;
+            var meetTarget = displayed && IsPole(displayed) == round ? displayed : null;
 
             var back = aimed * Vector3.back;
             // The point on the surface under the rod's centre.
-            var arc = aimedPos - normal * RestLift(held, aimed, normal);
+            var foot = aimedPos - normal * RestLift(held, aimed, normal);
             var laid = stood ? aimed : Laid(aimed, normal, round);
             // A lying rod takes the laid pose, lifted by that pose's own rest lift.
-            var layAt = stood ? aimedPos : arc + normal * RestLift(held, laid, normal);
+            var layAt = stood ? aimedPos : foot + normal * RestLift(held, laid, normal);
             var displayBounds = default(SnapPiece);
             bool displayHas = false;
             if (displayed)
@@ -2019,7 +2019,7 @@ namespace CalneNia
             }
             // A bound on how far the held piece can reach from the aimed point. Each target adds
             // its own span, so far ones are skipped with one distance test.
-            float hereBound = box.center.magnitude + 2 * onto.H.magnitude +
+            float hereBound = box.center.magnitude + 2 * heldPiece.H.magnitude +
                 .75f * (stood ? 1f + tanLoose : 1);
             ShipItem target = null;
             int tarKind = 0, tarHold = 0, tarSide = 0;
@@ -2049,13 +2049,13 @@ namespace CalneNia
                 // 0.
                 bool thin = round || WoodPlanks.EndMode(each);
                 bool mine = each == keptTarget;
-                bool meet = each == kept;
+                bool meet = each == meetTarget;
                 var there = new SnapPiece(poleTransform.position,
                     poleTransform.rotation, poleBox.center, poleBox.size,
                     thin ? 2 : 0, round);
 
                 int kind;
-                int tyn = 0, tyk = 0;
+                int hold = 0, side = 0;
                 Pose wanted;
                 // Targets other than the displayed one: lying beside it, as a pole post, or as a
                 // plank standing.
@@ -2064,26 +2064,26 @@ namespace CalneNia
                     kind = !stood
                         ? Lying(box, laid, layAt, normal, there, round, mine, out wanted)
                         : round
-                            ? Post(held, box, aimed, back, arc, normal, there, mine,
+                            ? Post(held, box, aimed, back, foot, normal, there, mine,
                                 out wanted)
-                            : Standing(held, box, aimed, back, arc, normal, there, thin,
-                                mine, out wanted, out tyn);
+                            : Standing(held, box, aimed, back, foot, normal, there, thin,
+                                mine, out wanted, out hold);
                 }
                 else if (!stood)
                 {
                     // The displayed target with the rod lying: across or along its side.
                     kind = FrameLying(held, box, aimed, aimedPos, normal, there, thin,
-                        round, mine, out wanted, out tyn, out tyk);
+                        round, mine, out wanted, out hold, out side);
                 }
                 else
                 {
                     // Standing on the displayed target: its end face first, then its side.
                     kind = EndFace(held, aimed, normal, there, thin, round, mine, out wanted,
-                        out tyn);
+                        out hold);
                     if (kind == 0)
                     {
-                        kind = FrameSquare(held, box, aimed, arc, normal, there, round, mine,
-                            out wanted, out tyn);
+                        kind = FrameSquare(held, box, aimed, foot, normal, there, round, mine,
+                            out wanted, out hold);
                     }
                 }
                 // A target that is not the displayed one must also keep the piece on the displayed
@@ -2104,8 +2104,8 @@ namespace CalneNia
                 tarScore = score;
                 target = each;
                 tarKind = kind;
-                tarHold = tyn;
-                tarSide = tyk;
+                tarHold = hold;
+                tarSide = side;
                 tarPose = wanted;
             }
             if (!target)
@@ -2199,13 +2199,13 @@ namespace CalneNia
         {
             // Finds the face axis most in line with the normal. The other two span the face.
             int axis = 0;
-            float hardest = Mathf.Abs(Vector3.Dot(face.X, n));
+            float best = Mathf.Abs(Vector3.Dot(face.X, n));
             for (int j = 1; j < 3; j++)
             {
-                float fighter = Mathf.Abs(Vector3.Dot(face.Axis(j), n));
-                if (fighter > hardest)
+                float dot = Mathf.Abs(Vector3.Dot(face.Axis(j), n));
+                if (dot > best)
                 {
-                    hardest = fighter;
+                    best = dot;
                     axis = j;
                 }
             }
@@ -2224,12 +2224,12 @@ namespace CalneNia
         {
             pose = default;
             // Kept kinds 1, 2 and 4 on the same target use the loose tolerances.
-            var round_ = mine && (keptKind == 1 || keptKind == 2 || keptKind == 4);
+            var loose = mine && (keptKind == 1 || keptKind == 2 || keptKind == 4);
             var along = tp.Axis(tp.k);
             float edge = Vector3.Dot(along, n);
             // The target must lie nearly along the surface: its length may face the normal no more
             // than the tight or loose sine allows.
-            if (Mathf.Abs(edge) > (round_ ? sinLoose : sinTight))
+            if (Mathf.Abs(edge) > (loose ? sinLoose : sinTight))
             {
                 return 0;
             }
@@ -2240,33 +2240,33 @@ namespace CalneNia
             {
                 return 0;
             }
-            // Here normal is the target's length flattened onto the surface, and stretch runs
+            // Here lengthwise is the target's length flattened onto the surface, and stretch runs
             // across it within the surface.
-            var normal = (along - n * edge).normalized;
-            var stretch = Vector3.Cross(n, normal);
+            var lengthwise = (along - n * edge).normalized;
+            var stretch = Vector3.Cross(n, lengthwise);
             var between = pivot - tp.C;
             var offset = piece.C - pivot;
-            float laidAngle = Vector3.SignedAngle(piece.Z, normal, n);
-            float snapAlong = Vector3.Dot(between, normal);
+            float laidAngle = Vector3.SignedAngle(piece.Z, lengthwise, n);
+            float snapAlong = Vector3.Dot(between, lengthwise);
             float snapAcross = Vector3.Dot(between, stretch);
-            float otherAlong = Vector3.Dot(offset, normal);
+            float otherAlong = Vector3.Dot(offset, lengthwise);
             float otherAcross = Vector3.Dot(offset, stretch);
             // Rules picks a placement and returns the turn and the offsets to keep along and
             // across the target.
             int kind = Rules.SnapPlace(laidAngle, snapAlong, snapAcross,
                 otherAlong, otherAcross,
-                tp.Support(normal), tp.Support(stretch),
+                tp.Support(lengthwise), tp.Support(stretch),
                 piece.Support(piece.Z), piece.Support(Vector3.Cross(n, piece.Z)),
-                !round, round_ ? .75f : .5f, round_ ? 67.5f : 45f, out float turn,
+                !round, loose ? .75f : .5f, loose ? 67.5f : 45f, out float turn,
                 out float keepAlong, out float keepAcross,
-                round_ && keptKind == 4);
+                loose && keptKind == 4);
             // A kept fit that no longer matches is tried again at the tight tolerance.
-            if (round_ && kind != keptKind)
+            if (loose && kind != keptKind)
             {
                 // A kept snap that no longer holds is tried again at the tight tolerance.
                 kind = Rules.SnapPlace(laidAngle, snapAlong, snapAcross,
                     otherAlong, otherAcross,
-                    tp.Support(normal), tp.Support(stretch),
+                    tp.Support(lengthwise), tp.Support(stretch),
                     piece.Support(piece.Z), piece.Support(Vector3.Cross(n, piece.Z)),
                     !round, .5f, 45f, out turn, out keepAlong, out keepAcross, false);
             }
@@ -2274,7 +2274,7 @@ namespace CalneNia
             {
                 // Moves by the difference between the kept and current offsets, and turns about
                 // the surface normal.
-                pose = new Pose(pivot + normal * (keepAlong - snapAlong) +
+                pose = new Pose(pivot + lengthwise * (keepAlong - snapAlong) +
                     stretch * (keepAcross - snapAcross), Quaternion.AngleAxis(turn, n) * laid);
             }
             return kind;
@@ -2286,24 +2286,24 @@ namespace CalneNia
         {
             pose = default;
             // A kept kind 5 uses the loose tolerances.
-            var round = mine && keptKind == 5;
+            var loose = mine && keptKind == 5;
             // The target's length, pointed away from the surface.
             var dir = Vector3.Dot(tp.Z, n) < 0f ? -tp.Z : tp.Z;
-            if (Vector3.Dot(dir, n) < (round ? cosLoose : cosTight))
+            if (Vector3.Dot(dir, n) < (loose ? cosLoose : cosTight))
             {
                 return 0;
             }
             // Stands the held rod parallel to the target.
             var rotation = Quaternion.FromToRotation(back, dir) * turn;
             var lift = RestLift(held, rotation, n);
-            var body = hb.size / 2f;
+            var half = hb.size / 2f;
             var whereTo = foot + n * lift;
             var layout = whereTo + rotation * hb.center - tp.C;
             // Rules finds the move that puts the rod beside the target. The allowed gap is the sum
             // of the radii, with a loose or tight tolerance, and its height may differ by the two
             // half lengths.
-            if (!Rules.PostBeside(layout, dir, n, tp.H.x + body.x,
-                round ? .75f : .5f, tp.H.z + body.z, out var move))
+            if (!Rules.PostBeside(layout, dir, n, tp.H.x + half.x,
+                loose ? .75f : .5f, tp.H.z + half.z, out var move))
             {
                 return 0;
             }
@@ -2319,10 +2319,10 @@ namespace CalneNia
             pose = default;
             hold = 0;
             // A kept kind 9 uses the loose tolerances.
-            var round = mine && keptKind == 9;
+            var loose = mine && keptKind == 9;
             var along = tp.Axis(tp.k);
             var dir = Vector3.Dot(along, n) < 0f ? -along : along;
-            if (Vector3.Dot(dir, n) < (round ? cosLoose : cosTight))
+            if (Vector3.Dot(dir, n) < (loose ? cosLoose : cosTight))
             {
                 return 0;
             }
@@ -2340,18 +2340,18 @@ namespace CalneNia
             float throughAcross = Vector3.Dot(layout, across);
             // Rules picks the roll and the offsets that keep the plank flush with the target's
             // cross-section.
-            var keep = Rules.SnapPlace(flat, throughUp, throughAcross, 0f, 0f,
+            var place = Rules.SnapPlace(flat, throughUp, throughAcross, 0f, 0f,
                 tp.Support(spread), tp.Support(across),
-                hb.size.x / 2f, hb.size.y / 2f, true, round ? .75f : .5f,
-                round ? 67.5f : 45f, out float roll, out float keepUp, out float keepAcross,
-                round && keptHold == 2);
-            if (keep == 0)
+                hb.size.x / 2f, hb.size.y / 2f, true, loose ? .75f : .5f,
+                loose ? 67.5f : 45f, out float roll, out float keepUp, out float keepAcross,
+                loose && keptHold == 2);
+            if (place == 0)
             {
-                return keep;
+                return place;
             }
-            var value = Quaternion.AngleAxis(roll, dir) * rotation;
-            var whereTo = foot + n * RestLift(held, value, n);
-            var settle = (whereTo + value * hb.center) - tp.C;
+            var rolled = Quaternion.AngleAxis(roll, dir) * rotation;
+            var whereTo = foot + n * RestLift(held, rolled, n);
+            var settle = (whereTo + rolled * hb.center) - tp.C;
             // Slides along the surface onto the kept offsets. It fails when the plank would leave
             // the target's length plus its own half length.
             if (!Rules.SlideOnSurface(settle,
@@ -2360,10 +2360,10 @@ namespace CalneNia
             {
                 return 0;
             }
-            pose = new Pose(whereTo + land, value);
+            pose = new Pose(whereTo + land, rolled);
             // hold is 2 when Rules returned placement 4, else 1. A kept hold of 2 asks Rules for
             // that placement again.
-            hold = keep == 4 ? 2 : 1;
+            hold = place == 4 ? 2 : 1;
             return 9;
         }
 
@@ -2380,9 +2380,9 @@ namespace CalneNia
             {
                 return 0;
             }
-            var back_ = turn * Vector3.back;
+            var back = turn * Vector3.back;
             // Stands the held rod on its end, facing out along the normal.
-            var face = Quaternion.FromToRotation(back_, n) * turn;
+            var face = Quaternion.FromToRotation(back, n) * turn;
             var along = tp.Axis(!end ? 1 : 0);
             along = (along - n * Vector3.Dot(along, n)).normalized;
             float throughFlat = Vector3.SignedAngle(face * Vector3.right, along, n);
@@ -2475,42 +2475,42 @@ namespace CalneNia
             {
                 stretch = across;
             }
-            var back_ = turn * Vector3.back;
+            var back = turn * Vector3.back;
             var whereTo = at - n * RestLift(held, turn, n);
             float sideTol = OverStep * (pinned ? 1.5f : 1f);
             float recess = tp.Support(surf);
-            float across_ = Vector3.Dot(back_, surf);
+            float lengthDot = Vector3.Dot(back, surf);
             // A round rod always fits across; a plank only when the narrow axis is not facing the
             // normal.
             bool fitsAcross = round || Mathf.Abs(Vector3.Dot(n, stretch)) < .99f;
             // When Rules' HeldSquare rejects the angle between the rod and the target's length,
             // the rod is first turned onto that axis (kind 7).
             if (fitsAcross && !Rules.HeldSquare(
-                Mathf.Acos(Mathf.Min(1f, Mathf.Abs(across_))) * Mathf.Rad2Deg, kept))
+                Mathf.Acos(Mathf.Min(1f, Mathf.Abs(lengthDot))) * Mathf.Rad2Deg, kept))
             {
-                var onto = across_ < 0f ? -surf : surf;
-                var face = Quaternion.FromToRotation(back_, onto) * turn;
-                float flat_ = Vector3.SignedAngle(face * Vector3.right, n, onto);
-                face = Quaternion.AngleAxis(Rules.RodRoll(flat_, round, 0), onto) * face;
+                var onto = lengthDot < 0f ? -surf : surf;
+                var face = Quaternion.FromToRotation(back, onto) * turn;
+                float flat = Vector3.SignedAngle(face * Vector3.right, n, onto);
+                face = Quaternion.AngleAxis(Rules.RodRoll(flat, round, 0), onto) * face;
                 var layout = new SnapPiece(Vector3.zero, face, hb.center, hb.size, 2, round);
                 var inset = whereTo + n * RestLift(held, face, n) + face * hb.center - tp.C;
                 var side = Vector3.Cross(surf, n);
-                float across_ax = Vector3.Dot(inset, surf);
-                float recess_side = tp.Support(side);
-                float meet_side = layout.Support(side);
+                float insetAlong = Vector3.Dot(inset, surf);
+                float recessSide = tp.Support(side);
+                float meetSide = layout.Support(side);
                 float sideShift = 0f;
-                if (!Rules.FlushOn(across_ax, recess, layout.Support(surf), sideTol, out var fall))
+                if (!Rules.FlushOn(insetAlong, recess, layout.Support(surf), sideTol, out var fall))
                 {
                     return 0;
                 }
                 // A plank narrower than the target sits flush to one of its edges.
-                if (!round && Mathf.Abs(recess_side - meet_side) > .0001f)
+                if (!round && Mathf.Abs(recessSide - meetSide) > .0001f)
                 {
                     // Rules chooses the edge from the side the rod sits on, keeping the kept side
                     // for a kept kind 7.
                     edgeSide = Rules.EdgeSide(Vector3.Dot(at + turn * hb.center - tp.C, side),
                         mine && keptKind == 7 ? keptSide : 0);
-                    sideShift = edgeSide * Mathf.Abs(recess_side - meet_side);
+                    sideShift = edgeSide * Mathf.Abs(recessSide - meetSide);
                 }
                 // Rests on top of the target, both supports stacked along the normal, shifted
                 // flush.
@@ -2520,7 +2520,7 @@ namespace CalneNia
                 return 7;
             }
             // A rod pointing into the surface cannot be laid.
-            if (Vector3.ProjectOnPlane(back_, n).sqrMagnitude < 1e-6f)
+            if (Vector3.ProjectOnPlane(back, n).sqrMagnitude < 1e-6f)
             {
                 return 0;
             }
@@ -2555,9 +2555,9 @@ namespace CalneNia
         /// </summary>
         internal static void DrawNow(ShipItem held)
         {
-            int kind = WoodPlanks.Index(held);
+            int index = WoodPlanks.Index(held);
             // Items of other indexes, or not in a hand, are left to the game.
-            if ((kind != PoleIndex && kind != 641) || !held.held)
+            if ((index != PoleIndex && index != 641) || !held.held)
             {
                 return;
             }
@@ -2566,18 +2566,18 @@ namespace CalneNia
             {
                 return;
             }
-            var found = targeterRenderer(targeter);
+            var ghostRenderer = targeterRenderer(targeter);
             var ghost = targeterObject(targeter);
-            if (!found || !ghost)
+            if (!ghostRenderer || !ghost)
             {
                 return;
             }
             // With the targeter off, the ghost's renderer is hidden.
             if (!targeterActive(targeter))
             {
-                if (found.enabled)
+                if (ghostRenderer.enabled)
                 {
-                    found.enabled = false;
+                    ghostRenderer.enabled = false;
                 }
                 return;
             }
@@ -2590,9 +2590,9 @@ namespace CalneNia
             // Poses the ghost at the targeter's active pose and draws it.
             ghost.transform.SetPositionAndRotation(PoleGhost.activePos(targeter),
                 PoleGhost.activeRot(targeter));
-            if (!found.enabled)
+            if (!ghostRenderer.enabled)
             {
-                found.enabled = true;
+                ghostRenderer.enabled = true;
             }
             PoleGhost.Draw(targeter);
         }
@@ -2669,7 +2669,7 @@ namespace CalneNia
                 return;
             }
 
-            bool pole_mode = IsPole(pole);
+            bool poleMode = IsPole(pole);
             WidthKeys(pole);
             if (WoodPlanks.IsPlank(pole))
             {
@@ -2678,8 +2678,8 @@ namespace CalneNia
 
             int step = 0;
             float now = Time.unscaledTime;
-            var shorter = RodKeys.Shorter(pole_mode);
-            var longer = RodKeys.Longer(pole_mode);
+            var shorter = RodKeys.Shorter(poleMode);
+            var longer = RodKeys.Longer(poleMode);
             bool heldE, downE;
             // Test keys have no press edge of their own, so the previous state makes one.
             if (TestEKey != null)
@@ -2806,13 +2806,13 @@ namespace CalneNia
                     shape.length = steps;
                     WoodPlanks.SetShape(rod, shape);
                 }
-                float planks = Rules.PlankLength(steps);
+                float length = Rules.PlankLength(steps);
                 // Plank lengths of 4 m or more, or 0.5 m or less, are shown as longest or
                 // shortest.
-                if (planks >= 4f || planks <= .5f)
+                if (length >= 4f || length <= .5f)
                 {
-                    Notice.Show($"Wood plank {Format(planks)}" +
-                        (planks >= 4f ? " (longest)" : " (shortest)"));
+                    Notice.Show($"Wood plank {Format(length)}" +
+                        (length >= 4f ? " (longest)" : " (shortest)"));
                 }
                 return;
             }
@@ -2928,19 +2928,19 @@ namespace CalneNia
             var at = rod.transform.position + by;
             rod.transform.position = at;
             var body = rod.itemRigidbodyC;
-            var listed = rod.currentActualBoat;
-            var footed = rod.currentWalkCol;
+            var ship = rod.currentActualBoat;
+            var deck = rod.currentWalkCol;
             // A body on a boat lives under the walking collider, so the world point is carried
             // from the ship's frame into it.
-            var root = PoleBrace.onBoat(body) && listed && footed
-                ? footed.TransformPoint(listed.InverseTransformPoint(at))
+            var bodyAt = PoleBrace.onBoat(body) && ship && deck
+                ? deck.TransformPoint(ship.InverseTransformPoint(at))
                 : at;
-            body.transform.position = root;
+            body.transform.position = bodyAt;
             var rb = body.GetBody();
             if (rb)
             {
                 // The rigidbody is moved too, so physics does not pull the body back.
-                rb.position = root;
+                rb.position = bodyAt;
             }
         }
 
