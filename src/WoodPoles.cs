@@ -360,7 +360,7 @@ namespace CalneNia
             /// </summary>
             internal static readonly Action<ShipItem, Vector3, Quaternion, Mesh> Run =
                 setUpTargeter == null
-                    ? (Action<ShipItem, Vector3, Quaternion, Mesh>)null
+                    ? null
                     : AccessTools.MethodDelegate<Action<ShipItem, Vector3, Quaternion, Mesh>>(
                         setUpTargeter);
         }
