@@ -471,9 +471,9 @@ namespace CalneNia
                 // The stock pole is 2 m at diameter step 0, and its mass comes from Rules for that
                 // size.
                 var template = WoodPlanks.Template(directory.directory[120],
-                    parent.transform, "643 wood pole", Mesh(2f), material, PoleIndex,
-                    "wood pole", 60,
-                    Rules.PoleMass(2.0, 0, WoodWeights.PoleLbm), false);
+                    parent.transform, "643 wood pole", Mesh(Rules.PoleShopLength), material, PoleIndex,
+                    "wood pole", Rules.PoleValue,
+                    Rules.PoleMass(Rules.PoleShopLength, 0, WoodWeights.PoleLbm), false);
                 var item = template.GetComponent<ShipItem>();
                 item.wallAttachment = true;
                 // The health carries the coded size that Length and DiameterSteps decode. It is
@@ -487,7 +487,7 @@ namespace CalneNia
                 // Created inactive, so the template shows only its main renderer until the look is
                 // turned on.
                 lookObject.SetActive(false);
-                lookObject.AddComponent<MeshFilter>().sharedMesh = Mesh(2f);
+                lookObject.AddComponent<MeshFilter>().sharedMesh = Mesh(Rules.PoleShopLength);
                 var lookRenderer = lookObject.AddComponent<MeshRenderer>();
                 // Copies the item renderer's materials and shadow settings, so the held look is
                 // drawn like the pole itself.
@@ -495,7 +495,7 @@ namespace CalneNia
                 lookRenderer.shadowCastingMode = meshRenderer.shadowCastingMode;
                 lookRenderer.receiveShadows = meshRenderer.receiveShadows;
                 // Sets the look's local pose for 2 m with no lean or spin.
-                HeldPose(lookObject.transform, 2f);
+                HeldPose(lookObject.transform, Rules.PoleShopLength);
                 template.AddComponent<PoleHeldLook>();
 
                 // Grows the directory so the bundle slot exists. The copy keeps every existing
@@ -522,7 +522,7 @@ namespace CalneNia
                     var bundle = WoodPlanks.Template(
                         directory.directory[120], parent.transform,
                         "644 wood pole bundle", BundleMesh(), material, BundleIndex,
-                        "wood pole bundle", 240,
+                        "wood pole bundle", Rules.PoleBundleValue,
                         Rules.PoleBundleWeight(WoodWeights.PoleLbm), true);
                     var bundleItem = bundle.GetComponent<ShipItem>();
                     // A bundle never attaches to walls.
@@ -657,7 +657,7 @@ namespace CalneNia
 
             // h is both each rod's radius and its offset from the centre, so four rods of diameter
             // Thickness touch side by side. H is the rod length, 2 m.
-            float h = Thickness / 2f, H = 2f;
+            float h = Thickness / 2f, H = Rules.PoleShopLength;
             var vertices = new List<Vector3>();
             var normals = new List<Vector3>();
             var uvs = new List<Vector2>();
@@ -975,7 +975,7 @@ namespace CalneNia
         /// <summary>How far <paramref name="pole"/> may tilt: 80 degrees while braced.</summary>
         internal static float TiltLimit(ShipItem pole) =>
             pole && PoleBrace.Braced == pole
-                ? 80f
+                ? PoleBrace.MaxTilt
                 : DeftHands.Installed ? NoTiltLimit : MaxLean;
 
         /// <summary>
@@ -1517,14 +1517,14 @@ namespace CalneNia
             }
             // Casts over the stretch before the face, stopping OverStep (5 cm) short of it so the
             // target's own face is not counted.
-            int count = Physics.RaycastNonAlloc(eye, aimHits, near - OverStep, -67713029,
+            int count = Physics.RaycastNonAlloc(eye, aimHits, near - OverStep, Rules.PointerMask,
                 QueryTriggerInteraction.Ignore);
             // A full buffer may have dropped hits, so it doubles and casts again until the hits
             // fit.
             while (count == aimHits.Length)
             {
                 aimHits = new RaycastHit[count * 2];
-                count = Physics.RaycastNonAlloc(eye, aimHits, near - OverStep, -67713029,
+                count = Physics.RaycastNonAlloc(eye, aimHits, near - OverStep, Rules.PointerMask,
                     QueryTriggerInteraction.Ignore);
             }
             for (int i = 0; i < count; i++)
@@ -2557,7 +2557,7 @@ namespace CalneNia
         {
             int index = WoodPlanks.Index(held);
             // Items of other indexes, or not in a hand, are left to the game.
-            if ((index != PoleIndex && index != 641) || !held.held)
+            if ((index != PoleIndex && index != WoodPlanks.PlankIndex) || !held.held)
             {
                 return;
             }
@@ -2809,10 +2809,10 @@ namespace CalneNia
                 float length = Rules.PlankLength(steps);
                 // Plank lengths of 4 m or more, or 0.5 m or less, are shown as longest or
                 // shortest.
-                if (length >= 4f || length <= .5f)
+                if (length >= Rules.PlankMaxLength || length <= Rules.PlankMinLength)
                 {
                     Notice.Show($"Wood plank {Format(length)}" +
-                        (length >= 4f ? " (longest)" : " (shortest)"));
+                        (length >= Rules.PlankMaxLength ? " (longest)" : " (shortest)"));
                 }
                 return;
             }
@@ -2825,10 +2825,10 @@ namespace CalneNia
                 SetLength(rod, metres);
             }
             // 8 m and 0.2 m are shown as longest and shortest.
-            if (metres >= 8f || metres <= .2f)
+            if (metres >= Rules.PoleMax || metres <= Rules.PoleMin)
             {
                 Notice.Show($"Wood pole {Format(metres)}" + (
-                    metres >= 8f ? " (longest)" : " (shortest)"));
+                    metres >= Rules.PoleMax ? " (longest)" : " (shortest)"));
             }
         }
 
@@ -3189,11 +3189,11 @@ namespace CalneNia
             {
                 WoodPlanks.SetShape(plank, stepped);
             }
-            if (stepped.grid >= 40 || stepped.grid <= 1)
+            if (stepped.grid >= Rules.PlankGridSizes || stepped.grid <= 1)
             {
                 Notice.Show("Wood plank " + WoodPlanks.Width(plank).ToString("F2",
                     CultureInfo.InvariantCulture) + " m wide" +
-                    (stepped.grid >= 40 ? " (widest)" : " (narrowest)"));
+                    (stepped.grid >= Rules.PlankGridSizes ? " (widest)" : " (narrowest)"));
             }
         }
         private static int ThickStep() =>
@@ -3220,17 +3220,17 @@ namespace CalneNia
         {
             var shape = WoodPlanks.Shape(plank);
             // Thickness steps are clamped to 0 to 40, and both ends are shown.
-            int stepped = Mathf.Clamp(shape.thick + step, 0, 40);
+            int stepped = Mathf.Clamp(shape.thick + step, 0, Rules.PlankMaxThickSteps);
             if (stepped != shape.thick)
             {
                 shape.thick = stepped;
                 WoodPlanks.SetShape(plank, shape);
             }
-            if (stepped >= 40 || stepped <= 0)
+            if (stepped >= Rules.PlankMaxThickSteps || stepped <= 0)
             {
                 Notice.Show("Wood plank " + WoodPlanks.Thick(plank).ToString("F3",
                     CultureInfo.InvariantCulture) + " m thick" +
-                    (stepped >= 40 ? " (thickest)" : " (thinnest)"));
+                    (stepped >= Rules.PlankMaxThickSteps ? " (thickest)" : " (thinnest)"));
             }
         }
 
