@@ -1989,7 +1989,7 @@ namespace CalneNia
             // Whether the held rod stands on end. Rules judges this from how closely its length
             // axis lines up with the normal, given the kept kind.
             bool stood = Rules.SnapStandsUp(Mathf.Abs(Vector3.Dot(heldPiece.Z, normal)),
-                incumbent ? keptKind : 0);
+                incumbent ? keptKind : Rules.SnapNone);
             // The pole or plank the aim showed on this frame. A fit against that one is built
             // around its face.
             var displayed = aimedBy == held && aimedFrame == Time.frameCount && AimedPole
@@ -2022,7 +2022,7 @@ namespace CalneNia
             float hereBound = box.center.magnitude + 2 * heldPiece.H.magnitude +
                 .75f * (stood ? 1f + tanLoose : 1);
             ShipItem target = null;
-            int tarKind = 0, tarHold = 0, tarSide = 0;
+            int tarKind = Rules.SnapNone, tarHold = Rules.HoldNone, tarSide = 0;
             var tarPose = default(Pose);
             float tarScore = float.MaxValue;
             // Poles fit against poles and planks against planks.
@@ -2055,7 +2055,7 @@ namespace CalneNia
                     thin ? 2 : 0, round);
 
                 int kind;
-                int hold = 0, side = 0;
+                int hold = Rules.HoldNone, side = 0;
                 Pose wanted;
                 // Targets other than the displayed one: lying beside it, as a pole post, or as a
                 // plank standing.
@@ -2080,7 +2080,7 @@ namespace CalneNia
                     // Standing on the displayed target: its end face first, then its side.
                     kind = EndFace(held, aimed, normal, there, thin, round, mine, out wanted,
                         out hold);
-                    if (kind == 0)
+                    if (kind == Rules.SnapNone)
                     {
                         kind = FrameSquare(held, box, aimed, foot, normal, there, round, mine,
                             out wanted, out hold);
@@ -2088,7 +2088,7 @@ namespace CalneNia
                 }
                 // A target that is not the displayed one must also keep the piece on the displayed
                 // item's face.
-                if (kind == 0 || !meet && displayHas &&
+                if (kind == Rules.SnapNone || !meet && displayHas &&
                     !StaysOn(displayBounds, normal, wanted, box, round))
                 {
                     continue;
@@ -2190,7 +2190,7 @@ namespace CalneNia
             // Rolls about the length by the angle Rules picks from the current angle between the
             // rod's up and the normal.
             return Quaternion.AngleAxis(Rules.RodRoll(
-                Vector3.SignedAngle(levelled * Vector3.up, n, along), round, 0), along) * levelled;
+                Vector3.SignedAngle(levelled * Vector3.up, n, along), round, Rules.HoldNone), along) * levelled;
         }
 
         // Whether the piece at the pose stays on the face of the displayed one.
@@ -2224,21 +2224,22 @@ namespace CalneNia
         {
             pose = default;
             // Kept kinds 1, 2 and 4 on the same target use the loose tolerances.
-            var loose = mine && (keptKind == 1 || keptKind == 2 || keptKind == 4);
+            var loose = mine && (keptKind == Rules.SnapBeside || keptKind == Rules.SnapEnds ||
+                keptKind == Rules.SnapSquare);
             var along = tp.Axis(tp.k);
             float edge = Vector3.Dot(along, n);
             // The target must lie nearly along the surface: its length may face the normal no more
             // than the tight or loose sine allows.
             if (Mathf.Abs(edge) > (loose ? sinLoose : sinTight))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             var piece = new SnapPiece(pivot, laid, hb.center, hb.size, 2, round);
             float depart = Vector3.Dot(piece.C - tp.C, n);
             // Both pieces must sit at about the same height above the surface.
             if (Mathf.Abs(depart) >= Mathf.Max(tp.Support(n), piece.Support(n)))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             // Here lengthwise is the target's length flattened onto the surface, and stretch runs
             // across it within the surface.
@@ -2257,9 +2258,10 @@ namespace CalneNia
                 otherAlong, otherAcross,
                 tp.Support(lengthwise), tp.Support(stretch),
                 piece.Support(piece.Z), piece.Support(Vector3.Cross(n, piece.Z)),
-                !round, loose ? .75f : .5f, loose ? 67.5f : 45f, out float turn,
+                !round, loose ? Rules.SnapGap * Rules.SnapLetGo : Rules.SnapGap,
+                loose ? Rules.SnapTurn * Rules.SnapLetGo : Rules.SnapTurn, out float turn,
                 out float keepAlong, out float keepAcross,
-                loose && keptKind == 4);
+                loose && keptKind == Rules.SnapSquare);
             // A kept fit that no longer matches is tried again at the tight tolerance.
             if (loose && kind != keptKind)
             {
@@ -2268,9 +2270,9 @@ namespace CalneNia
                     otherAlong, otherAcross,
                     tp.Support(lengthwise), tp.Support(stretch),
                     piece.Support(piece.Z), piece.Support(Vector3.Cross(n, piece.Z)),
-                    !round, .5f, 45f, out turn, out keepAlong, out keepAcross, false);
+                    !round, Rules.SnapGap, Rules.SnapTurn, out turn, out keepAlong, out keepAcross, false);
             }
-            if (kind != 0)
+            if (kind != Rules.SnapNone)
             {
                 // Moves by the difference between the kept and current offsets, and turns about
                 // the surface normal.
@@ -2286,12 +2288,12 @@ namespace CalneNia
         {
             pose = default;
             // A kept kind 5 uses the loose tolerances.
-            var loose = mine && keptKind == 5;
+            var loose = mine && keptKind == Rules.SnapPosts;
             // The target's length, pointed away from the surface.
             var dir = Vector3.Dot(tp.Z, n) < 0f ? -tp.Z : tp.Z;
             if (Vector3.Dot(dir, n) < (loose ? cosLoose : cosTight))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             // Stands the held rod parallel to the target.
             var rotation = Quaternion.FromToRotation(back, dir) * turn;
@@ -2303,12 +2305,12 @@ namespace CalneNia
             // of the radii, with a loose or tight tolerance, and its height may differ by the two
             // half lengths.
             if (!Rules.PostBeside(layout, dir, n, tp.H.x + half.x,
-                loose ? .75f : .5f, tp.H.z + half.z, out var move))
+                loose ? Rules.SnapGap * Rules.SnapLetGo : Rules.SnapGap, tp.H.z + half.z, out var move))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             pose = new Pose(whereTo + move, rotation);
-            return 5;
+            return Rules.SnapPosts;
         }
 
         /// <summary>A plank standing on its end beside a target standing up.</summary>
@@ -2317,14 +2319,14 @@ namespace CalneNia
             out Pose pose, out int hold)
         {
             pose = default;
-            hold = 0;
+            hold = Rules.HoldNone;
             // A kept kind 9 uses the loose tolerances.
-            var loose = mine && keptKind == 9;
+            var loose = mine && keptKind == Rules.SnapStanding;
             var along = tp.Axis(tp.k);
             var dir = Vector3.Dot(along, n) < 0f ? -along : along;
             if (Vector3.Dot(dir, n) < (loose ? cosLoose : cosTight))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             var rotation = Quaternion.FromToRotation(back, dir) * turn;
             // spread is the target's wide axis: axis 1 unless the target is in end mode.
@@ -2342,10 +2344,10 @@ namespace CalneNia
             // cross-section.
             var place = Rules.SnapPlace(flat, throughUp, throughAcross, 0f, 0f,
                 tp.Support(spread), tp.Support(across),
-                hb.size.x / 2f, hb.size.y / 2f, true, loose ? .75f : .5f,
-                loose ? 67.5f : 45f, out float roll, out float keepUp, out float keepAcross,
-                loose && keptHold == 2);
-            if (place == 0)
+                hb.size.x / 2f, hb.size.y / 2f, true, loose ? Rules.SnapGap * Rules.SnapLetGo : Rules.SnapGap,
+                loose ? Rules.SnapTurn * Rules.SnapLetGo : Rules.SnapTurn, out float roll, out float keepUp, out float keepAcross,
+                loose && keptHold == Rules.HoldSquare);
+            if (place == Rules.SnapNone)
             {
                 return place;
             }
@@ -2358,13 +2360,13 @@ namespace CalneNia
                 spread * keepUp + across * keepAcross - (settle - dir * Vector3.Dot(settle, dir)),
                 dir, n, tp.Support(along) + hb.size.z / 2f, out var land))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             pose = new Pose(whereTo + land, rolled);
             // hold is 2 when Rules returned placement 4, else 1. A kept hold of 2 asks Rules for
             // that placement again.
-            hold = place == 4 ? 2 : 1;
-            return 9;
+            hold = place == Rules.SnapSquare ? Rules.HoldSquare : Rules.HoldParallel;
+            return Rules.SnapStanding;
         }
 
         /// <summary>
@@ -2374,11 +2376,11 @@ namespace CalneNia
             bool end, bool pole, bool mine, out Pose pose, out int hold)
         {
             pose = default;
-            hold = 0;
+            hold = Rules.HoldNone;
             // Only when the target's length lies within about 2.6 degrees of the normal.
             if (Mathf.Abs(Vector3.Dot(tp.Axis(tp.k), n)) < .999f)
             {
-                return 0;
+                return Rules.SnapNone;
             }
             var back = turn * Vector3.back;
             // Stands the held rod on its end, facing out along the normal.
@@ -2387,7 +2389,7 @@ namespace CalneNia
             along = (along - n * Vector3.Dot(along, n)).normalized;
             float throughFlat = Vector3.SignedAngle(face * Vector3.right, along, n);
             float keepFlat = Rules.RodRoll(throughFlat, pole,
-                mine && keptKind == 3 ? keptHold : 0);
+                mine && keptKind == Rules.SnapEndFace ? keptHold : Rules.HoldNone);
             face = Quaternion.AngleAxis(keepFlat, n) * face;
             // The pose sits on the end face's centre, lifted by its rest lift.
             pose = new Pose(tp.C + n * tp.Support(n) + n * RestLift(held, face, n), face);
@@ -2397,7 +2399,7 @@ namespace CalneNia
                 // A plank records how its roll was kept, for the next frame.
                 hold = Rules.HoldOf(throughFlat, keepFlat);
             }
-            return 3;
+            return Rules.SnapEndFace;
         }
 
         /// <summary>Standing on its end on the side of a target lying across the normal,
@@ -2407,18 +2409,18 @@ namespace CalneNia
             out int hold)
         {
             pose = default;
-            hold = 0;
+            hold = Rules.HoldNone;
             var surf = tp.Axis(tp.k);
             // The target's length must lie in the surface, within 0.01 of square to the normal.
             if (Mathf.Abs(Vector3.Dot(surf, n)) > .01f)
             {
-                return 0;
+                return Rules.SnapNone;
             }
             var across = Vector3.Cross(n, surf);
             var face = Quaternion.FromToRotation(turn * Vector3.back, n) * turn;
             float throughFlat = Vector3.SignedAngle(face * Vector3.right, surf, n);
             float keptFlat = Rules.RodRoll(throughFlat, round,
-                mine && keptKind == 6 ? keptHold : 0);
+                mine && keptKind == Rules.SnapFrameSquare ? keptHold : Rules.HoldNone);
             face = Quaternion.AngleAxis(keptFlat, n) * face;
             var tilted = new SnapPiece(Vector3.zero, face, hb.center, hb.size, 2, round);
             // The rod's centre offset within the surface, so the foot stays where the aim put it.
@@ -2434,12 +2436,12 @@ namespace CalneNia
             float meetWid = tilted.Support(across);
             // The rod must fit within the target's face along its length and across it. A kept
             // kind 6 allows 1.5 × OverStep.
-            var flushNow = Rules.FlushOn(lengthWise, recessLen, meetLen, OverStep * (mine && keptKind == 6 ? 1.5f : 1f),
+            var flushNow = Rules.FlushOn(lengthWise, recessLen, meetLen, OverStep * (mine && keptKind == Rules.SnapFrameSquare ? Rules.SnapLetGo : 1f),
                 out var fall);
-            if (!flushNow || !Rules.FlushOn(widthWise, recessWid, meetWid, OverStep * (mine && keptKind == 6 ? 1.5f : 1f),
+            if (!flushNow || !Rules.FlushOn(widthWise, recessWid, meetWid, OverStep * (mine && keptKind == Rules.SnapFrameSquare ? Rules.SnapLetGo : 1f),
                 out var over))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             // Placed on the face at the flush offsets, lifted by its rest lift.
             pose = new Pose(within + surf * fall + across * over - offset + n * RestLift(held, face, n),
@@ -2448,7 +2450,7 @@ namespace CalneNia
             {
                 hold = Rules.HoldOf(throughFlat, keptFlat);
             }
-            return 6;
+            return Rules.SnapFrameSquare;
         }
 
         /// <summary>Lying on the side of a target lying across the normal: square across it
@@ -2458,16 +2460,17 @@ namespace CalneNia
             out Pose pose, out int hold, out int edgeSide)
         {
             pose = default;
-            hold = 0;
+            hold = Rules.HoldNone;
             edgeSide = 0;
             var surf = tp.Axis(tp.k);
             if (Mathf.Abs(Vector3.Dot(surf, n)) > .01f)
             {
-                return 0;
+                return Rules.SnapNone;
             }
             // A kept kind 7 or 8 uses the loose tolerances and the kept hold.
-            var pinned = mine && (keptKind == 7 || keptKind == 8);
-            int kept = pinned ? keptHold : 0;
+            var pinned = mine && (keptKind == Rules.SnapFrameBeside ||
+                keptKind == Rules.SnapFrameFace);
+            int kept = pinned ? keptHold : Rules.HoldNone;
             var across = tp.Axis(!end ? 1 : 0);
             var stretch = tp.Axis(end ? 1 : 2);
             // stretch becomes whichever cross axis of the target is narrower.
@@ -2477,7 +2480,7 @@ namespace CalneNia
             }
             var back = turn * Vector3.back;
             var whereTo = at - n * RestLift(held, turn, n);
-            float sideTol = OverStep * (pinned ? 1.5f : 1f);
+            float sideTol = OverStep * (pinned ? Rules.SnapLetGo : 1f);
             float recess = tp.Support(surf);
             float lengthDot = Vector3.Dot(back, surf);
             // A round rod always fits across; a plank only when the narrow axis is not facing the
@@ -2491,7 +2494,7 @@ namespace CalneNia
                 var onto = lengthDot < 0f ? -surf : surf;
                 var face = Quaternion.FromToRotation(back, onto) * turn;
                 float flat = Vector3.SignedAngle(face * Vector3.right, n, onto);
-                face = Quaternion.AngleAxis(Rules.RodRoll(flat, round, 0), onto) * face;
+                face = Quaternion.AngleAxis(Rules.RodRoll(flat, round, Rules.HoldNone), onto) * face;
                 var layout = new SnapPiece(Vector3.zero, face, hb.center, hb.size, 2, round);
                 var inset = whereTo + n * RestLift(held, face, n) + face * hb.center - tp.C;
                 var side = Vector3.Cross(surf, n);
@@ -2501,7 +2504,7 @@ namespace CalneNia
                 float sideShift = 0f;
                 if (!Rules.FlushOn(insetAlong, recess, layout.Support(surf), sideTol, out var fall))
                 {
-                    return 0;
+                    return Rules.SnapNone;
                 }
                 // A plank narrower than the target sits flush to one of its edges.
                 if (!round && Mathf.Abs(recessSide - meetSide) > .0001f)
@@ -2509,25 +2512,25 @@ namespace CalneNia
                     // Rules chooses the edge from the side the rod sits on, keeping the kept side
                     // for a kept kind 7.
                     edgeSide = Rules.EdgeSide(Vector3.Dot(at + turn * hb.center - tp.C, side),
-                        mine && keptKind == 7 ? keptSide : 0);
+                        mine && keptKind == Rules.SnapFrameBeside ? keptSide : 0);
                     sideShift = edgeSide * Mathf.Abs(recessSide - meetSide);
                 }
                 // Rests on top of the target, both supports stacked along the normal, shifted
                 // flush.
                 pose = new Pose(tp.C + n * (tp.Support(n) + layout.Support(n)) + surf * fall +
                     side * sideShift - face * hb.center, face);
-                hold = 1;
-                return 7;
+                hold = Rules.HoldParallel;
+                return Rules.SnapFrameBeside;
             }
             // A rod pointing into the surface cannot be laid.
             if (Vector3.ProjectOnPlane(back, n).sqrMagnitude < 1e-6f)
             {
-                return 0;
+                return Rules.SnapNone;
             }
             var laid = Laid(turn, n, round);
             float throughFlat = Vector3.SignedAngle(laid * Vector3.back, surf, n);
             // Rules picks the roll from the angle to the target's length.
-            float keepFlat = Rules.HeldRoll(throughFlat, fitsAcross ? 2 : kept);
+            float keepFlat = Rules.HeldRoll(throughFlat, fitsAcross ? Rules.HoldSquare : kept);
             laid = Quaternion.AngleAxis(keepFlat, n) * laid;
             var layoutFinal = new SnapPiece(Vector3.zero, laid, hb.center, hb.size, 2, round);
             var tape = whereTo + n * RestLift(held, laid, n) + laid * hb.center - tp.C;
@@ -2540,13 +2543,13 @@ namespace CalneNia
             if (!Rules.FlushOn(throughAcross, recess, layoutWid, sideTol, out var slide) ||
                 !Rules.FlushOn(throughPerp, perp, meetPerp, sideTol, out var over))
             {
-                return 0;
+                return Rules.SnapNone;
             }
             pose = new Pose(tp.C + n * (tp.Support(n) + layoutFinal.Support(n)) +
                 surf * slide + straddle * over - laid * hb.center, laid);
             // The hold records how the roll was kept, for the next frame.
             hold = Rules.HoldOf(throughFlat, keepFlat);
-            return 8;
+            return Rules.SnapFrameFace;
         }
 
         /// <summary>
