@@ -64,9 +64,8 @@ namespace CalneNia
         internal static GameObject BundleTemplate;
 
         /// <summary>
-        /// Used in three ways: as the radius of the bundle's bands, as the least distance an aim,
-        /// wall or obstruction hit must lie from the eye, and as the length one key step adds to or
-        /// removes from a pole.
+        /// Used in two ways: as the radius of the bundle's bands, and as the least distance an aim,
+        /// wall or obstruction hit must lie from the eye.
         /// </summary>
         internal const float BundleBand = .1f;
 
@@ -2821,8 +2820,8 @@ namespace CalneNia
             }
 
             float old = Length(rod);
-            // Each step adds or removes BundleBand, 0.1 m, and Rules then snaps the result.
-            float metres = Rules.PoleLength(old + step * BundleBand);
+            // Each step adds or removes Rules.PoleStep, 0.1 m, and Rules then snaps the result.
+            float metres = Rules.PoleLength(old + step * Rules.PoleStep);
             if (metres != old)
             {
                 SetLength(rod, metres);
