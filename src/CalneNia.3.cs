@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 
 namespace CalneNia {
-internal static class Pledges {
+internal static class Ships {
     internal static IEnumerable<PurchasableBoat> All() =>
         (SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentObjects() : null)?
             .Where(o => o && o.sceneIndex > 0).Select(o => o.GetComponent<PurchasableBoat>()).Where(b => b)
@@ -21,7 +21,7 @@ internal static class Pledges {
     internal static int Index(PurchasableBoat b) => b.GetComponent<SaveableObject>().sceneIndex;
 }
 
-internal static class ForcedMove {
+internal static class ShipDeck {
     internal static Vector3 DropPoint(PurchasableBoat ship) =>
         DeckDrop(ship) ?? ship.transform.position + Vector3.up * 10f;
 

@@ -359,7 +359,7 @@ namespace CalneNia {
             UnityEngine.Object.Destroy(t.gameObject);
             if (health <= 0f || !Registered) return "The torn canvas is thrown away.";
             PurchasableBoat boat = t.onShip ? TarpRecords.Up<PurchasableBoat>(parent) : null;
-            GameObject twin = UnityEngine.Object.Instantiate(PackTemplate, boat ? ForcedMove.DropPoint(boat) : at + Vector3.up * PackSize.y,
+            GameObject twin = UnityEngine.Object.Instantiate(PackTemplate, boat ? ShipDeck.DropPoint(boat) : at + Vector3.up * PackSize.y,
                 Quaternion.identity, FloatingOriginManager.instance ? FloatingOriginManager.instance.transform : null);
             ShipItem pack = twin.GetComponent<ShipItem>();
             pack.sold = true;

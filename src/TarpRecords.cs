@@ -46,8 +46,8 @@ namespace CalneNia {
                     // write the points in the frame of the ship's walkable deck
                     PurchasableBoat boat = Up<PurchasableBoat>(parent);
                     Transform frame = boat ? FrameOf(boat) : null;
-                    // A negative index from Pledges is treated as a ship it does not know.
-                    ship = boat ? Pledges.Index(boat) : -1;
+                    // A negative index from Ships is treated as a ship it does not know.
+                    ship = boat ? Ships.Index(boat) : -1;
                     if (!frame || ship < 0) continue; // no deck frame, or an unknown ship: not kept
                     points = points.Select(frame.InverseTransformPoint).ToArray();
                     turns = turns.Select(q => Quaternion.Inverse(frame.rotation) * q).ToArray();
@@ -147,7 +147,7 @@ namespace CalneNia {
                     if (s.ship >= 0) {
                         // The deck frame is looked up from the saved index; if the ship can't be
                         // found, the record is logged and skipped.
-                        Transform frame = FrameOf(Pledges.Find(s.ship));
+                        Transform frame = FrameOf(Ships.Find(s.ship));
                         if (!frame) { Plugin.Log?.LogWarning("A canvas tarp's ship (" + s.ship + ") is gone; the tarp is dropped."); continue; }
                         TarpCloth.Build(frame, true, points, turns, health, null, null, s.colour, s.nailed);
                     } else {
