@@ -34,7 +34,7 @@ namespace CalneNia
             // treats the pole as never held.
             this.item = GetComponent<ShipItem>();
             this.root = GetComponent<MeshRenderer>();
-            this.look = transform.Find("wood pole held look")?.gameObject;
+            this.look = transform.Find(WoodPoles.HeldLookName)?.gameObject;
             if (item)
                 WoodPoles.Live.Add(item);
         }
@@ -73,7 +73,7 @@ namespace CalneNia
         {
             this.item = GetComponent<ShipItem>();
             this.root = GetComponent<MeshRenderer>();
-            this.look = transform.Find("wood pole held look")?.gameObject;
+            this.look = transform.Find(WoodPoles.HeldLookName)?.gameObject;
             if (item)
                 WoodPlanks.Live.Add(item);
         }

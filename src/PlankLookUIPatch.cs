@@ -51,7 +51,7 @@ namespace CalneNia {
       if (global::Settings.controlsTextEnabled && hand && !hand.GetHeldItem() && PlankLooks.Steppable(item)) {
         showL(__instance);
         showR(__instance);
-        ___controlsText.text = "pick up\nchange color";
+        ___controlsText.text = PlankLooks.Hint;
       }
     }
   }

@@ -209,7 +209,7 @@ namespace CalneNia
         {
             var pole = Punting;
             if (!pole || !pole.held) return;
-            var look = pole.transform.Find("wood pole held look");
+            var look = pole.transform.Find(WoodPoles.HeldLookName);
             if (!look) return;
             var hands = TestEye?.Invoke() ?? pole.held.transform;
             var (at, turn) = PuntPose(pole, hands, Time.time);
@@ -314,7 +314,7 @@ namespace CalneNia
             LastFender = false;
             if (!pole) return;
             pole.wallAttachment = true;
-            var look = pole.transform.Find("wood pole held look");
+            var look = pole.transform.Find(WoodPoles.HeldLookName);
             if (look)
                 WoodPoles.HeldPose(look, WoodPoles.Length(pole), WoodPoles.Lean(pole), WoodPoles.Spin(pole));
         }
@@ -988,7 +988,7 @@ namespace CalneNia
             if ((object)Punting != null) DrawPunt();
             var pole = Braced;
             if (!pole || !pole.held) return;
-            var look = pole.transform.Find("wood pole held look");
+            var look = pole.transform.Find(WoodPoles.HeldLookName);
             if (!look) return;
             var eye = TestEye?.Invoke() ?? pole.held.transform;
             bool braced = Lay >= 1f && !Raising;

@@ -160,7 +160,7 @@ namespace CalneNia
         private static Transform Frame(ShipItem pole)
         {
             Transform look = WoodPoles.ShowsHeldLook(pole)
-                ? pole.transform.Find("wood pole held look") : null;
+                ? pole.transform.Find(WoodPoles.HeldLookName) : null;
             return look != null ? look : pole.transform;
         }
 
