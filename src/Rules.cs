@@ -871,7 +871,7 @@ namespace CalneNia
         public static int EdgeSide(float aimed, int kept)
         {
             int side = aimed < 0f ? -1 : 1;
-            if (kept == 0 || side == kept || !(Math.Abs(aimed) < 0.01f)) return side;
+            if (kept == 0 || side == kept || !(Math.Abs(aimed) < SnapSideHold)) return side;
             return kept;
         }
 
@@ -1460,7 +1460,7 @@ namespace CalneNia
                 into[from + 1] = centre;
                 into[from + 2] = centre - r;
             }
-            return 3;
+            return RodFloatPoints;
         }
 
         /// <summary>

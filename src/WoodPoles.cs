@@ -43,18 +43,18 @@ namespace CalneNia
         private const int Sides = 8;
 
         // The largest diameter step a pole takes.
-        private const int MaxDiameterSteps = 45;
+        private const int MaxDiameterSteps = Rules.PoleMaxDiameterSteps;
 
         // Where the bundle's rods take their wood from the texture.
-        private const float UvPerMetre = .0925f;
+        private const float UvPerMetre = Rules.PoleUvPerMetre;
         /// <summary>
         /// The bundle's wood strip in the texture starts at U0 and spans UWidth around each rod's
         /// sides. V0 is where the strip starts along the rod, and UvPerMetre sets how far V moves
         /// per metre of rod.
         /// </summary>
-        private const float U0 = .7645f;
-        private const float UWidth = .012f;
-        private const float V0 = .26f;
+        private const float U0 = Rules.PoleU0;
+        private const float UWidth = Rules.PoleUWidth;
+        private const float V0 = Rules.PoleV0;
 
         /// <summary>
         /// The inactive pole prefab the game copies. It is non-null only after a successful
