@@ -514,12 +514,12 @@ internal sealed class CoverDropWatcher : MonoBehaviour
 {
     private ShipItem item;
     private Transform boat;
-    private Vector3 pos;
-    private Quaternion rot;
     /// <summary>
     /// Position and rotation are kept in the boat's frame, so a sailing boat does not count as
     /// motion.
     /// </summary>
+    private Vector3 pos;
+    private Quaternion rot;
     private float still, life;
     private bool known;
 

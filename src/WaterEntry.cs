@@ -10,7 +10,8 @@ using UnityEngine;
 
 namespace CalneNia;
 
-// The wood-cargo entry helpers the Harmony hooks delegate to (Hooks.cs).
+// The cargo-condition, cover, tarp and settings-list entry helpers the Harmony hooks delegate to
+// (Hooks.cs).
 internal static class WaterEntry
 {
     // ===== Cargo condition =====
